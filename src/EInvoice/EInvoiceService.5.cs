@@ -1,0 +1,402 @@
+using EInvoice;
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Data;
+using System.Data.SqlClient;
+
+using System.Diagnostics;
+
+using System.IO;
+using System.Net;
+using System.ServiceProcess;
+using System.Text;
+
+namespace EInvoice
+{
+    public partial class EInvoiceService : ServiceBase
+    {         
+        private ILib lib;
+        private ISqlf sqf;
+        private SqlDataReader dr;
+        private SqlDataReader drFinalRecord;
+        public static string mTmpUploadEInv;
+        public static string mTmpUploadBuyer;
+        public static string mTmpUploadItemsEINVOICE;
+        public static string mTmpUploadItemsVatEINVOICE;
+        public static string mStrResponse;
+        public static int mStatusCode;
+        public static string mUrl_EINVOICE;
+
+        void UploadData()
+        {
+            string mItemList = string.Empty, mBuyer = string.Empty, mSeller = string.Empty, mValDtls = "",
+                mInvNo = "", mInvValue = "", mTransactionID = "", mBillToCode = "",
+                mLegName = "", mCode = "", mChkTrfAC = "", mAccount_Code = "",
+                mShipDtls = "", mShipBuyer = "", mAddr2 = "", mGenDate = "",
+                mTransaction_Details = "", mDocumentDetails = "", osqty_Code = "", mSucces = "", mInvoiceStatus = "", mAcknowledgementNumber = "", mAcknowledgementDate = "",
+                mIrn = "", mSignedInvoice = "", mSignedQRCode = "", sQR_CodeImageFilePath = "", mErrorMsg = "", mCheckInvNo = "";
+            int ClearTaxBatch = lObj.gClearTaxBatch;
+            JArray invvalue = new JArray();
+            DataTable dtReq, dtBuyer, dtSeller, dtEINVOICE, dtTaxItem, dt_Val;
+            bool mInsertUpdateError = false;
+            JArray outputvalue = new JArray();
+            long mFyearVno = 0;
+            string mPrevPostDate = "", mPrevPDCFlag = "", mInvType = "", mInvDate = "";
+            try
+            {
+                if (drFinalRecord.HasRows)
+                {
+                    while (drFinalRecord.Read())
+                    {
+                        mInvNo = drFinalRecord["invoiceNo"].ToString();
+                        mInvValue = drFinalRecord["invoiceValue"].ToString();
+                        mFyearVno = Convert.ToInt64(drFinalRecord["Vno"].ToString());
+                        mInvType = drFinalRecord["Vtype"].ToString();
+                        mInvDate = drFinalRecord["invoiceDate"].ToString();
+                        if (mInvNo != "")
+                        {
+                            try
+                            {
+                                sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv + ", " + mTmpUploadBuyer + "," + mTmpUploadItemsEINVOICE + "," + mTmpUploadItemsVatEINVOICE);
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        dr = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where GStvno = '" + mInvNo + "' and Amt <> " + mInvValue + "");
+                        if (dr.HasRows)
+                        {
+                            dr.Read();
+                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                            sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
+                        }
+                        else
+                        {
+                            dr.Close();
+                            dr = sqf.ExecuteDataReader("Select InvNum from SaleAutoMod with(nolock) where InvType = '" + mInvType + "' and InvDate = '" + mInvDate + "' and InvNum = " + mFyearVno.ToString() + " ");
+                            if (dr.HasRows)
+                            {
+                                dr.Read();
+                                sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
+                            }
+                            else
+                            {
+                                dr.Close();
+
+                                sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + mInvNo + "'");
+
+                                mPrevPostDate = System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy");
+                                mPrevPDCFlag = System.DateTime.Now.ToString("dd-MMM-yy");
+                                //'Reading Parent tables                        
+                                mInsertUpdateError = EINVOCIEJson(mPrevPostDate, mPrevPDCFlag, mInvNo);
+                                if (mInsertUpdateError == true)
+                                {
+                                    //'Reading Common tables        
+                                    dtEINVOICE = sqf.ExecuteDataTable("select   *  from " + EInvoiceService.mTmpUploadEInv + "");
+                                    mTransactionID = JsonConvert.SerializeObject(dtEINVOICE);
+                                    invvalue = JArray.Parse(mTransactionID);
+                                    mTransactionID = string.Empty;
+                                    foreach (DataRow dr1 in dtEINVOICE.Rows)
+                                    {
+                                        //'TranDtls
+                                        TranDtls tD = new TranDtls();
+                                        tD.TaxSch = "GST";
+                                        tD.RegRev = "N";
+                                        tD.SupTyp = "B2B";
+                                        mTransaction_Details = JsonConvert.SerializeObject(tD);
+                                        //'DocDtls
+                                        DocDtls dD = new DocDtls();
+                                        dD.Typ = "INV";
+                                        dD.No = dr1["transaction_id"].ToString();
+                                        dD.Dt = dr1["Dt"].ToString();
+                                        mDocumentDetails = JsonConvert.SerializeObject(dD);
+
+
+                                        mTransactionID = dr1["transaction_id"].ToString();
+                                        mAccount_Code = dr1["Code"].ToString();
+                                        mLegName = dr1["LglNm"].ToString();
+                                        mBillToCode = dr1["BillToCode"].ToString();
+                                        mChkTrfAC = dr1["Trfac"].ToString();
+                                        osqty_Code = dr1["sacno"].ToString();
+                                        mGenDate = dr1["contactperson2"].ToString();
+                                        //'ItemList
+                                        dtReq = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsEINVOICE) + " where GSTvno ='" + mTransactionID + "'");
+                                        dtReq.Columns.Remove("GSTvno");
+                                        mItemList = JsonConvert.SerializeObject(dtReq);
+                                        dt_Val = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsVatEINVOICE) + " where GSTvno ='" + mTransactionID + "'");
+                                        dt_Val.Columns.Remove("GSTvno");
+                                        mValDtls = JsonConvert.SerializeObject(dt_Val);
+                                        mValDtls = mValDtls.Replace("[", "");
+                                        mValDtls = mValDtls.Replace("]", "");
+
+                                        if (mBillToCode != "0" && mChkTrfAC != "")
+                                        {
+                                            //'BuyerDtls
+                                            dtBuyer = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin," +
+                                                "Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) where code ='" + mBillToCode + "'");
+                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
+                                            mAddr2 = mAddr2.Replace("[", "");
+                                            mAddr2 = mAddr2.Replace("]", "");
+
+                                            dtTaxItem = sqf.ExecuteDataTable("select convert(varchar,a.Altercode) as Addr2," +
+                                                "isnull(a.contactperson2,'')+a.name as LglNm,  left(a.statecode,2)  as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,  " +
+                                                "isnull(ae.city,'') as Loc,isnull(ae.pin,'') as Pin,substring(a.statecode,4,20) as State,  convert(varchar,left(a.statecode,2)) as Stcd from Acm a with(nolock)  left join AcmExtra ae with(nolock) on a.code=ae.code  " +
+                                                " where a.code ='" + mAccount_Code + "' AND a.slcd='CL'");
+                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = mShipBuyer.Replace("[", "");
+                                            mShipBuyer = mShipBuyer.Replace("]", "");
+
+                                            mShipDtls = "\"ShipDtls\":" + mShipBuyer + ",";
+                                        }
+                                        else if (mBillToCode != "0")
+                                        {
+                                            dtBuyer = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin," +
+                                               "Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) " +
+                                               "where code ='" + mBillToCode + "' AND slcd='CL'");
+                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
+                                            mAddr2 = mAddr2.Replace("[", "");
+                                            mAddr2 = mAddr2.Replace("]", "");
+
+                                            if (lObj.gTradename == "CYNOREX")
+                                            {
+                                                dtTaxItem = sqf.ExecuteDataTable("select Addr2,'" + mGenDate + "'+LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "' AND a.slcd='CL'");
+                                            }
+                                            else
+                                            {
+                                                dtTaxItem = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
+                                            }
+                                          
+                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = mShipBuyer.Replace("[", "");
+                                            mShipBuyer = mShipBuyer.Replace("]", "");
+                                            mShipDtls = "\"ShipDtls\":" + mShipBuyer + ",";
+                                        }
+                                        else if (mChkTrfAC != "" && mChkTrfAC != "*")
+                                        {
+                                            //'BuyerDtls
+                                            dtBuyer = sqf.ExecuteDataTable("select  isnull(a.address,'') as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos," +
+                                                "GSTNo as Gstin,(a.address1+a.address2) as Addr1,City as Loc,convert(varchar,Pin) as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State," +
+                                                "case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + mChkTrfAC + "'");
+                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
+                                            mAddr2 = mAddr2.Replace("[", "");
+                                            mAddr2 = mAddr2.Replace("]", "");
+
+                                            if (lObj.gTradename == "CYNOREX")
+                                            {
+                                                dtTaxItem = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,(contactperson2+name) as LglNm,convert(varchar,left(statecode,2))   as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,City as Loc,isnull(pin,'') as Pin," +
+                                               "    substring(statecode,4,20)   as State, convert(varchar,left(statecode,2))   as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + osqty_Code + "' and a.slcd='CL'");
+                                            }
+                                            else
+                                            {
+                                                dtTaxItem = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos," +
+                                                "left((a.address+a.address1+a.address2+a.address3),100) as Addr1,City as Loc,isnull(Pin,'') as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State," +
+                                                "case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + osqty_Code + "' and a.slcd='CL'");
+                                            }
+
+
+                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = mShipBuyer.Replace("[", "");
+                                            mShipBuyer = mShipBuyer.Replace("]", "");
+                                            mShipDtls = "\"ShipDtls\":" + mShipBuyer + ",";
+                                        }
+                                        else
+                                        {
+                                            //'BuyerDtls
+                                            dtBuyer = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
+                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
+                                            mAddr2 = mAddr2.Replace("[", "");
+                                            mAddr2 = mAddr2.Replace("]", "");
+                                        }
+                                        dtSeller = sqf.ExecuteDataTable("select gstno as Gstin,compname1 as LglNm,address as Addr1,city as Loc,Pin,s.StateName as State,s.Statecode as Stcd from control c inner join StateCodes s on c.StateCode=s.Statecode");
+                                        mSeller = JsonConvert.SerializeObject(dtSeller);
+                                        mSeller = mSeller.Replace("[", "");
+                                        mSeller = mSeller.Replace("]", "");
+                                        if (mTransactionID != "" && mItemList != "")
+                                        {
+                                            mBuyer = "{\"transaction_id\":\"" + mTransactionID + "\",\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mTransaction_Details + ",\"DocDtls\":" + mDocumentDetails
+                                                + ",\"SellerDtls\":" + mSeller + ",\"BuyerDtls\":" + mAddr2 + "," + mShipDtls + "\"ItemList\":" + mItemList + ",\"ValDtls\":" + mValDtls + "}}";
+                                        }
+                                        dtReq.Dispose(); dtBuyer.Dispose(); dtSeller.Dispose(); dt_Val.Dispose();
+                                        mTransactionID = ""; mItemList = ""; mAddr2 = ""; mSeller = ""; mValDtls = ""; mTransaction_Details = ""; mDocumentDetails = ""; mShipBuyer = "";
+                                        mAccount_Code = ""; mLegName = ""; mBillToCode = "0"; mChkTrfAC = ""; osqty_Code = ""; mShipDtls = ""; mGenDate = "";
+
+                                    }
+
+                                    if (mBuyer != "")
+                                    {
+                                        mBuyer = "[" + mBuyer + "]";
+                                        mStrResponse = methodRequest(mUrl_EINVOICE, mBuyer, "PUT", "");
+                                        lib.CreateErroLog("E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mBuyer);
+                                        lib.CreateErroLog("E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mStrResponse);
+                                        if (lib.CheckStatusErr())
+                                        {
+                                            lib.CreateErroLog("EINVOICE" + mStatusCode.ToString() + ".txt", mStrResponse);
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                        }
+                                        else
+                                        {
+                                            mBuyer = string.Empty;
+                                            invvalue = JsonConvert.DeserializeObject<JArray>(mStrResponse);
+                                            if (invvalue.Count > 0)
+                                            {
+                                                foreach (JToken optcodegen in invvalue)
+                                                {
+                                                    JObject output_Optcodegen = (JObject)optcodegen;
+                                                    mSucces = (string)output_Optcodegen["govt_response"]["Success"];
+                                                    if (NullToString(mSucces) == "Y")
+                                                    {
+                                                        mTransactionID = (string)output_Optcodegen["transaction_id"];
+                                                        mInvoiceStatus = (string)output_Optcodegen["document_status"];
+
+                                                        mAcknowledgementNumber = (string)output_Optcodegen["govt_response"]["AckNo"];
+                                                        mAcknowledgementDate = (string)output_Optcodegen["govt_response"]["AckDt"];
+                                                        mIrn = (string)output_Optcodegen["govt_response"]["Irn"];
+                                                        mSignedInvoice = (string)output_Optcodegen["govt_response"]["SignedInvoice"];
+                                                        mSignedQRCode = (string)output_Optcodegen["govt_response"]["SignedQRCode"];
+
+                                                        mCheckInvNo = "";
+                                                        mCheckInvNo = mInvNo;
+                                                        mCheckInvNo = mCheckInvNo.Replace("'", "");
+                                                        if (mTransactionID != mCheckInvNo)
+                                                        {
+                                                            mTransactionID = mCheckInvNo;
+                                                        }
+                                                        mCode = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) " +
+                                                            "select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlLiteral(mSucces) + "','" + SqlLiteral(mInvoiceStatus) + "',  '" + SqlLiteral(mAcknowledgementNumber) + "','" + SqlLiteral(mAcknowledgementDate) + "','" + SqlLiteral(mIrn) + "','" + SqlLiteral(mSignedInvoice) + "','" + SqlLiteral(mSignedQRCode) + "','" + lObj.gHostName + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlLiteral(mTransactionID) + "') and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
+                                                        sqf.ExecuteQuery(mCode);
+                                                        sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlLiteral(mInvoiceStatus) + "'  where GStvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "'");
+                                                        sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlLiteral(mTransactionID) + "'");
+                                                        if (mTransactionID != "")
+                                                        {
+                                                            sQR_CodeImageFilePath = mTransactionID + ".png";
+                                                            try
+                                                            {
+                                                                if (Directory.Exists(lObj.gQRPath + sQR_CodeImageFilePath) == false)
+                                                                {
+                                                                    Directory.CreateDirectory(lObj.gQRPath + sQR_CodeImageFilePath);
+                                                                }
+                                                                else
+                                                                {
+                                                                    System.IO.DirectoryInfo di = new DirectoryInfo(lObj.gQRPath + sQR_CodeImageFilePath);
+                                                                    foreach (FileInfo file in di.GetFiles())
+                                                                    {
+                                                                        file.Delete();
+                                                                    }
+                                                                }
+                                                            }
+                                                            catch
+                                                            {
+
+                                                            }
+                                                            try
+                                                            {
+                                                                WebClient client = new WebClient();
+
+                                                                string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mSignedQRCode + "&choe=UTF-8";
+
+                                                                string desktopPath = System.Environment.GetFolderPath(
+                                                                 System.Environment.SpecialFolder.Desktop);
+                                                                StringBuilder sb = new StringBuilder();
+                                                                sb.Append(desktopPath + "\\" + sQR_CodeImageFilePath);
+
+                                                                client.DownloadFile(url, sb.ToString());
+                                                                Console.ReadLine();
+
+                                                                sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + sb.ToString() + "', SINGLE_BLOB) AS x) where GStvno = '" + mTransactionID + "'");
+
+                                                            }
+                                                            catch
+                                                            {
+
+                                                            }
+                                                        }
+                                                        mBuyer = ""; sQR_CodeImageFilePath = "";
+
+                                                    }
+                                                    else
+                                                    {
+                                                        mTransactionID = (string)output_Optcodegen["transaction_id"];
+                                                        outputvalue = (JArray)output_Optcodegen["govt_response"]["ErrorDetails"];
+                                                        foreach (JToken optcodeMaxDate in outputvalue)
+                                                        {
+                                                            JObject output_OptcodeMaxDate = (JObject)optcodeMaxDate;
+                                                            mErrorMsg = output_OptcodeMaxDate["error_message"].ToString();
+                                                        }
+                                                        mErrorMsg = mErrorMsg.Replace("'", "");
+                                                        mCode = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mErrorMsg + "','' from zzTmpUploadEINVOICEService where Gstvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno";
+                                                        sqf.ExecuteQuery(mCode);
+                                                        sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + mErrorMsg + "'  where GStvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "'");
+                                                        mErrorMsg = "";
+                                                    }
+                                                }
+                                                mBuyer = "";
+                                            }
+                                        }
+
+                                    }
+                                }
+                            }
+                        }
+                        mInvNo = ""; ClearTaxBatch = ClearTaxBatch + lObj.gClearTaxBatch; mBuyer = "";
+                        mInvValue = ""; mFyearVno = 0; mInvType = ""; mInvDate = "";
+                       
+                        if (lObj.gMail)
+                        {
+                            if (drFinalRecord["invexport"].ToString() != "N")
+                            {
+                                if (drFinalRecord["FrBr"].ToString() != "Y")
+                                {
+                                    FillTempInvPrint(drFinalRecord["Vtype"].ToString(), drFinalRecord["Vdt"].ToString(), Convert.ToInt32(drFinalRecord["Vno"]), 0, 0);
+                                }
+                            }
+                        }
+
+                    }
+
+                }
+
+
+            }
+            catch (SqlException ex1)
+            {
+                StackTrace st = new StackTrace(ex1, true);
+                StackFrame sf = st.GetFrame(0);
+                int line = sf.GetFileLineNumber();
+                lib.CreateErroLog(ex1.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+            }
+            catch (IOException)
+            {
+
+            }
+            catch (Exception ex)
+            {
+                StackTrace st = new StackTrace(ex, true);
+                StackFrame sf = st.GetFrame(0);
+                int line = sf.GetFileLineNumber();
+                lib.CreateErroLog(ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+            }
+            finally
+            {
+                dtEINVOICE = null; invvalue = null;
+                try
+                {
+                    sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv + ", " + mTmpUploadBuyer + "," + mTmpUploadItemsEINVOICE + "," + mTmpUploadItemsVatEINVOICE);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private static string SqlLiteral(string value)
+        {
+            if (value == null)
+            {
+                return string.Empty;
+            }
+            return value.Replace("'", "''");
+        }
+    }
+}
