@@ -344,6 +344,7 @@ namespace EInvoice
         public static string gESuperTaxToken { get; set; }
         public static string gESuperTaxUserID { get; set; }
         public static string gESuperPassword { get; set; }
+        public static string gEsplCode { get; set; }
 
 
 

@@ -8,8 +8,6 @@ using System.Net.Mail;
 using System.Management;
 using System.Data.SqlTypes;
 using Newtonsoft.Json.Linq;
-using SalesBook;
-using DataAccess;
 using Newtonsoft.Json;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
@@ -21,14 +19,6 @@ namespace EInvoice
 {
     public partial class EInvoiceService : ServiceBase
     {
-        private ILib lib;
-        private ISqlf sqf;
-        private SqlDataReader dr1;
-        private string mTableName;
-        private string mCentralSaleUnit;
-        private string mFilename;
-        public static string mStrsql;
-
         private static string SqlLiteral(string value)
         {
             // Doubles single quotes so the value can sit inside a quoted SQL literal, and turns
@@ -244,7 +234,7 @@ namespace EInvoice
                         }
                         else if (lObj.gFormat.ToUpper() == "MUTHU" || lObj.gFormat.ToUpper() == "PARAG" || lObj.gFormat.ToUpper() == "MALU")
                         {
-                            CreateCSV_MuthuAICOD(mFilename, mSmark, mSuppCode, mcustname, mCustAlterCode, mPicPacked, mSbtype, mState, mdate);
+                            CreateCSV_AlnodorAICOD(mFilename, mSmark, mSuppCode, mcustname, mCustAlterCode, mPicPacked, mSbtype, mState, mdate);
                         }
                         else if (lObj.gFormat.ToUpper() == "PROMPT")
                         {

@@ -1,5 +1,4 @@
 using EInvoiceService.Model;
-using General;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

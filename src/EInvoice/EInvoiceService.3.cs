@@ -10,7 +10,6 @@ using System.Data.Sql;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.Configuration.Install;
-using EInvoice.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net;
@@ -20,22 +19,6 @@ namespace EInvoice
 {
     public partial class EInvoiceService : ServiceBase
     {
-        #region "Variable"
-        ILib lib;
-        ISqlf sqf;
-        SqlDataReader dr;
-        SqlDataReader drFinalRecord;
-        public static string mTmpUploadEInv;
-        public static string mTmpUploadBuyer;
-        public static string mTmpUploadItemsEINVOICE;
-        public static string mTmpUploadItemsVatEINVOICE;
-        public static string mStrResponse;
-        public static int mStatusCode;
-
-        public static string mUrl_EINVOICESuperTax;
-
-
-        #endregion
         #region "Function"
 
         /// <summary>
@@ -373,9 +356,9 @@ namespace EInvoice
                                                         #endregion
 
                                                         #region "Add Qr Code in Image Field"
+                                                        string mQrimgfilename;
                                                         if (mDocNo != "")
                                                         {
-                                                           string mQrimgfilename;
                                                             mQrimgfilename = mDocNo + ".png";
                                                             try
                                                             {

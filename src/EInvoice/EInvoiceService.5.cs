@@ -16,18 +16,6 @@ namespace EInvoice
 {
     public partial class EInvoiceService : ServiceBase
     {         
-        private ILib lib;
-        private ISqlf sqf;
-        private SqlDataReader dr;
-        private SqlDataReader drFinalRecord;
-        public static string mTmpUploadEInv;
-        public static string mTmpUploadBuyer;
-        public static string mTmpUploadItemsEINVOICE;
-        public static string mTmpUploadItemsVatEINVOICE;
-        public static string mStrResponse;
-        public static int mStatusCode;
-        public static string mUrl_EINVOICE;
-
         void UploadData()
         {
             string mItemList = string.Empty, mBuyer = string.Empty, mSeller = string.Empty, mValDtls = "",
@@ -388,15 +376,6 @@ namespace EInvoice
                 {
                 }
             }
-        }
-
-        private static string SqlLiteral(string value)
-        {
-            if (value == null)
-            {
-                return string.Empty;
-            }
-            return value.Replace("'", "''");
         }
     }
 }

@@ -13,13 +13,6 @@ namespace EInvoice
 {
     public partial class EInvoiceService : ServiceBase
     {
-        private static string SqlLiteral(string value)
-        {
-            // Doubles each single quote so the value can sit inside a '...' SQL literal. Null
-            // passes through as null, which string concatenation turns into an empty literal.
-            return value == null ? null : value.Replace("'", "''");
-        }
-
         private void UploadDataTransfer()
         {
             String mStockTr = "";

@@ -11,7 +11,6 @@ namespace EInvoice
     using System.Runtime.Serialization.Json;
     using System.Text;
     using System.Net;
-    using Obroza;
     partial class EInvoiceService
     {
         public static string methodRequestSuperTax(string url, string reqString, String lReqMethod = "POST", String lSaleType = "")

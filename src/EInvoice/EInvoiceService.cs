@@ -10,7 +10,6 @@ using System.Timers;
 using CrystalDecisions.CrystalReports.Engine;
 using EInvoiceService.Model;
 using Newtonsoft.Json;
-using Config;
 using CrystalDecisions.Shared;
 
 namespace EInvoice
@@ -45,6 +44,7 @@ namespace EInvoice
             {
                 lib = new Lib();
                 sqf = new Sqlf();
+                lib.CheckServerName();
                 if (sqf.Connect() == false)
                 {
                     lib.WriteErroLog("Database Connection not found !", "");

@@ -17,6 +17,22 @@ using System.Text.RegularExpressions;
 namespace EInvoice
 {
     /// <summary>
+    /// What the service calls through lib.
+    /// </summary>
+    public interface ILib
+    {
+        void CheckServerName();
+        void WriteErroLog(Exception ex);
+        void WriteErroLog(string message, string lFileName = "");
+        void CreateErroLog(string message, string lFileName = "");
+        void CreateEventLog(string ServiceName, string message, EventLogEntryType EvtType = EventLogEntryType.Error);
+        bool CheckForInternetConnection();
+        void DeleteOldLogFiles();
+        bool CheckStatusErr();
+        DataTable ConvertOfString(DataTable dt);
+    }
+
+    /// <summary>
     /// Helper for the service: loads settings from files beside the executable into lObj, builds
     /// connection strings, writes logs, sends HTTP requests, compresses data and runs maintenance
     /// SQL.
@@ -168,10 +184,10 @@ namespace EInvoice
             // Then using host name, get the IP address list..
             myIPs = Dns.GetHostEntry(lObj.gHostName);
 
-            this.lObj.gMachineName = lSysip + "Einvoice" + System.Environment.UserName + lRegSettings;
+            lObj.gMachineName = lSysip + "Einvoice" + System.Environment.UserName + lRegSettings;
             // This overwrites the previous assignment, so only the machine name stripped to
             // letters and digits is kept. For example, "PC-01_A" becomes "PC01A".
-            this.lObj.gMachineName = System.Text.RegularExpressions.Regex.Replace(Environment.MachineName, "[^0-9a-zA-Z]+", ""); ;
+            lObj.gMachineName = System.Text.RegularExpressions.Regex.Replace(Environment.MachineName, "[^0-9a-zA-Z]+", ""); ;
         }
         /// <summary>
         /// Wraps a SQL login connection string in an Entity Framework string. The metadata names
@@ -184,7 +200,7 @@ namespace EInvoice
 
             System.Data.SqlClient.SqlConnectionStringBuilder sqlBuilder = new SqlConnectionStringBuilder();
 
-            sqlBuilder.DataSource = this.lObj.gServerName;
+            sqlBuilder.DataSource = lObj.gServerName;
             sqlBuilder.InitialCatalog = lObj.gDBaseName;
             sqlBuilder.UserID = lObj.gServerUserID;
             sqlBuilder.Password = lObj.gServerUserPWD;
@@ -622,7 +638,7 @@ namespace EInvoice
             var lconstring = lChildNode.Attributes["connectionString"].Value;
 
             System.Data.SqlClient.SqlConnectionStringBuilder lBuilder = new SqlConnectionStringBuilder(lconstring);
-            lBuilder.InitialCatalog = this.lObj.gDBaseName;
+            lBuilder.InitialCatalog = lObj.gDBaseName;
 
             lChildNode.Attributes["connectionString"].Value = lBuilder.ConnectionString;
 

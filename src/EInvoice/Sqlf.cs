@@ -1,0 +1,89 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace EInvoice
+{
+    /// <summary>
+    /// The data access the service calls through sqf.
+    /// </summary>
+    public interface ISqlf
+    {
+        bool Connect();
+        void ExecuteQuery(string lQuery);
+        SqlDataReader ExecuteDataReader(string lQuery);
+        DataTable ExecuteDataTable(string lQuery);
+        object ExecuteScalar(string lQuery);
+    }
+
+    /// <summary>
+    /// Runs SQL text as it is against the database named in lObj. Connect builds the connection
+    /// string and opens lObj.con; each Execute call takes its own pooled connection from
+    /// lObj.mConnString, so readers may stay open side by side. SqlExceptions reach the caller.
+    /// </summary>
+    public class Sqlf : ISqlf
+    {
+        public bool Connect()
+        {
+            try
+            {
+                SqlConnectionStringBuilder lBuilder = new SqlConnectionStringBuilder();
+                lBuilder.DataSource = lObj.gServerName;
+                lBuilder.InitialCatalog = lObj.gDBaseName;
+                lBuilder.UserID = lObj.gServerUserID;
+                lBuilder.Password = lObj.gServerUserPWD;
+                lObj.mConnString = lBuilder.ConnectionString;
+                lObj.con.ConnectionString = lObj.mConnString;
+                lObj.con.Open();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public void ExecuteQuery(string lQuery)
+        {
+            using (SqlConnection lCon = new SqlConnection(lObj.mConnString))
+            {
+                lCon.Open();
+                new SqlCommand(lQuery, lCon).ExecuteNonQuery();
+            }
+        }
+
+        public SqlDataReader ExecuteDataReader(string lQuery)
+        {
+            SqlConnection lCon = new SqlConnection(lObj.mConnString);
+            try
+            {
+                lCon.Open();
+                return new SqlCommand(lQuery, lCon).ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                lCon.Close();
+                throw;
+            }
+        }
+
+        public DataTable ExecuteDataTable(string lQuery)
+        {
+            DataTable lTable = new DataTable();
+            using (SqlConnection lCon = new SqlConnection(lObj.mConnString))
+            {
+                new SqlDataAdapter(lQuery, lCon).Fill(lTable);
+            }
+            return lTable;
+        }
+
+        public object ExecuteScalar(string lQuery)
+        {
+            using (SqlConnection lCon = new SqlConnection(lObj.mConnString))
+            {
+                lCon.Open();
+                return new SqlCommand(lQuery, lCon).ExecuteScalar();
+            }
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using EInvoice;
+using Newtonsoft.Json;
+using Xunit;
+
+// lObj is process-wide state and the settings files share one folder: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EInvoice.Tests
+{
+    /// <summary>Settings files beside the executable, as Lib.CheckServerName reads them.</summary>
+    static class Settings
+    {
+        public static string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static void Write(string name, params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Dir, name), lines);
+        }
+
+        public static void Remove(params string[] names)
+        {
+            foreach (string name in names) File.Delete(Path.Combine(Dir, name));
+        }
+
+        /// <summary>The shipped start settings pointed at a stand-in, the given mode, and fresh flags.</summary>
+        public static void Reset(int port, string type, params string[] transType)
+        {
+            Remove("Path.txt", "Email_Ids.txt", "ReportsFormat.txt");
+            Write("ServerName.txt", "127.0.0.1," + port, "EsData");
+            Write("ServerDetail.txt", "sa", "stub");
+            Write("EinvoiceInfo.txt", type);
+            Write("TransType.txt", transType);
+            lObj.gEInvoice = lObj.gMail = lObj.gSuperTaxEInvoice = lObj.gGSTCAFEEInvoice = false;
+            if (Directory.Exists(lObj.mDir)) Directory.Delete(lObj.mDir, true);
+        }
+    }
+
+    /// <summary>Runs a script of stubs/ on a free loopback port until disposed.</summary>
+    class StandIn : IDisposable
+    {
+        public static string Stubs = Path.GetFullPath(Path.Combine(Settings.Dir, "../../../../../stubs"));
+        public readonly int Port = FreePort();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "einv-" + Guid.NewGuid().ToString("N"));
+        Process mProcess;
+
+        public StandIn(string python, string script, params string[] args)
+        {
+            Directory.CreateDirectory(Folder);
+            var info = new ProcessStartInfo(python, "\"" + Path.Combine(Stubs, script) + "\" " + Port + " " + string.Join(" ", args.Select(a => "\"" + Path.Combine(Folder, a) + "\"")));
+            info.UseShellExecute = false;
+            mProcess = Process.Start(info);
+            for (int i = 0; i < 100; i++)
+            {
+                try { new TcpClient("127.0.0.1", Port).Close(); return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new Exception(script + " did not start");
+        }
+
+        public string File(string name) => Path.Combine(Folder, name);
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            try { mProcess.Kill(); } catch { }
+            mProcess.WaitForExit();
+        }
+    }
+
+    /// <summary>The SQL Server stand-in with its answers file and log.</summary>
+    class SqlStandIn : StandIn
+    {
+        public SqlStandIn(params object[] answers) : base("python3", "tds_server.py", "answers.json", "sql.log")
+        {
+            Answer(answers);
+        }
+
+        public void Answer(params object[] answers)
+        {
+            System.IO.File.WriteAllText(File("answers.json"), JsonConvert.SerializeObject(answers));
+        }
+
+        public static object Rows(string match, string[] columns, params object[][] rows) => new { match, columns, rows };
+
+        public List<string> Log => System.IO.File.Exists(File("sql.log"))
+            ? System.IO.File.ReadAllText(File("sql.log")).Split(new[] { "---- request\n" }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.TrimEnd('\n')).ToList()
+            : new List<string>();
+    }
+
+    /// <summary>Drives the service as its host does: OnStart, then the public timer tick.</summary>
+    class HostedService : EInvoiceService
+    {
+        public void Start() => OnStart(new string[0]);
+        public void Tick() => timer1Tick(this, null);
+    }
+}
