@@ -38,6 +38,7 @@ namespace EInvoice.Tests
             Write("ServerDetail.txt", "sa", "stub");
             Write("EinvoiceInfo.txt", type);
             Write("TransType.txt", transType);
+            lObj.con = new System.Data.SqlClient.SqlConnection();
             lObj.gEInvoice = lObj.gMail = lObj.gSuperTaxEInvoice = lObj.gGSTCAFEEInvoice = false;
             if (Directory.Exists(lObj.mDir)) Directory.Delete(lObj.mDir, true);
         }
@@ -96,6 +97,17 @@ namespace EInvoice.Tests
             System.IO.File.WriteAllText(File("answers.json"), JsonConvert.SerializeObject(answers));
         }
 
+        /// <summary>The company row timer1Tick reads from control.</summary>
+        public static object Control(string gstNo = "27AAACA1234A1Z5")
+        {
+            string[] columns = "CompName1,Address,Address1,Tel,LSTno,Dlno,FyearFrom,FyearTo,Email,CstNo,GdnAddress,DlNo1,StateCode,GSTNo,Branch,BankName,BankAccount,BankBranch,IFSCCode,City,Pin,COMPPAN,CinNo,FoodLicNo,SyncNameHO".Split(',');
+            object[] row = columns.Select(c => (object)c).ToArray();
+            row[0] = "Acme Pharma";
+            row[13] = gstNo;
+            row[22] = "U24230MH2001PLC000001";
+            return Rows("from control with\\(nolock\\)$", columns, row);
+        }
+
         public static object Rows(string match, string[] columns, params object[][] rows) => new { match, columns, rows };
 
         public List<string> Log => System.IO.File.Exists(File("sql.log"))
@@ -106,7 +118,21 @@ namespace EInvoice.Tests
     /// <summary>Drives the service as its host does: OnStart, then the public timer tick.</summary>
     class HostedService : EInvoiceService
     {
-        public void Start() => OnStart(new string[0]);
-        public void Tick() => timer1Tick(this, null);
+        System.Timers.Timer Timer => (System.Timers.Timer)typeof(EInvoiceService).GetField("timeDelay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(this);
+
+        /// <summary>OnStart, then stops the timer so no tick runs behind the test; true when OnStart enabled it.</summary>
+        public bool Start()
+        {
+            OnStart(new string[0]);
+            bool enabled = Timer.Enabled;
+            Timer.Enabled = false;
+            return enabled;
+        }
+
+        public void Tick()
+        {
+            timer1Tick(this, null);
+            Timer.Enabled = false;
+        }
     }
 }
