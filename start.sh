@@ -13,4 +13,4 @@ python3 stubs/tds_server.py 14330 "$answers" "$run/sql.log" & sql=$!
 trap 'kill $sql' EXIT
 rm -f "$run/service.lock"
 echo "service in $bin (ErrLog/ there), SQL stand-in log $run/sql.log"
-MONO_IOMAP=all mono-service -l:"$run/service.lock" -d:"$bin" --debug "$bin/EInvoice.exe"
+MONO_IOMAP=all mono-service -l:"$run/service.lock" -d:"$bin" --debug EInvoice.exe
