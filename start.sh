@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the service as Windows' service manager would, in the foreground, against the SQL Server
-# stand-in: ./start.sh [answers.json]   (no answers file: an empty database). Stop it with Ctrl-C.
+# stand-ins (SQL Server, e-invoice providers): ./start.sh [answers.json]   (no answers file: an empty database). Stop it with Ctrl-C.
 set -euo pipefail
 cd "$(dirname "$0")"
 bin=src/EInvoice/bin/Debug/net48
@@ -10,7 +10,19 @@ dotnet build EInvoice.slnx -v q -nologo >/dev/null
 answers=${1:-$run/empty.json}
 [ -n "${1:-}" ] || echo '[]' > "$answers"
 python3 stubs/tds_server.py 14330 "$answers" "$run/sql.log" & sql=$!
-trap 'kill $sql' EXIT
+python3 stubs/provider_server.py 18080 "$run/provider-state.json" "$run/provider.log" & api=$!
+trap 'kill $sql $api' EXIT
+url=http://127.0.0.1:18080
+cat > "$bin/EInvoice.exe.config" <<EOT
+<?xml version="1.0" encoding="utf-8"?>
+<configuration>
+  <appSettings>
+    <add key="mUrl_EINVOICE" value="$url/v2/eInvoice/generate" />
+    <add key="mUrl_EINVOICESuperTax" value="$url/api/integration/einvoices/v1.01/sales/save" />
+    <add key="mUrl_EINVOICEGSTCAFFE" value="$url/einvoice/api/v1/generateirn" />
+  </appSettings>
+</configuration>
+EOT
 rm -f "$run/service.lock"
-echo "service in $bin (ErrLog/ there), SQL stand-in log $run/sql.log"
+echo "service in $bin (ErrLog/ there); stand-in logs $run/sql.log, $run/provider.log"
 MONO_IOMAP=all mono-service -l:"$run/service.lock" -d:"$bin" --debug EInvoice.exe

@@ -230,11 +230,6 @@ namespace EInvoice
 
 
 
-    /// <summary>
-    /// This class carries [DataContract] but none of its properties has [DataMember], so the data
-    /// contract serializer writes neither RegRev nor SupplyType.
-    /// </summary>
-    [DataContract]
     public class TranDtlsGSTCAFFE
     {
         public string RegRev { get; set; }

@@ -23,10 +23,10 @@ namespace EInvoice
         public static string mGSTNo = "";
         public static string mStrsql = "";
         public static int mStatusCode = 0;
-        public static string mUrl_EINVOICESuperTax = "https://asp3.supertaxgst.in/api/integration/einvoices/v1.01/sales/save";
-        public static string mUrl_EINVOICEGSTCAFFE = "https://api.mygstcafe.com/einvoice/api/v1/generateirn";
+        public static string mUrl_EINVOICESuperTax = System.Configuration.ConfigurationManager.AppSettings["mUrl_EINVOICESuperTax"] ?? "https://asp3.supertaxgst.in/api/integration/einvoices/v1.01/sales/save";
+        public static string mUrl_EINVOICEGSTCAFFE = System.Configuration.ConfigurationManager.AppSettings["mUrl_EINVOICEGSTCAFFE"] ?? "https://api.mygstcafe.com/einvoice/api/v1/generateirn";
 
-        public static string mUrl_EINVOICE = "https://api-einv.cleartax.in/v2/eInvoice/generate";
+        public static string mUrl_EINVOICE = System.Configuration.ConfigurationManager.AppSettings["mUrl_EINVOICE"] ?? "https://api-einv.cleartax.in/v2/eInvoice/generate";
         public static string mServiceName = "";
         public static string mDtFormat = "dd-MMM-yyyy";
 

@@ -296,8 +296,8 @@ namespace EInvoice
                                         // acknowledgement is stored.
                                         if (lib.CheckStatusErr())
                                         {
-                                            lib.WriteErroLog(mStrResponse, "EINVOICE" + mStatusCode.ToString() + ".txt");
-                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + SqlSafe(mstinvoiceno) + "') and Sysip='" + SqlSafe(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            lib.WriteErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + SqlSafe(mstinvoiceno) + "') and Sysip='" + SqlSafe(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                         }
                                         else
                                         {

@@ -171,7 +171,7 @@ namespace EInvoice
                                                 mJSonDispatch = JsonConvert.SerializeObject(dtg);
                                                 mJSonDispatch = mJSonDispatch.Replace("[", "");
                                                 mJSonDispatch = mJSonDispatch.Replace("]", "");
-                                                mJsonDcpDtl = "\"ShipDtls\":" + mJSonDispatch + ",";
+                                                mJsonDcpDtl = "\"ShipDetails\":" + mJSonDispatch + ",";
                                             }
                                             else if (mBillTo != "0" )
                                             {
@@ -237,7 +237,7 @@ namespace EInvoice
 
                                             if (mDocumentNo != "" && mJsonItemDtl != "")
                                             {
-                                                mJsonInvoice = "{\"DocumentNumber\":\"" + mDocumentNo + "\",\"DocumentDate\":\"" + docdtls.Dt + "\",\"DocumentType\":\"" + docdtls.Typ + "\",\"TransactionDetails\":"+ mJsonTranDtl +",\"SupplierDetails\":" + mJsonSeller + ",\"BuyerDetails\":" + mJsonBuyerDtl + "," + mJsonDcpDtl + " \"ItemDetails\":" + mJsonItemDtl + ",\"ValueDetails\":" + mJSonValueDtl + "}}";
+                                                mJsonInvoice = "{\"DocumentNumber\":\"" + mDocumentNo + "\",\"DocumentDate\":\"" + docdtls.Dt + "\",\"DocumentType\":\"" + docdtls.Typ + "\",\"TransactionDetails\":"+ mJsonTranDtl +",\"SupplierDetails\":" + mJsonSeller + ",\"BuyerDetails\":" + mJsonBuyerDtl + "," + mJsonDcpDtl + " \"ItemDetails\":" + mJsonItemDtl + ",\"ValueDetails\":" + mJSonValueDtl + "}";
                                             }
                                             dt.Dispose();
                                             dt1.Dispose();
@@ -271,13 +271,13 @@ namespace EInvoice
                                         string SignedInv = "";
                                         string SignedQRCode = "";
                                         string mInfCD = "";
-                                        lib.CreateErroLog("E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mJsonInvoice);
-                                        lib.CreateErroLog("E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mStrResponse);
+                                        lib.CreateErroLog(mJsonInvoice, "E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
+                                        lib.CreateErroLog(mStrResponse, "E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
                                         if (lib.CheckStatusErr())
                                         {
 
-                                            lib.CreateErroLog("EINVOICE" + mStatusCode.ToString() + ".txt", mStrResponse);
-                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                         }
                                         else
                                         {

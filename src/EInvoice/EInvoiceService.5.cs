@@ -216,12 +216,12 @@ namespace EInvoice
                                     {
                                         mBuyer = "[" + mBuyer + "]";
                                         mStrResponse = methodRequest(mUrl_EINVOICE, mBuyer, "PUT", "");
-                                        lib.CreateErroLog("E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mBuyer);
-                                        lib.CreateErroLog("E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mStrResponse);
+                                        lib.CreateErroLog(mBuyer, "E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
+                                        lib.CreateErroLog(mStrResponse, "E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
                                         if (lib.CheckStatusErr())
                                         {
-                                            lib.CreateErroLog("EINVOICE" + mStatusCode.ToString() + ".txt", mStrResponse);
-                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                         }
                                         else
                                         {

@@ -268,22 +268,21 @@ namespace EInvoice
                                     mStrResponse = methodRequest(mUrl_EINVOICE, mvInvList, "PUT", "");
                                     // The request and the response are each written to a
                                     // time-stamped log file, whatever the outcome.
-                                    lib.CreateErroLog("E-InvoiceCDN_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mvInvList);
-                                    lib.CreateErroLog("E-Invoice_Gov_Response_CDN_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mStrResponse);
+                                    lib.CreateErroLog(mvInvList, "E-InvoiceCDN_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
+                                    lib.CreateErroLog(mStrResponse, "E-Invoice_Gov_Response_CDN_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
 
                                     // When the call reports an error status, no response parsing
                                     // is done. Only the status code is recorded as the error for
                                     // this invoice.
                                     if (lib.CheckStatusErr())
                                     {
-                                        lib.CreateErroLog("EINVOICE" + mStatusCode.ToString() + ".txt", mStrResponse);
-                                        sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlText(mvSlcd) + "') and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                        lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
+                                        sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlText(mvSlcd) + "') and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                     }
                                     else
                                     {
                                         mvInvList = string.Empty;
-                                        json = JObject.Parse(mStrResponse);
-                                        mvCustomerId = (JArray)json.GetValue("response_data");
+                                        mvCustomerId = JArray.Parse(mStrResponse);
                                         if (mvCustomerId != null && mvCustomerId.Count > 0)
                                         {
                                             foreach (JToken p in mvCustomerId)

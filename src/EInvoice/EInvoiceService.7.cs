@@ -272,8 +272,8 @@ namespace EInvoice
 
                                 mStrResponse = methodRequest(mUrl_EINVOICE, mUploadJson, "PUT", "");
 
-                                lib.CreateErroLog("E-InvoiceStockTransfer_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mUploadJson);
-                                lib.CreateErroLog("E-InvoiceStockTransfer_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt", mStrResponse);
+                                lib.CreateErroLog(mUploadJson, "E-InvoiceStockTransfer_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
+                                lib.CreateErroLog(mStrResponse, "E-InvoiceStockTransfer_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
                                 string mChkResult = "";
                                 string mChkIrnResult = "";
 
@@ -282,8 +282,8 @@ namespace EInvoice
                                 // machine, and the response is not parsed.
                                 if (lib.CheckStatusErr())
                                 {
-                                    lib.CreateErroLog("EINVOICEStockTransfer" + mStatusCode + ".txt", mStrResponse);
-                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mStatusCode + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlLiteral(mVryPosTax) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                    lib.CreateErroLog(mStrResponse, "EINVOICEStockTransfer" + lObj.mStatusCode + ".txt");
+                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlLiteral(mVryPosTax) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                 }
                                 else
                                 {
@@ -293,9 +293,7 @@ namespace EInvoice
 
                                     // Parse throws on a body that is not JSON. The outer catch
                                     // then logs it, and any remaining readers rows are abandoned.
-                                    JObject obj = JObject.Parse(mStrResponse);
-
-                                    jsonResult = (JArray)obj.GetValue("response_data");
+                                    jsonResult = JArray.Parse(mStrResponse);
 
                                     if (jsonResult != null && jsonResult.Count > 0)
                                     {

@@ -34,6 +34,7 @@ namespace EInvoice
                 {
                     using (WebResponse response = request.GetResponse())
                     {
+                        lObj.mStatusCode = Convert.ToInt32(((HttpWebResponse)response).StatusCode);
                         using (var reader = new StreamReader(response.GetResponseStream()))
                         {
                             try
@@ -49,7 +50,7 @@ namespace EInvoice
                 catch (WebException ex)
                 {
                     var httpResponse = (HttpWebResponse)ex.Response;
-                    mStatusCode = (int)httpResponse.StatusCode;
+                    lObj.mStatusCode = (int)httpResponse.StatusCode;
                     using (var reader = new StreamReader(ex.Response.GetResponseStream()))
                     {
                         try

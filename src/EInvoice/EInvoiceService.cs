@@ -154,6 +154,7 @@ namespace EInvoice
                     lObj.gDlNo1 = dr["DlNo1"].ToString();
                     lObj.gStateCode = dr["StateCode"].ToString();
                     lObj.gGSTNo = dr["GSTNo"].ToString();
+                    mGSTNo = lObj.gGSTNo;
                     lObj.gBranch = dr["Branch"].ToString();
                     lObj.gBankName = dr["BankName"].ToString();
                     lObj.gBankAccount = dr["BankAccount"].ToString();
@@ -368,6 +369,10 @@ namespace EInvoice
                                 }
                                 catch { }
                             }
+                        }
+                        if (lObj.gMail)
+                        {
+                            SendMail();
                         }
                     }
                 }
