@@ -103,6 +103,9 @@ def rpc_sql(payload):
     p += 2 + (2 if n == 0xFFFF else n * 2) + 2
     p += 1 + payload[p] * 2 + 1          # parameter name, status flags
     tp = payload[p]
+    if tp == 0x63:                      # ntext: max length, collation, then 4-byte length
+        (ln,) = struct.unpack_from('<i', payload, p + 10)
+        return payload[p + 14:p + 14 + ln].decode('utf-16-le')
     if tp != 0xE7:
         return ''
     (maxlen,) = struct.unpack_from('<H', payload, p + 1)

@@ -223,11 +223,11 @@ namespace EInvoice
                             lrow = lrow + "," + myReader["Scmperamt"]?.ToString();    //SCamt
                             lrow = lrow + "," + myReader["NetAmt"]?.ToString();    //IeffectiveAmount
                             lrow = lrow + "," + myReader["cgst"]?.ToString();    //CGST
-                            lrow = lrow + "," + myReader["SgstAmt"]?.ToString();    //CGSTAmount
-                            lrow = lrow + "," + myReader["igst"]?.ToString();    //SGST
-                            lrow = lrow + "," + myReader["IgstAmt"]?.ToString();    //SGSTAmount
-                            lrow = lrow + "," + myReader["sgst"]?.ToString();    //IGSTPer	
-                            lrow = lrow + "," + myReader["cgstAmt"]?.ToString();    //IGSTAmount
+                            lrow = lrow + "," + myReader["CgstAmt"]?.ToString();    //CGSTAmount
+                            lrow = lrow + "," + myReader["sgst"]?.ToString();    //SGST
+                            lrow = lrow + "," + myReader["SgstAmt"]?.ToString();    //SGSTAmount
+                            lrow = lrow + "," + myReader["igst"]?.ToString();    //IGSTPer	
+                            lrow = lrow + "," + myReader["IgstAmt"]?.ToString();    //IGSTAmount
                             // Cess percent and amount are left empty in this layout, even though
                             // cess values exist on the invoice lines.
                             lrow = lrow + "," ;    //CessPer

@@ -590,7 +590,7 @@ namespace EInvoice
 
                             if (mRetReplSlcd != "Y")
                             {
-                                if (dr2["refvno"] == "0" || dr2["refvno"] == null)
+                                if (dr2["refvno"].ToString() == "0" || dr2["refvno"].ToString() == "")
                                 {
                                     if (mRetReplSlcd == "C")
                                         Strsql = "select srlno,psrlno,Refvno from salepurchase2 with (nolock) where vtype = '" + lVtype + "' and vdt = '" + lVdt + "' and vno = " + lVno + " and itemc = " + dr2["itemc"] + " and (" + Batch + " = '" + SqlText(dr2["batch"]) + "' or " + Batch + " is null) and ftrate = " + dr2["ftrate"] + " and dis = " + dr2["itdis"] + " and expiry = '" + SqlText(dr2["expiry"]) + "'";

@@ -353,8 +353,8 @@ namespace EInvoice
                                 if (string.IsNullOrWhiteSpace(toMail)) continue;
                                 using (MailMessage mail = new MailMessage(lObj.gEmailID, toMail))
                                 {
-                                    mail.Subject = "Invoice No.[" + string.Join(",", FileForSyncing.Select(c => c.vno)) + "]" + lObj.gCompName + " ";
-                                    mail.Body = "Please Find Attached Invoice No.[" + string.Join(",", FileForSyncing.Select(c => c.vno)) + "]";
+                                    mail.Subject = "Invoice No.[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vno)) + "]" + lObj.gCompName + " ";
+                                    mail.Body = "Please Find Attached Invoice No.[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vno)) + "]";
                                     foreach (var file in FileForSyncing.Where(c => c.cust_code == custcode))
                                     {
                                         if (System.IO.File.Exists(file.pdf_file_name))
@@ -369,7 +369,6 @@ namespace EInvoice
                                     using (SmtpClient smtp = new SmtpClient())
                                     {
                                         smtp.Host = lObj.gSMTP;
-                                        smtp.UseDefaultCredentials = true;
                                         smtp.Credentials = new NetworkCredential
                                         {
                                             UserName = lObj.gEmailID,
@@ -394,8 +393,8 @@ namespace EInvoice
                                     using (MailMessage mail = new MailMessage())
                                     {
                                         MailAddress fromMail = new MailAddress(lObj.gEmailID);
-                                        mail.Subject = "Invoice No.[" + string.Join(",", FileForSyncing.Select(c => c.vno)) + "] Dated:" + FileForSyncing.Where(c => c.cust_code == custcode).FirstOrDefault().vdt.Replace("/", "-") + " " + lObj.gCompName + " ";
-                                        mail.Body = "Please Find Attached Invoice No.[" + string.Join(",", FileForSyncing.Select(c => c.vno)) + "] Dated:[" + string.Join(",", FileForSyncing.Select(c => c.vdt.Replace("/", "-"))) + "]";  
+                                        mail.Subject = "Invoice No.[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vno)) + "] Dated:" + FileForSyncing.Where(c => c.cust_code == custcode).FirstOrDefault().vdt.Replace("/", "-") + " " + lObj.gCompName + " ";
+                                        mail.Body = "Please Find Attached Invoice No.[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vno)) + "] Dated:[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vdt.Replace("/", "-"))) + "]";  
                                             foreach (var file in FileForSyncing.Where(c => c.cust_code == custcode))
                                             {
                                             if (System.IO.File.Exists(file.pdf_file_name))
@@ -411,7 +410,6 @@ namespace EInvoice
                                         mail.From = fromMail;
                                         mail.To.Add(toMail);
                                         smtp.Host = lObj.gSMTP;
-                                        smtp.UseDefaultCredentials = true;
                                         smtp.Credentials = credentials;
                                         smtp.Port = 587;
                                         smtp.EnableSsl = true;

@@ -147,9 +147,7 @@ namespace EInvoice
                     lObj.gFyearTo = dr["FyearTo"].ToString();
                     lObj.gEmail = dr["Email"].ToString();
                     lObj.gCstNo = dr["CstNo"].ToString();
-                    // gCstNo is set from CstNo and then replaced by CinNo, so only the CinNo value
-                    // is kept.
-                    lObj.gCstNo = dr["CinNo"].ToString();
+                    lObj.gCinNo = dr["CinNo"].ToString();
                     lObj.gGdnAddress = dr["GdnAddress"].ToString();
                     lObj.gDlNo1 = dr["DlNo1"].ToString();
                     lObj.gStateCode = dr["StateCode"].ToString();

@@ -15,10 +15,6 @@ namespace EInvoice.Tests
     {
         const string Seller = "27AAACA1234A1Z5", Buyer = "27AABCB5678B1Z3", DocNo = "SB-0042";
 
-        static object Row(string match, params object[] pairs) =>
-            Rows(match, Enumerable.Range(0, pairs.Length / 2).Select(i => (string)pairs[2 * i]).ToArray(),
-                Enumerable.Range(0, pairs.Length / 2).Select(i => pairs[2 * i + 1]).ToArray());
-
         /// <summary>The answers for one invoice; provider is "default", "supertax" or "gstcafe".</summary>
         static List<object> Invoice(string provider, string typ = "INV", string buyerGstin = Buyer, string token = "tok")
         {
@@ -79,7 +75,7 @@ namespace EInvoice.Tests
             service.Tick();
         }
 
-        static StandIn Provider() => new StandIn("python3", "provider_server.py", "state.json", "provider.log");
+        static StandIn Provider() => new StandIn("python3", "provider_server.py", StandIn.FreePort(), "state.json", "provider.log");
 
         static string Registered(SqlStandIn sql) => sql.Log.Single(s => s.StartsWith("insert into einvoice("));
 

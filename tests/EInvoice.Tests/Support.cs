@@ -44,18 +44,22 @@ namespace EInvoice.Tests
         }
     }
 
-    /// <summary>Runs a script of stubs/ on a free loopback port until disposed.</summary>
+    /// <summary>Runs a script of stubs/ on a loopback port, with its files in a folder of its own, until disposed.</summary>
     class StandIn : IDisposable
     {
         public static string Stubs = Path.GetFullPath(Path.Combine(Settings.Dir, "../../../../../stubs"));
-        public readonly int Port = FreePort();
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "einv-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        public readonly string Folder;
         Process mProcess;
 
-        public StandIn(string python, string script, params string[] args)
+        /// <summary>Arguments after the port: names of files in the stand-in's folder, or literal text after '='.</summary>
+        public StandIn(string python, string script, int port, params string[] args)
         {
+            Port = port;
+            Folder = Path.Combine(Path.GetTempPath(), "einv-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            var info = new ProcessStartInfo(python, "\"" + Path.Combine(Stubs, script) + "\" " + Port + " " + string.Join(" ", args.Select(a => "\"" + Path.Combine(Folder, a) + "\"")));
+            var info = new ProcessStartInfo(python, "\"" + Path.Combine(Stubs, script) + "\" " + Port + " " +
+                string.Join(" ", args.Select(a => "\"" + (a.StartsWith("=") ? a.Substring(1) : File(a)) + "\"")));
             info.UseShellExecute = false;
             mProcess = Process.Start(info);
             for (int i = 0; i < 100; i++)
@@ -68,7 +72,7 @@ namespace EInvoice.Tests
 
         public string File(string name) => Path.Combine(Folder, name);
 
-        static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -81,13 +85,14 @@ namespace EInvoice.Tests
         {
             try { mProcess.Kill(); } catch { }
             mProcess.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 
     /// <summary>The SQL Server stand-in with its answers file and log.</summary>
     class SqlStandIn : StandIn
     {
-        public SqlStandIn(params object[] answers) : base("python3", "tds_server.py", "answers.json", "sql.log")
+        public SqlStandIn(params object[] answers) : base("python3", "tds_server.py", FreePort(), "answers.json", "sql.log")
         {
             Answer(answers);
         }
@@ -107,6 +112,11 @@ namespace EInvoice.Tests
             row[22] = "U24230MH2001PLC000001";
             return Rows("from control with\\(nolock\\)$", columns, row);
         }
+
+        /// <summary>A one-row answer from name, value pairs.</summary>
+        public static object Row(string match, params object[] pairs) =>
+            Rows(match, Enumerable.Range(0, pairs.Length / 2).Select(i => (string)pairs[2 * i]).ToArray(),
+                Enumerable.Range(0, pairs.Length / 2).Select(i => pairs[2 * i + 1]).ToArray());
 
         public static object Rows(string match, string[] columns, params object[][] rows) => new { match, columns, rows };
 
