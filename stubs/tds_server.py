@@ -5,7 +5,8 @@ request from a JSON answers file, read anew for every request:
   [{"match": "regex", "columns": ["a", "b"], "rows": [[1, "x"]]}, {"match": "regex", "error": "text"}]
 The first entry whose regex (case-insensitive) is found in the SQL text answers: with its result
 set, or with an error the client raises as a SqlException. No match: no result set, 0 rows.
-JSON strings go out as nvarchar, whole numbers as int, other numbers as float, null as NULL.
+JSON strings go out as nvarchar, whole numbers as int (bigint past its range), other numbers as
+float, null as NULL.
 Every SQL text received is appended to the log file, each request under its own separator line.
 Usage: tds_server.py PORT ANSWERS.json LOG.txt"""
 import json, re, socketserver, struct, sys, threading
@@ -47,7 +48,7 @@ def kind(values):
         if v is None:
             continue
         if isinstance(v, bool) or isinstance(v, int):
-            return 'int'
+            return 'int' if all(v is None or -2**31 <= v < 2**31 for v in values) else 'bigint'
         if isinstance(v, float):
             return 'float'
         return 'str'
@@ -60,6 +61,8 @@ def result_set(columns, rows):
     for name, k in zip(columns, kinds):
         meta += struct.pack('<IH', 0, 0x0001)
         if k == 'int':
+            meta += b'\x26\x04'
+        elif k == 'bigint':
             meta += b'\x26\x08'
         elif k == 'float':
             meta += b'\x6d\x08'
@@ -73,6 +76,8 @@ def result_set(columns, rows):
             if v is None:
                 data += b'\xff\xff' if k == 'str' else b'\x00'
             elif k == 'int':
+                data += b'\x04' + struct.pack('<i', int(v))
+            elif k == 'bigint':
                 data += b'\x08' + struct.pack('<q', int(v))
             elif k == 'float':
                 data += b'\x08' + struct.pack('<d', float(v))
