@@ -234,7 +234,8 @@ namespace EInvoice
                 catch { }
 
                 // The e-invoice mode decides which Fill method loads the work table and which
-                // provider uploads it. Email mode is used only when e-invoicing is off.
+                // provider uploads it. The email-only fill is used only when e-invoicing is off;
+                // with both on, the uploads prepare each mail and SendMail follows them.
                 if(lObj.gEInvoice)
                 {
                     if (lObj.gType == "B2B" || lObj.gType== "B2C")
