@@ -58,7 +58,6 @@ namespace EInvoice
             DataTable dtd, dtd1, dtd3, dtd6, dtd4, dtd5, dtdc;
             bool blnResult;
             JArray aries = new JArray();
-            JObject json = new JObject();
             try
             {
                 if (drFinalRecord.HasRows)
