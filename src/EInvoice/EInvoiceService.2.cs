@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Management;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
@@ -49,8 +50,8 @@ namespace EInvoice
                     dr1.Read();
                     lMailstage = Convert.ToInt32(dr1["MailStage"].ToString());
                     lSynctag = "and S.synctag >= '" + lMailstage.ToString() + "'";
-                    dr1.Close();
                 }
+                dr1.Close();
 
                 lEinvoiceJoin = "left join";
 
@@ -78,11 +79,11 @@ namespace EInvoice
                     "sg.gstcessamt,sg.TotQty,0 as Vno1,ae.appdt,s.mRefVdt,s.mRefvtype,s.mRefvno,s.GSTVnoParty,  " +
                     "s.GSTVnoPartyDT,E.UploadMsg,s.Localcent,0,0,0,0,isnull(ae.Pin,'') as Pin,isnull(ae.City,'') as City,  " +
                     "isnull(a.BillToCode,0) as BillToCode,isnull(a.ShipToState,'') as ShipToState,isnull(E.Ackno,'') as Ackno,''," +
-                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary,E.QrImage) as QrImage,'" +
+                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary(max),E.QrImage) as QrImage,'" +
                     lObj.gMachineName + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,isnull(s.ouid,'') as Users,a.invexport,s.FrBr " +
                     "  from Salepurchase1 s with(nolock) inner join Sp1Gst sg with(nolock) on S.vdt=sg.vdt  and S.vtyp=sg.vtype and S.vno=sg.vno " +
                     " inner join acm a with(nolock) on s.acno=a.code left join acm a1 with(nolock)  on s.TrfAc =convert(varchar,a1.code)  left join acmbillto ab with(nolock)  on a1.BillToCode = ab.code left join acmextra ae with(nolock) on a.code=ae.code and a.slcd=ae.slcd  " +
-                    " " + lEinvoiceJoin + " einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno)  where s.vdt >='" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy") + "'  " +
+                    " " + lEinvoiceJoin + " einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno)  where s.vdt >='" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy", CultureInfo.InvariantCulture) + "'  " +
                     lSynctag + " and  (s.Vtyp like 'S[0-9B]' or s.vtyp like 'Z[1-9]' or (s.vtyp like 'BT' and s.Localcent = 'C'))  and (s.Status <> 'C' or s.Status is null) and  s.vno > 0  and " +
                     "((a.GSTno <> '' and (S.vdt >= ae.appdt or appdt is null) and (S.vdt <= ae.Leavedt or ae.Leavedt is null or ae.AppDt >= ae.Leavedt)) or a1.GSTNo <> '') and (a.Slcd ='CL' or a.SalePur='B') and isnull(E.SignedQRCode,'')='' ";
 
@@ -145,7 +146,7 @@ namespace EInvoice
                     lObj.gBranch + "' as branchcode,sg.hsncode,sg.cgstper,sg.sgstper,sg.igstper,sg.gston,sg.cgstamt,sg.sgstamt,sg.igstamt,sg.gstcessper,sg.gstcessamt,sg.TotQty,0 as Vno1,ae.appdt,s.mRefVdt,s.mRefvtype,s.mRefvno,s.GSTVnoParty,  " +
                     "s.GSTVnoPartyDT,E.UploadMsg,s.Localcent,0,0,0,0,isnull(ae.Pin,'') as Pin,isnull(ae.City,'') as City,  " +
                     "isnull(a.BillToCode,0) as BillToCode,isnull(a.ShipToState,'') as ShipToState,isnull(E.Ackno,'') as Ackno,''," +
-                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary,E.QrImage) as QrImage,'" +
+                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary(max),E.QrImage) as QrImage,'" +
                     lObj.gMachineName + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,isnull(s11.GstVno,'') as RefGstVno,isnull(s11.vdt,'') as RefGstVdt,a.invexport,s.FrBr " +
                     "  from Salepurchase1 s with(nolock) inner join Sp1Gst sg with(nolock) on S.vdt=sg.vdt  and S.vtyp=sg.vtype and S.vno=sg.vno " +
                     "  inner join acm a with(nolock) on s.acno=a.code left join acm a1 with(nolock)  on s.TrfAc =convert(varchar,a1.code)  left join acmbillto ab with(nolock)  on a1.BillToCode = ab.code " +
@@ -153,7 +154,7 @@ namespace EInvoice
                     "left join Salepurchase1 s11 with(nolock) on s.mrefvdt=s11.vdt " +
                     " and s.mrefvtype=s11.vtyp and s.mrefvno=s11.vno " +
                     " left join einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno) " +
-                    " where s.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy") + "' and " +
+                    " where s.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy", CultureInfo.InvariantCulture) + "' and " +
                     " (s.status is null or s.status <> 'C') and s.trntype in ('SR','DN','CN') and s.vtyp  not in ('SC','RC') and " +
                     "  (s.slcd1='SA' or (s.vtyp <>'CN' and s.vtyp <>'DN')) and s.vno > 0 ";
                 Strsql += " and (a.GSTno <> '' and (S.vdt >= ae.appdt or appdt is null) and (S.vdt <= ae.Leavedt " +
@@ -203,12 +204,12 @@ namespace EInvoice
                     lObj.gBranch + "' as branchcode,  sg.hsncode,sg.cgst,sg.sgst,sg.igst,sg.netamt,sg.CGSTAmt,Sg.SGSTAmt,sg.IGSTAmt,isnull(sg.gstcess,0) as gstcess,isnull(sg.gstcessamt,0) as gstcessamt,sg.Qty,0 as Vno1,ae.appdt,s.mRefVdt,s.mRefvtype,s.mRefvno,s.GSTVnoParty,  " +
                     "s.GSTVnoPartyDT,isnull(E.UploadMsg,'') as UploadMsg,s.Localcent,S.Amt01,0,0,isnull(s.taxamt,0) as igsttax,isnull(ae.Pin,'') as Pin,isnull(ae.City,'') as City,  " +
                     "isnull(a.BillToCode,0) as BillToCode,isnull(a.ShipToState,'') as ShipToState,isnull(E.Ackno,'') as Ackno,''," +
-                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary,E.QrImage) as QrImage,'" +
+                    "  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary(max),E.QrImage) as QrImage,'" +
                     lObj.gMachineName + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode, isnull(s.ouid,'') as Users,a.invexport,s.FrBr " +
                     "  from Salepurchase1 s with(nolock) inner join Salepurchase2 sg with(nolock) on S.vdt=sg.vdt  and S.vtyp=sg.vtype and S.vno=sg.vno " +
                     " inner join acm a with(nolock) on s.acno=a.code left join acm a1 with(nolock)  on s.TrfAc =convert(varchar,a1.code)  left join acmbillto ab with(nolock)  on a1.BillToCode = ab.code left join acmextra ae with(nolock) on a.code=ae.code and a.slcd=ae.slcd  " +
                     "left join einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno) " +
-                    "  where s.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy") + "' and " +
+                    "  where s.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy", CultureInfo.InvariantCulture) + "' and " +
                     " s.trntype in ('SC','BT') " +
                     " and  s.localcent='C' and s.vno > 0 " +
                     " and (a.GSTno <> '' and (S.vdt >= ae.appdt or appdt is null) and (S.vdt <= ae.Leavedt " +
@@ -257,17 +258,17 @@ namespace EInvoice
                 Strsql = "insert into zzTmpUploadEINVOICEService(vdt,vtyp,vno,Altercode,PartyName,statecode,GSTNo,GstVno,amt,amt01,taxamt,branchcode," +
                     "  hsncode,cgstper,sgstper,igstper,gston,cgstamt,sgstamt,igstamt,gstcessper,gstcessamt,TotQty,VNO1,UploadMsg," +
                     "  GSTvnoParty,igsttax,Code,Address,gstsale,cgsttax,SGSTTax,Pin,City,BillToCode,ShipToState,Ackno,PrdDesc,Trfac,contactperson2,sacno,EwbNo,QrImage,Sysip,Irn,AckDt,SignedInvoice,SignedQRCode,Users,State,invexport,FrBr) " +
-                    "select s.vdt,s.vtype,s.vno,'',S.suppName," + lState + ",s.GSTNo,sp1.GSTvno,sp1.Billamt,s.dramt,(s.CGSTAmt+s.sgstamt+s.igstamt),'' as branchcode," +
+                    "select s.vdt,s.vtype,s.vno,'',S.suppName,s.statecode,s.GSTNo,sp1.GSTvno,sp1.Billamt,s.dramt,(s.CGSTAmt+s.sgstamt+s.igstamt),'' as branchcode," +
                     " sg.hsncode,sg.cgstper,sg.sgstper,sg.igstper,sg.gston,sg.cgstamt,sg.sgstamt,sg.igstamt,sg.gstcessper,sg.gstcessamt,sg.TotQty,1," +
                     " sp1.UploadMsg,s.pbillno,isnull(sp1.igsttax,0),s.Cracno,s.Address1,isnull(sp1.GSTSale,0),isnull(sp1.cgsttax,0),isnull(sp1.sgsttax,0),isnull(s.pin,'')," +
                     " isnull(s.City,''),0,'',isnull(E.ackno,''),'','' as Trfac," +
-                    " '' as contactperson2,0,isnull(E.EwbNo,'') as EwbNo,convert(varbinary,E.QrImage) as QrImage,'" + lObj.gMachineName + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,'',"
+                    " '' as contactperson2,0,isnull(E.EwbNo,'') as EwbNo,convert(varbinary(max),E.QrImage) as QrImage,'" + lObj.gMachineName + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,'',"
                     + lState + ",'' as invexport,'' as FrBr " +
                     "  from SP1GstSumm sp1 with (nolock) " +
                     " inner join trndet s with (nolock) on (s.Vdt = sp1.Vdt and S.vtype = sp1.Vtype and S.Vno = sp1.vno)" +
                     " inner join Sp1Gst sg with(nolock) on S.vdt=sg.vdt  and S.vtype=sg.vtype and S.vno=sg.vno " +
                     " left join einvoice E With(nolock) on (Sp1.Vdt = E.Vdt and Sp1.vtype = E.Vtype and Sp1.Vno = E.Vno) where" +
-                    " s.GSTno <> '' and  S.vtype = 'VS' and S.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy") + "' ";
+                    " s.GSTno <> '' and  S.vtype = 'VS' and S.vdt >= '" + DateTime.Now.AddDays(-2).ToString("dd-MMM-yy", CultureInfo.InvariantCulture) + "' ";
 
                 sqf.ExecuteQuery(Strsql);
                 sqf.ExecuteQuery("update Z set Z.PrdDesc=case when (m1.name is null or m1.name ='') then 'DRUGS AND MEDICINES' else m1.name end " +
@@ -308,25 +309,25 @@ namespace EInvoice
             {
                 Strsql = "select   Code,GSTvno as transaction_id,'1.01' as Version,'GST' as TaxSch,'N' as RegRev,'B2B' as SupTyp," +
                 "case when vtyp ='DN' then 'DBN' else '" + lType + "' end as Typ,PartyName as LglNm,GSTvno as No,convert(varchar,vdt,103) as Dt,BillToCode,convert(varchar,Trfac) as Trfac,sacno,contactperson2" +
-                "    into " + mTmpUploadEInv + "  from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                "    into " + mTmpUploadEInv + "  from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                 " group by GSTvno,vdt,Amt,PartyName,code,BillToCode,convert(varchar,Trfac),sacno,contactperson2,vtyp";
                 Strsql_2 = " select convert(varchar,Code) as Addr2,PartyName as LglNm,case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos,GSTNo as Gstin,address as Addr1,City as Loc,convert(varchar,Pin) as Pin," +
-                " case when ShipToState ='' then state else substring(ShipToState,4,20) end as State,case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'  " +
+                " case when ShipToState ='' then state else substring(ShipToState,4,20) end as State,case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'  " +
                 " group by Code,PartyName,GSTNo,address,state,statecode,pin,city,ShipToState";
                 Strsql = Strsql + Strsql_2;
                 Strsql = Strsql + " select GSTvno,convert(varchar,ROW_NUMBER() OVER(ORDER BY (SELECT 1))) as SlNo,PrdDesc as PrdDesc,case when hsncode like " +
                 " '99%' then  'Y' else 'N' end  as IsServc,hsncode as HsnCd,case when TotQty=0 then 1 else TotQty end as Qty,  " +
                 " 'BOX' as Unit,convert(decimal(18,2),(gston/case when TotQty=0 then 1 else TotQty end)) as UnitPrice,convert(decimal(18,2),(gston/case when TotQty=0 then 1 else TotQty end)*(case when TotQty=0 then 1 else TotQty end)) as TotAmt,0 as Discount,  " +
                 " CgstAmt,SgstAmt,IgstAmt,GSTOn as AssAmt,CGSTPer+SGSTPer+IGSTPer as GstRt,gstcessPer as CesRt,CGSTAmt+SGSTAmt+IGSTAmt+GSTOn+gstcessamt as TotItemVal  into " + mTmpUploadItemsEINVOICE + " " +
-                " from zzTmpUploadEINVOICEService where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'";
-                sqlff.ExecuteQuery(Strsql);
+                " from zzTmpUploadEINVOICEService where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'";
+                sqlff.ExecuteQuery(Strsql, new SqlParameter("@gstvno", gstvno));
                 Strsql_1 = "select GSTvno,Amt01 as AssVal,convert(decimal(18,2),cgsttax) as CgstVal," +
                 "convert(decimal(18,2),SGSTTax) as SgstVal,convert(decimal(18,2),igsttax) as IgstVal,convert(decimal(18,2),gstcessamt) as CesVal," +
                 "Amt as TotInvVal,case when Amt-(Amt01+Taxamt) < 0 then 0 else Amt-(Amt01+Taxamt) end  " +
                 " as OthChrg " +
-                " into " + mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'" +
+                " into " + mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'" +
                 " group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
-                sqlff.ExecuteQuery(Strsql_1);
+                sqlff.ExecuteQuery(Strsql_1, new SqlParameter("@gstvno", gstvno));
                 lRetvalue = true;
             }
             catch (Exception)

@@ -55,7 +55,7 @@ namespace EInvoice
                         dr = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where GStvno = '" + mInvNo + "' and Amt <> " + mInvValue + "");
                         if (dr.HasRows)
                         {
-                            dr.Read();
+                            dr.Read(); dr.Close();
                             sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                             sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
                         }
@@ -65,7 +65,7 @@ namespace EInvoice
                             dr = sqf.ExecuteDataReader("Select InvNum from SaleAutoMod with(nolock) where InvType = '" + mInvType + "' and InvDate = '" + mInvDate + "' and InvNum = " + mFyearVno.ToString() + " ");
                             if (dr.HasRows)
                             {
-                                dr.Read();
+                                dr.Read(); dr.Close();
                                 sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                 sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
                             }
@@ -149,7 +149,7 @@ namespace EInvoice
 
                                             if (lObj.gTradename == "CYNOREX")
                                             {
-                                                dtTaxItem = sqf.ExecuteDataTable("select Addr2,'" + mGenDate + "'+LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "' AND a.slcd='CL'");
+                                                dtTaxItem = sqf.ExecuteDataTable("select Addr2,'" + mGenDate + "'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
                                             }
                                             else
                                             {
@@ -261,14 +261,14 @@ namespace EInvoice
                                                             sQR_CodeImageFilePath = mTransactionID + ".png";
                                                             try
                                                             {
-                                                                if (Directory.Exists(lObj.gQRPath + sQR_CodeImageFilePath) == false)
+                                                                if (Directory.Exists(lObj.gQRPath) == false)
                                                                 {
-                                                                    Directory.CreateDirectory(lObj.gQRPath + sQR_CodeImageFilePath);
+                                                                    Directory.CreateDirectory(lObj.gQRPath);
                                                                 }
                                                                 else
                                                                 {
-                                                                    System.IO.DirectoryInfo di = new DirectoryInfo(lObj.gQRPath + sQR_CodeImageFilePath);
-                                                                    foreach (FileInfo file in di.GetFiles())
+                                                                    System.IO.DirectoryInfo di = new DirectoryInfo(lObj.gQRPath);
+                                                                    foreach (FileInfo file in di.GetFiles(sQR_CodeImageFilePath))
                                                                     {
                                                                         file.Delete();
                                                                     }
@@ -284,10 +284,8 @@ namespace EInvoice
 
                                                                 string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mSignedQRCode + "&choe=UTF-8";
 
-                                                                string desktopPath = System.Environment.GetFolderPath(
-                                                                 System.Environment.SpecialFolder.Desktop);
                                                                 StringBuilder sb = new StringBuilder();
-                                                                sb.Append(desktopPath + "\\" + sQR_CodeImageFilePath);
+                                                                sb.Append(lObj.gQRPath + sQR_CodeImageFilePath);
 
                                                                 client.DownloadFile(url, sb.ToString());
                                                                 Console.ReadLine();
@@ -295,9 +293,9 @@ namespace EInvoice
                                                                 sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + sb.ToString() + "', SINGLE_BLOB) AS x) where GStvno = '" + mTransactionID + "'");
 
                                                             }
-                                                            catch
+                                                            catch (Exception ex)
                                                             {
-
+                                                                lib.WriteErroLog(ex);
                                                             }
                                                         }
                                                         mBuyer = ""; sQR_CodeImageFilePath = "";
@@ -352,18 +350,18 @@ namespace EInvoice
                 StackTrace st = new StackTrace(ex1, true);
                 StackFrame sf = st.GetFrame(0);
                 int line = sf.GetFileLineNumber();
-                lib.CreateErroLog(ex1.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex1.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
-            catch (IOException)
+            catch (IOException ioex)
             {
-
+                lib.WriteErroLog(ioex);
             }
             catch (Exception ex)
             {
                 StackTrace st = new StackTrace(ex, true);
                 StackFrame sf = st.GetFrame(0);
                 int line = sf.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {

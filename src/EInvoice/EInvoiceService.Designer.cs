@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.ServiceProcess;
 using System.Text;
 using System.Net;
@@ -46,6 +47,12 @@ namespace EInvoice
                             }
                         }
                     }
+                }
+                catch (WebException ex) when (ex.Response == null)
+                {
+                    // No HTTP answer (timeout, refused or dropped connection): 503 makes CheckStatusErr report it.
+                    lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                    mStrResponse = ex.Message;
                 }
                 catch (WebException ex)
                 {
@@ -106,7 +113,7 @@ namespace EInvoice
                    "case when vtyp ='DN' then 'DBN' else '" + mdocType + "' end as DocumentType,'B2B'  as SupplyType,'N' as RegRev,'null' as EcmGstin,'N' as IgstOnIntra," +
                       "BillToCode,convert(varchar,Trfac) as Trfac,sacno,contactperson2 " +
                    "   into "+ mTmpUploadEInv +
-                    "  from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                    "  from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                     "  group by GSTvno,vdt,Amt,PartyName,code,BillToCode,convert(varchar,Trfac),sacno,contactperson2,vtyp";
 
                 Userslist = " select " +
@@ -118,7 +125,7 @@ namespace EInvoice
                      "convert(varchar,Pin) as Pincode," +
                      "case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as PlaceOfSupply, " +
                      "case when ShipToState ='' then left(state,2) else left(ShipToState,2)  end as State" +
-                     " into "+ mTmpUploadBuyer +" from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                     " into "+ mTmpUploadBuyer +" from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                      "  group by Code,PartyName,GSTNo,address,state,statecode,pin,city,ShipToState";
 
                 sStr = sStr + Userslist;
@@ -135,14 +142,14 @@ namespace EInvoice
                                     "0 as Discount,  cgstamt as CGSTAmount,sgstamt as SGSTAmount,igstamt as IGSTAmount,GSTOn as AssessableAmount,CGSTPer+SGSTPer+IGSTPer as GSTRate,gstcessPer  as CessRate," +
                                     "CGSTAmt+SGSTAmt+IGSTAmt+GSTOn+gstcessamt as TotItemVal" +
                                     "  into "+ mTmpUploadItemsEINVOICE + " from zzTmpUploadEINVOICEService " +
-                                    "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'";
+                                    "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'";
 
                 
 
                 sStr = sStr + itemList;
 
 
-                q.ExecuteQuery(sStr);
+                q.ExecuteQuery(sStr, new SqlParameter("@gstvno", gstvno));
 
 
 
@@ -156,9 +163,9 @@ namespace EInvoice
                   "Amt as TotalInvoiceValue," +
                   "case when Amt-(Amt01+Taxamt) < 0 then 0 else Amt-(Amt01+Taxamt) end  as OtherCharge" +
                   " into "+ mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService " +
-                  "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
+                  "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
 
-                q.ExecuteQuery(itemVallist);
+                q.ExecuteQuery(itemVallist, new SqlParameter("@gstvno", gstvno));
 
                 isdone = true;
 
@@ -195,7 +202,7 @@ namespace EInvoice
                         "convert(varchar,vdt,23) as Dt, " +
                         "BillToCode,convert(varchar,Trfac) as Trfac,sacno,contactperson2 " +
                         "   into " + mTmpUploadEInv +
-                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                          "  group by GSTvno,vdt,Amt,PartyName,code,BillToCode,convert(varchar,Trfac),sacno,contactperson2";
 
                 Userslist = " select " +
@@ -208,7 +215,7 @@ namespace EInvoice
                             "convert(varchar,Pin) as Pin, " +
                             "case when ShipToState ='' then state else substring(ShipToState,4,20) end as State," +
                             "case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd " +
-                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                             "  group by Code,PartyName,GSTNo,address,state,statecode,pin,city,ShipToState";
 
                 
@@ -228,14 +235,14 @@ namespace EInvoice
                                     "0 as Discount,  CgstAmt,SgstAmt,IgstAmt,GSTOn as AssAmt,CGSTPer+SGSTPer+IGSTPer as GstRt,gstcessPer as CesRt," +
                                     "CGSTAmt+SGSTAmt+IGSTAmt+GSTOn+gstcessamt as TotItemVal" +
                                     "  into "+ mTmpUploadItemsEINVOICE + " from zzTmpUploadEINVOICEService " +
-                                    "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'";
+                                    "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'";
 
                
 
                 sStr = sStr + itemList;
 
 
-                q.ExecuteQuery(sStr);
+                q.ExecuteQuery(sStr, new SqlParameter("@gstvno", gstvno));
 
 
 
@@ -249,9 +256,9 @@ namespace EInvoice
                   "Amt as TotInvVal," +
                   "case when Amt-(Amt01+Taxamt) < 0 then 0 else Amt-(Amt01+Taxamt) end  as OthChrg" +
                   " into "+ mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService " +
-                  "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
+                  "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
 
-                q.ExecuteQuery(itemVallist);
+                q.ExecuteQuery(itemVallist, new SqlParameter("@gstvno", gstvno));
 
                 isdone = true;
 
@@ -282,13 +289,13 @@ namespace EInvoice
                         "   Code," +
                         " GSTvno as transaction_id," +
                         " '1.01' as Version," +
-                        "'GST' as TaxSch,'N' as RegRev,'B2B'  as SupTyp,case when vtyp ='DN' then 'DBN' else 'INV' end as Typ," +
+                        "'GST' as TaxSch,'N' as RegRev,'B2B'  as SupTyp,case when vtyp ='DN' then 'DBN' else 'CRN' end as Typ," +
                         " PartyName as LglNm," +
                         " GSTvno as No," +
                         "convert(varchar,vdt,23) as Dt, " +
                         "BillToCode,convert(varchar,Trfac) as Trfac,sacno,contactperson2,RefGstVno,convert(varchar,RefGstVdt,23) as RefGstVdt " +
                         "   into " + mTmpUploadEInv +
-                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                          "  group by GSTvno,vdt,Amt,PartyName,code,BillToCode,convert(varchar,Trfac),sacno,contactperson2,RefGstVno,RefGstVdt,vtyp";
 
                 Userslist = " select " +
@@ -301,7 +308,7 @@ namespace EInvoice
                             "convert(varchar,Pin) as Pin, " +
                             "case when ShipToState ='' then state else substring(ShipToState,4,20) end as State," +
                             "case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd " +
-                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                             "  group by Code,PartyName,GSTNo,address,state,statecode,pin,city,ShipToState";
 
              
@@ -320,13 +327,13 @@ namespace EInvoice
                                     "0 as Discount,  CgstAmt,SgstAmt,IgstAmt,GSTOn as AssAmt,CGSTPer+SGSTPer+IGSTPer as GstRt,gstcessPer as CesRt," +
                                     "CGSTAmt+SGSTAmt+IGSTAmt+GSTOn+gstcessamt as TotItemVal" +
                                     "  into "+ mTmpUploadItemsEINVOICE + " from zzTmpUploadEINVOICEService " +
-                                    "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'";
+                                    "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'";
 
 
 
                 sStr = sStr + itemList;
 
-                q.ExecuteQuery(sStr);
+                q.ExecuteQuery(sStr, new SqlParameter("@gstvno", gstvno));
 
                 string itemVallist;
                 itemVallist = "select  GSTvno," +
@@ -338,9 +345,9 @@ namespace EInvoice
                   "Amt as TotInvVal," +
                   "case when Amt-(Amt01+Taxamt) < 0 then 0 else Amt-(Amt01+Taxamt) end  as OthChrg" +
                   " into "+ mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService " +
-                  "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
+                  "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
 
-                q.ExecuteQuery(itemVallist);
+                q.ExecuteQuery(itemVallist, new SqlParameter("@gstvno", gstvno));
 
                 isdone = true;
 
@@ -376,7 +383,7 @@ namespace EInvoice
                         "convert(varchar,vdt,23) as Dt, " +
                         "BillToCode,convert(varchar,Trfac) as Trfac,sacno,contactperson2 " +
                         "   into " + mTmpUploadEInv +
-                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                         "  from zzTmpUploadEINVOICEService WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                          "  group by GSTvno,vdt,Amt,PartyName,code,BillToCode,convert(varchar,Trfac),sacno,contactperson2";
 
                 Userslist = " select " +
@@ -389,7 +396,7 @@ namespace EInvoice
                             "convert(varchar,Pin) as Pin, " +
                             "case when ShipToState ='' then state else substring(ShipToState,4,20) end as State," +
                             "case when ShipToState ='' then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd " +
-                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                            " into " + mTmpUploadBuyer + " from zzTmpUploadEINVOICEService  WHERE GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                             "  group by Code,PartyName,GSTNo,address,state,statecode,pin,city,ShipToState";
 
               
@@ -410,7 +417,7 @@ namespace EInvoice
                                     "sum(IgstAmt) as IgstAmt,sum(GSTOn) as AssAmt,CGSTPer+SGSTPer+IGSTPer as GstRt,gstcessPer " +
                                     "as CesRt,sum(CGSTAmt+SGSTAmt+IGSTAmt+GSTOn+gstcessamt) as TotItemVal" +
                                     "  into "+ mTmpUploadItemsEINVOICE + " from zzTmpUploadEINVOICEService " +
-                                    "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "' " +
+                                    "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' " +
                                     "group by HsnCode,GSTvno,PrdDesc,cgstper,sgstper,igstper,gstcessper";
 
 
@@ -420,7 +427,7 @@ namespace EInvoice
                 sStr = sStr + itemList;
            
 
-                q.ExecuteQuery(sStr);
+                q.ExecuteQuery(sStr, new SqlParameter("@gstvno", gstvno));
 
 
 
@@ -434,10 +441,10 @@ namespace EInvoice
                   "Amt as TotInvVal," +
                   "case when Amt-(Amt01+Taxamt) < 0 then 0 else Amt-(Amt01+Taxamt) end  as OthChrg" +
                   " into "+ mTmpUploadItemsVatEINVOICE + " from zzTmpUploadEINVOICEService " +
-                  "where GSTvno in ('" + gstvno + "') and Sysip='" + lObj.gMachineName + "'  " +
+                  "where GSTvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'  " +
                   "group by GSTvno,Amt01,Amt,cgsttax,SGSTTax,igsttax,gstcessamt,taxamt";
 
-                q.ExecuteQuery(itemVallist);
+                q.ExecuteQuery(itemVallist, new SqlParameter("@gstvno", gstvno));
 
                 isdone = true;
 
@@ -472,7 +479,7 @@ namespace EInvoice
             request.Timeout = 500000;
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(reqString);
             request.ContentLength = bytes.Length;
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             using (Stream stream = request.GetRequestStream())
             {
                 stream.Write(bytes, 0, bytes.Length);
@@ -493,6 +500,12 @@ namespace EInvoice
                     lObj.mStrResponse=  reader.ReadToEnd().Trim();
                     reader.Close();
                 }
+            }
+            catch (WebException ex) when (ex.Response == null)
+            {
+                // No HTTP answer (timeout, refused or dropped connection): 503 makes CheckStatusErr report it.
+                lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                lObj.mStrResponse = ex.Message;
             }
             catch (WebException ex)
             {
@@ -524,7 +537,7 @@ namespace EInvoice
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(reqString);
           
             request.ContentLength = bytes.Length;
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             using (Stream stream = request.GetRequestStream())
             {
                 stream.Write(bytes, 0, bytes.Length);
@@ -545,6 +558,12 @@ namespace EInvoice
                     lObj.mStrResponse = reader.ReadToEnd().Trim();
                     reader.Close();
                 }
+            }
+            catch (WebException ex) when (ex.Response == null)
+            {
+                // No HTTP answer (timeout, refused or dropped connection): 503 makes CheckStatusErr report it.
+                lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                lObj.mStrResponse = ex.Message;
             }
             catch (WebException ex)
             {

@@ -437,11 +437,10 @@ namespace EInvoice
                 }
                 return lObj.mStrResponse.Trim();
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
-                     // ex.Response is null for failures that get no HTTP response, such as DNS
-                     // errors or timeouts. In that case this line throws out of the method,
-                     // because the later catch does not handle exceptions raised inside this one.
+                     // Failures that get no HTTP response, such as DNS errors or timeouts, go to
+                     // the catch below.
                      HttpWebResponse ErrorResponse = ex.Response as HttpWebResponse;
                      StreamReader ErrReader = new StreamReader(ex.Response.GetResponseStream());
                      lObj.mStrResponse = ErrReader.ReadToEnd();
@@ -455,8 +454,10 @@ namespace EInvoice
                 WebException ex1 = ex as WebException;
                 HttpWebResponse ErrorResponse = ex1 == null ? null : ex1.Response as HttpWebResponse;
                 if (ErrorResponse != null) lObj.mStatusCode = Convert.ToInt32(ErrorResponse.StatusCode);
-                // Returns the previous mStrResponse with the message appended, because the body
-                // was not updated for this call.
+                // Without an HTTP response, 503 makes CheckStatusErr report the failure, and the
+                // body is the message alone.
+                else lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                lObj.mStrResponse = "";
                 return lObj.mStrResponse + " Message :" + ex.Message;
             }
         }
@@ -480,7 +481,7 @@ namespace EInvoice
                 }
                 return lObj.mStrResponse.Trim();
             }
-            catch (WebException ex)
+            catch (WebException ex) when (ex.Response != null)
             {
                 HttpWebResponse ErrorResponse = ex.Response as HttpWebResponse;
                 StreamReader ErrReader = new StreamReader(ex.Response.GetResponseStream());
@@ -492,6 +493,9 @@ namespace EInvoice
             }
             catch (System.Exception ex)
             {
+                // No HTTP response: as in PostRequest.
+                lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                lObj.mStrResponse = "";
                 return lObj.mStrResponse + " Message :" + ex.Message;
             }
         }

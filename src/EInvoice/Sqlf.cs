@@ -10,7 +10,7 @@ namespace EInvoice
     public interface ISqlf
     {
         bool Connect();
-        void ExecuteQuery(string lQuery);
+        void ExecuteQuery(string lQuery, params SqlParameter[] lParams);
         SqlDataReader ExecuteDataReader(string lQuery);
         DataTable ExecuteDataTable(string lQuery);
         object ExecuteScalar(string lQuery);
@@ -20,6 +20,7 @@ namespace EInvoice
     /// Runs SQL text as it is against the database named in lObj. Connect builds the connection
     /// string and opens lObj.con; each Execute call takes its own pooled connection from
     /// lObj.mConnString, so readers may stay open side by side. SqlExceptions reach the caller.
+    /// ExecuteQuery takes the values of its SQL text as parameters (@name).
     /// </summary>
     public class Sqlf : ISqlf
     {
@@ -43,12 +44,14 @@ namespace EInvoice
             }
         }
 
-        public void ExecuteQuery(string lQuery)
+        public void ExecuteQuery(string lQuery, params SqlParameter[] lParams)
         {
             using (SqlConnection lCon = new SqlConnection(lObj.mConnString))
             {
                 lCon.Open();
-                new SqlCommand(lQuery, lCon).ExecuteNonQuery();
+                SqlCommand lCmd = new SqlCommand(lQuery, lCon);
+                lCmd.Parameters.AddRange(lParams);
+                lCmd.ExecuteNonQuery();
             }
         }
 

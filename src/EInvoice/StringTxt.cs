@@ -7,19 +7,20 @@ namespace EInvoice
     public static class stringTxt
     {
         /// <summary>
-        /// Turns every cell into its string form in place and returns the same table. DBNull.Value
-        /// is not null, so it becomes "".
+        /// Returns a copy of the table whose columns are all strings, each cell in its string form;
+        /// DBNull.Value becomes "".
         /// </summary>
         public static System.Data.DataTable ConvertNullToString(this System.Data.DataTable dt)
         {
             List<string> lstColumn = (from dc in dt.Columns.Cast<System.Data.DataColumn>() select dc.ColumnName).ToList();
+            System.Data.DataTable lTable = dt.Clone();
+            foreach (string col in lstColumn) lTable.Columns[col].DataType = typeof(string);
 
             foreach (System.Data.DataRow rows in dt.Rows)
             {
-                foreach (string col in lstColumn)
-                    rows[col] = rows[col] == null ? "" : rows[col].ToString();
+                lTable.Rows.Add(lstColumn.Select(col => (object)(rows[col] == null ? "" : rows[col].ToString())).ToArray());
             }
-            return dt;
+            return lTable;
         }
 
        public static string Truncate(this string str , int maxLength)
@@ -52,8 +53,8 @@ namespace EInvoice
         }
        
          /// <summary>
-         /// Returns the text between the first strStart and the next strEnd after it. Throws if
-         /// strEnd appears only before that point, because IndexOf then gives -1.
+         /// Returns the text between the first strStart and the next strEnd after it, or "" when
+         /// strEnd appears only before that point.
          /// </summary>
          public static string Mid(this string strSource, string strStart, string strEnd)
         {
@@ -62,6 +63,7 @@ namespace EInvoice
                 int Start, End;
                 Start = strSource.IndexOf(strStart, 0) + strStart.Length;
                 End = strSource.IndexOf(strEnd, Start);
+                if (End < 0) return "";
                 return strSource.Substring(Start, End - Start);
             }
             else
