@@ -26,6 +26,14 @@ namespace EInvoice
             return (value ?? "").Replace("'", "''");
         }
 
+        private static string CsvField(object value)
+        {
+            // Quotes a value that holds a comma or a quote, so that it stays one CSV column. For
+            // example, Cipla, Ltd becomes "Cipla, Ltd".
+            string lText = Convert.ToString(value);
+            return lText.IndexOfAny(new[] { ',', '"' }) < 0 ? lText : "\"" + lText.Replace("\"", "\"\"") + "\"";
+        }
+
         private void ExportInvoice(string RVtype, string RVdt, long RVno, string mFile1)
         {
             string mSuppCode = ""; string mBillno = "";
@@ -276,7 +284,7 @@ namespace EInvoice
                 // Colons from the current time are replaced because Windows does not allow them in
                 // file names. The line number comes from the frame that threw, and it is 0 when no
                 // symbol file is present. The failing SQL is appended to help reproduce the error.
-                lib.CreateErroLog(ex.Message + " ErrorLine " + line + mSql, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + line + mSql, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {
@@ -309,7 +317,7 @@ namespace EInvoice
                 // becomes "01-03-2026". Date style 103 gives dd/mm/yyyy. lAmt is placed in the SQL
                 // as a literal, so every row carries the same invoice net amount. Lines whose paid
                 // plus free quantity is zero are skipped.
-                mStrsql = "select E.GSTVno as billno,Convert(nvarchar,(E.vdt),103) as billdate,E.srlno as [srno],i.BarCode,i.Name as ItName," + lPicPack + " as pack,c.Shortname as manf ,c.name as companyname,E.Batch as batchno,case when E.Expiry <>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue,convert(decimal(18,2),(E.Qty / i.unit)) as qnty,convert(decimal(18,2),(E.Fqty/ i.unit)) as fqty,(isnull(E.hsamt,0.00) + isnull(E.ScmPerAmt,0.00)) as [ScmPerAmt],E.Dis as cd,E.Disamt as disc ,0 as cnno,0 as cnamount,0 as [add]," + lAmt + " as InvNetAmt,'' as [upc] ,Convert(nvarchar,(E.vdt),103) as duedate,E.Trate as ptr,convert(decimal(18,2),isnull(E.SGST,0.00)) as [SGST],convert(decimal(18,2),isnull(E.SGSTAmt,0.00)) as [SGSTAmt] ,convert(decimal(18,2),isnull(E.CGST,0.00)) as [CGST],convert(decimal(18,2),isnull(E.CGSTAmt,0.00)) as [CGSTAmt],convert(decimal(18,2),isnull(E.IGST,0.00)) as [IGST] ,convert(decimal(18,2),isnull(E.IGSTAmt,0.00)) as [IGSTAmt],convert(decimal(18,2),isnull(E.GSTCess,0.00)) as CESSPer,convert(decimal(18,2),isnull(E.GSTCessAmt,0.00)) as CESSAmt ,isnull(E.HSNCode,'') as [HSNCode] ,'" + lObj.gGSTNo + "' as gstin,'' as ewbno  from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno ";
+                mStrsql = "select E.GSTVno as billno,Convert(nvarchar,(E.vdt),103) as billdate,E.srlno as [srno],i.BarCode,i.Name as ItName," + lPicPack + " as pack,c.Shortname as manf ,c.name as companyname,E.Batch as batchno,case when E.Expiry <>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue,convert(decimal(18,2),(E.Qty / i.unit)) as qnty,convert(decimal(18,2),(E.Fqty/ i.unit)) as fqty,(isnull(E.hsamt,0.00) + isnull(E.ScmPerAmt,0.00)) as [ScmPerAmt],E.Dis as cd,E.Disamt as disc ,0 as cnno,0 as cnamount,0 as [add]," + lAmt + " as InvNetAmt,'' as [upc] ,Convert(nvarchar,(E.vdt),103) as duedate,E.Trate as ptr,convert(decimal(18,2),isnull(E.SGST,0.00)) as [SGST],convert(decimal(18,2),isnull(E.SGSTAmt,0.00)) as [SGSTAmt] ,convert(decimal(18,2),isnull(E.CGST,0.00)) as [CGST],convert(decimal(18,2),isnull(E.CGSTAmt,0.00)) as [CGSTAmt],convert(decimal(18,2),isnull(E.IGST,0.00)) as [IGST] ,convert(decimal(18,2),isnull(E.IGSTAmt,0.00)) as [IGSTAmt],convert(decimal(18,2),isnull(E.GSTCess,0.00)) as CESSPer,convert(decimal(18,2),isnull(E.GSTCessAmt,0.00)) as CESSAmt ,isnull(E.HSNCode,'') as [HSNCode] ,'" + lObj.gGSTNo + "' as gstin,'' as ewbno  from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno ";
                 SqlDataReader dr = sqf.ExecuteDataReader(mStrsql);
                 // The file is only created when at least one line qualifies. An invoice with no
                 // such lines writes nothing and leaves any earlier file untouched.
@@ -328,10 +336,10 @@ namespace EInvoice
                             itsql = itsql + "," + dr["billdate"];
                             itsql = itsql + "," + dr["srno"];
                             itsql = itsql + "," + dr["BarCode"];
-                            itsql = itsql + "," + dr["ItName"];
+                            itsql = itsql + "," + CsvField(dr["ItName"]);
                             itsql = itsql + "," + dr["pack"];
-                            itsql = itsql + "," + dr["manf"].ToString();
-                            itsql = itsql + "," + dr["companyname"];
+                            itsql = itsql + "," + CsvField(dr["manf"]);
+                            itsql = itsql + "," + CsvField(dr["companyname"]);
                             itsql = itsql + "," + dr["batchno"];
                             itsql = itsql + "," + dr["Expdt"];
                             // For GALAXY the rate column carries Ntrate instead of Trate. The ptr
@@ -377,7 +385,7 @@ namespace EInvoice
                 StackTrace st = new StackTrace(ex, true);
                 StackFrame frame = st.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + line, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + line, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {
@@ -392,7 +400,7 @@ namespace EInvoice
             {
                 // This is the same query as the Samarth layout, with FTRate added so the rate and
                 // ptr columns can be switched by customer type.
-                mStrsql = "select E.GSTVno as billno,Convert(nvarchar,(E.vdt),103) as billdate,E.srlno as [srno],i.BarCode,i.Name as ItName," + lPicPack + " as pack,c.Shortname as manf ,c.name as companyname,E.Batch as batchno,case when E.Expiry <>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.FTRate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue,convert(decimal(18,2),(E.Qty / i.unit)) as qnty,convert(decimal(18,2),(E.Fqty/ i.unit)) as fqty,(isnull(E.hsamt,0.00) + isnull(E.ScmPerAmt,0.00)) as [ScmPerAmt],E.Dis as cd,E.Disamt as disc ,0 as cnno,0 as cnamount,0 as [add]," + lAmt + " as InvNetAmt,'' as [upc] ,Convert(nvarchar,(E.vdt),103) as duedate,E.Trate as ptr,convert(decimal(18,2),isnull(E.SGST,0.00)) as [SGST],convert(decimal(18,2),isnull(E.SGSTAmt,0.00)) as [SGSTAmt] ,convert(decimal(18,2),isnull(E.CGST,0.00)) as [CGST],convert(decimal(18,2),isnull(E.CGSTAmt,0.00)) as [CGSTAmt],convert(decimal(18,2),isnull(E.IGST,0.00)) as [IGST] ,convert(decimal(18,2),isnull(E.IGSTAmt,0.00)) as [IGSTAmt],convert(decimal(18,2),isnull(E.GSTCess,0.00)) as CESSPer,convert(decimal(18,2),isnull(E.GSTCessAmt,0.00)) as CESSAmt ,isnull(E.HSNCode,'') as [HSNCode] ,'" + lObj.gGSTNo + "' as gstin,'' as ewbno  from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno ";
+                mStrsql = "select E.GSTVno as billno,Convert(nvarchar,(E.vdt),103) as billdate,E.srlno as [srno],i.BarCode,i.Name as ItName," + lPicPack + " as pack,c.Shortname as manf ,c.name as companyname,E.Batch as batchno,case when E.Expiry <>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.FTRate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue,convert(decimal(18,2),(E.Qty / i.unit)) as qnty,convert(decimal(18,2),(E.Fqty/ i.unit)) as fqty,(isnull(E.hsamt,0.00) + isnull(E.ScmPerAmt,0.00)) as [ScmPerAmt],E.Dis as cd,E.Disamt as disc ,0 as cnno,0 as cnamount,0 as [add]," + lAmt + " as InvNetAmt,'' as [upc] ,Convert(nvarchar,(E.vdt),103) as duedate,E.Trate as ptr,convert(decimal(18,2),isnull(E.SGST,0.00)) as [SGST],convert(decimal(18,2),isnull(E.SGSTAmt,0.00)) as [SGSTAmt] ,convert(decimal(18,2),isnull(E.CGST,0.00)) as [CGST],convert(decimal(18,2),isnull(E.CGSTAmt,0.00)) as [CGSTAmt],convert(decimal(18,2),isnull(E.IGST,0.00)) as [IGST] ,convert(decimal(18,2),isnull(E.IGSTAmt,0.00)) as [IGSTAmt],convert(decimal(18,2),isnull(E.GSTCess,0.00)) as CESSPer,convert(decimal(18,2),isnull(E.GSTCessAmt,0.00)) as CESSAmt ,isnull(E.HSNCode,'') as [HSNCode] ,'" + lObj.gGSTNo + "' as gstin,'' as ewbno  from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno ";
                 SqlDataReader dr = sqf.ExecuteDataReader(mStrsql);
                 if (dr.HasRows)
                 {
@@ -406,10 +414,10 @@ namespace EInvoice
                             itsql = itsql + "," + dr["billdate"];
                             itsql = itsql + "," + dr["srno"];
                             itsql = itsql + "," + dr["BarCode"];
-                            itsql = itsql + "," + dr["ItName"];
+                            itsql = itsql + "," + CsvField(dr["ItName"]);
                             itsql = itsql + "," + dr["pack"];
-                            itsql = itsql + "," + dr["manf"].ToString();
-                            itsql = itsql + "," + dr["companyname"];
+                            itsql = itsql + "," + CsvField(dr["manf"]);
+                            itsql = itsql + "," + CsvField(dr["companyname"]);
                             itsql = itsql + "," + dr["batchno"];
                             itsql = itsql + "," + dr["Expdt"];
                             // When the customer's sbtype is not "1", FTRate goes in the rate
@@ -458,7 +466,7 @@ namespace EInvoice
                 StackTrace st = new StackTrace(ex, true);
                 StackFrame frame = st.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + line, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + line, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {

@@ -37,7 +37,7 @@ namespace EInvoice
                 mStrsql = "select '" + EscapeSqlLiteral(lObj.gNickName) + "' as CNick,'" + EscapeSqlLiteral(lObj.gCompName) + "' as Vendor,a.Altercode as CUCode,a.Name as Customer,ar.Name as AreaName,ae.city,ae.pin," +
                     "E.GSTvno,Convert(nvarchar,(E.vdt),103) as vdt ,'' as [Ordno],'' as [Orddt],'' as Transport,0 as Freight,'FALSE' as Paid,'' as LRNO,'' as LRDate,convert(int,a.CrLimitLock) as CreditDays,0 as AD,0 as LS,0 as TX," +
                     lAmt + " as TotInvAmt,0 as CNote,c.Shortname as MfgrNick,c.name as Manufacturer,i.Barcode as PrCode ,i.name as Prname," + lPicPack +
-                    " as pack,'SALE' as MyType,'' as MyMode,E.Batch1 as BatchNo,case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt " +
+                    " as pack,'SALE' as MyType,'' as MyMode,E.Batch1 as BatchNo,case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt " +
                     ",convert(int,E.Qty / i.unit) as qty,convert(int,E.Fqty/ i.unit) as fqty,convert(decimal(18,2),(E.ScmPerAmt+E.hsamt)) as SchQtyAdjInAmt,E.Trate as Rate ,E.NetAmt as GrsAmt,E.Trate as PTR,E.MRP,0 as WPPer,0 as OctroiPer,0 as SchRate" +
                     ",E.Scmper,E.Dis as CDPer,0 as TDPer,0 as CSTPer,0 VatPer,E.NetAmt,'' as [Remark] " +
                     ",Case when i.Location='UNSURE' or i.Location ='' then '' else r.Row end as LOCA,Case when i.Location='UNSURE' or i.Location ='' then '' else r.Rack end as LOCN,'FALSE' as KeepWatch " +
@@ -91,9 +91,9 @@ namespace EInvoice
                             lrow = lrow + "," + myReader["TotInvAmt"]?.ToString();    //InvAmt
                             lrow = lrow + "," + myReader["CNote"]?.ToString();    //CNote 
                             lrow = lrow + "," + myReader["MfgrNick"]?.ToString();    //MfgrNick 
-                            lrow = lrow + "," + myReader["Manufacturer"]?.ToString();    //Manufacturer
+                            lrow = lrow + "," + CsvField(myReader["Manufacturer"]);    //Manufacturer
                             lrow = lrow + "," + myReader["PrCode"]?.ToString();    //PrCode
-                            lrow = lrow + "," + myReader["Prname"]?.ToString();
+                            lrow = lrow + "," + CsvField(myReader["Prname"]);
                             lrow = lrow + "," + myReader["pack"]?.ToString();    //pack
                             lrow = lrow + "," + myReader["MyType"]?.ToString();    //MyType
                             lrow = lrow + "," + myReader["MyMode"]?.ToString();    //MyMode
@@ -160,7 +160,7 @@ namespace EInvoice
                 int lLineNumber = stackFrame.GetFileLineNumber();
                 // Colons from the current time are replaced because Windows does not allow ':' in
                 // file names. Each failure gets its own log file, named by timestamp.
-                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             { }
@@ -178,8 +178,8 @@ namespace EInvoice
                 // The TotInvAmt subquery sums netamt+taxamt over the whole invoice table and
                 // rounds to whole units, e.g. 1234.56 gives 1235.00. The same total therefore
                 // repeats on every line.
-                mStrsql = "select '" + EscapeSqlLiteral(lObj.gBranch) + "' as BranchCode,'" + EscapeSqlLiteral(lObj.gCompName) + "' as BranchName,'" + EscapeSqlLiteral(lSmark) + "' as vno,replace(Convert(nvarchar,(E.vdt),103),'-','') as vdt,c.Name as CompName,E.Itemc,i.BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1,case when E.Expiry <>'' or E.expiry is not null then '1'+LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) else '' End  as  Expiry,E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,E.FTRate,E.Trate,E.MRP,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent, E.Scm1,E.Scm2,E.Scmper,left(Convert(nvarchar,(E.vdt),103),2) as Invday,right(left(Convert(nvarchar,(E.vdt),103),5),2) as InvMonth, right(Convert(nvarchar,(E.vdt),103),4) as Invyear,'1' as Expday,left(E.Expiry,2) as ExpMonth,right(E.Expiry,2) as Expyear,(select convert(decimal(18,2),round(sum(netamt+taxamt),0)) from " + mTableName + ") as TotInvAmt,i.hsncode,case when i.cgst is null then 0 else i.cgst end as cgst,case when i.sgst is null then 0 else i.sgst end as sgst ,case when i.igst is null then 0 else i.igst end as igst,GSTvno,E.SgstAmt,E.CgstAmt,E.IgstAmt," +
-                    "case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
+                mStrsql = "select '" + EscapeSqlLiteral(lObj.gBranch) + "' as BranchCode,'" + EscapeSqlLiteral(lObj.gCompName) + "' as BranchName,'" + EscapeSqlLiteral(lSmark) + "' as vno,replace(Convert(nvarchar,(E.vdt),103),'-','') as vdt,c.Name as CompName,E.Itemc,i.BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1,case when E.Expiry <>'' and E.expiry is not null then '1'+LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) else '' End  as  Expiry,E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,E.FTRate,E.Trate,E.MRP,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent, E.Scm1,E.Scm2,E.Scmper,left(Convert(nvarchar,(E.vdt),103),2) as Invday,right(left(Convert(nvarchar,(E.vdt),103),5),2) as InvMonth, right(Convert(nvarchar,(E.vdt),103),4) as Invyear,'1' as Expday,left(E.Expiry,2) as ExpMonth,right(E.Expiry,2) as Expyear,(select convert(decimal(18,2),round(sum(netamt+taxamt),0)) from " + mTableName + ") as TotInvAmt,i.hsncode,case when i.cgst is null then 0 else i.cgst end as cgst,case when i.sgst is null then 0 else i.sgst end as sgst ,case when i.igst is null then 0 else i.igst end as igst,GSTvno,E.SgstAmt,E.CgstAmt,E.IgstAmt," +
+                    "case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
 
                 SqlDataReader myReader = sqf.ExecuteDataReader(mStrsql);
 
@@ -200,12 +200,12 @@ namespace EInvoice
                             // tell it apart from the "H" row.
                             lrow = "T";
                             lrow = lrow + "," + myReader["BranchCode"]?.ToString();    //Customer Code
-                            lrow = lrow + "," + myReader["BranchName"]?.ToString();    //Customer Name
+                            lrow = lrow + "," + CsvField(myReader["BranchName"]);    //Customer Name
                             lrow = lrow + "," + myReader["CompUPC"]?.ToString();  //Barcode
                             lrow = lrow + "," + myReader["Itemc"]?.ToString();    //Prcode
-                            lrow = lrow + "," + myReader["ItName"]?.ToString();    //ProductDesc
+                            lrow = lrow + "," + CsvField(myReader["ItName"]);    //ProductDesc
                             lrow = lrow + "," + myReader["pack"]?.ToString();    //pack
-                            lrow = lrow + "," + myReader["CompName"]?.ToString();    //Company
+                            lrow = lrow + "," + CsvField(myReader["CompName"]);    //Company
                             lrow = lrow + "," + myReader["Batch1"].ToString();    //BatchNo
                             lrow = lrow + "," + myReader["Expiry"]?.ToString();    //Expiry
                             lrow = lrow + "," + myReader["FTRate"]?.ToString();    //PTR
@@ -248,7 +248,7 @@ namespace EInvoice
                 System.Diagnostics.StackTrace stackTrace = new StackTrace(ex, true);
                 StackFrame stackFrame = stackTrace.GetFrame(0);
                 int lLineNumber = stackFrame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             { }
@@ -307,7 +307,7 @@ namespace EInvoice
                 // The Expiry column has no separators and starts with day "1", e.g. "0326" gives
                 // "1032026".
                 mStrsql = "Select Company.altercode as CompCode, Company.Name as CompName,i.Name as ItName,i.BarCode,  " + lPicPack + " as pack,E.Itemc,E.Batch1," +
-                    "case when E.Expiry <>'' or E.expiry is not null then '1'+LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) else '' End  as Expiry,E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,  " +
+                    "case when E.Expiry <>'' and E.expiry is not null then '1'+LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) else '' End  as Expiry,E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,  " +
                     "E.Trate,E.MRP,E.FTRate,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent,E.Scm1,  " +
                     "E.Scm2,E.Scmperamt,i.escode,E.hsncode,E.CGST,E.SGST,E.IGST,(E.CGST + E.SGST + E.IGST) as gst,E.SGSTAMT,E.CGSTAMT,E.disamt,E.NTrate,i.srate,i.barcode,  " +
                     "(select convert(decimal(18,0),sum(netamt+taxamt)) as lInvAmt from " + mTableName + ") as TotInvAmt , a.name as suppname  from (" + mTableName + " E with (nolock)  " +
@@ -381,10 +381,10 @@ namespace EInvoice
                         {
                             lrow = "T";
                             lrow = lrow + "," + myReader["CompCode"]?.ToString();
-                            lrow = lrow + "," + myReader["CompName"]?.ToString();
+                            lrow = lrow + "," + CsvField(myReader["CompName"]);
                             lrow = lrow + "," + myReader["Barcode"]?.ToString();  //Barcode
                             lrow = lrow + ",";
-                            lrow = lrow + "," + myReader["ItName"]?.ToString();
+                            lrow = lrow + "," + CsvField(myReader["ItName"]);
                             lrow = lrow + "," + myReader["pack"]?.ToString();
                             lrow = lrow + ",";
                             lrow = lrow + "," + myReader["Batch1"].ToString();
@@ -421,7 +421,7 @@ namespace EInvoice
                             lrow = lrow + ",";
                             lrow = lrow + ",";
                             lrow = lrow + "," + myReader["hsncode"]?.ToString();    //HSNCode
-                            lrow = lrow + "," + myReader["ItName"]?.ToString();    //ProductDesc
+                            lrow = lrow + "," + CsvField(myReader["ItName"]);    //ProductDesc
                             lrow = lrow + "," + myReader["pack"]?.ToString();    //PackName
                             // SRate comes from the item master, not from the invoice line.
                             lrow = lrow + "," + myReader["SRate"]?.ToString();    //Burokrate
@@ -465,7 +465,7 @@ namespace EInvoice
                 System.Diagnostics.StackTrace stackTrace = new StackTrace(ex, true);
                 StackFrame stackFrame = stackTrace.GetFrame(0);
                 int lLineNumber = stackFrame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             { }
@@ -484,7 +484,7 @@ namespace EInvoice
                 // Style 102 gives yyyy.mm.dd and the dots are removed, e.g. 5 March 2025 gives
                 // "20250305". Expiry here is MMYYYY with no day, e.g. "0326" gives "032026".
                 mStrsql = "select E.Srlno as Sr,'" + EscapeSqlLiteral(lSmark) + "' as vno,replace(Convert(nvarchar,(E.vdt),102),'.','') as vdt,c.Name as CompName,E.Itemc,i.BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1, LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) as  Expiry,E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,E.FTRate,E.Trate,E.MRP,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent, E.Scm1,E.Scm2,E.Scmper,left(Convert(nvarchar,(E.vdt),103),2) as Invday,right(left(Convert(nvarchar,(E.vdt),103),5),2) as InvMonth, right(Convert(nvarchar,(E.vdt),103),4) as Invyear,'1' as Expday,left(E.Expiry,2) as ExpMonth,right(E.Expiry,2) as Expyear,(select convert(decimal(18,2),round(sum(netamt+taxamt),0)) from " + mTableName + ") as TotInvAmt,i.hsncode,case when i.cgst is null then 0 else i.cgst end as cgst,case when i.sgst is null then 0 else i.sgst end as sgst ,case when i.igst is null then 0 else i.igst end as igst,case when i.gstcess is null then 0 else i.gstcess end as GstCess,GSTvno,E.SgstAmt,E.CgstAmt,E.IgstAmt,e.GstCessAmt," +
-                    "case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
+                    "case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
 
                 SqlDataReader myReader = sqf.ExecuteDataReader(mStrsql);
 
@@ -505,9 +505,9 @@ namespace EInvoice
                             lrow = lrow + "," + myReader["GSTvno"]?.ToString();    //InvoiceNo
                             lrow = lrow + "," + myReader["Vdt"]?.ToString();    //InvoiceDate
                             lrow = lrow + "," + myReader["Itemc"]?.ToString();  //ProductCODE
-                            lrow = lrow + "," + myReader["ItName"]?.ToString();    //product
+                            lrow = lrow + "," + CsvField(myReader["ItName"]);    //product
                             lrow = lrow + "," + myReader["pack"]?.ToString();    //pack
-                            lrow = lrow + "," + myReader["CompName"]?.ToString();    //CompanyName	
+                            lrow = lrow + "," + CsvField(myReader["CompName"]);    //CompanyName	
                             lrow = lrow + "," + myReader["MRP"]?.ToString();    //MRP
                             lrow = lrow + "," + myReader["Batch1"].ToString();    //Batch
                             lrow = lrow + "," + myReader["Expiry"]?.ToString();    //Expiry
@@ -555,7 +555,7 @@ namespace EInvoice
                 System.Diagnostics.StackTrace stackTrace = new StackTrace(ex, true);
                 StackFrame stackFrame = stackTrace.GetFrame(0);
                 int lLineNumber = stackFrame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + lLineNumber.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             { }

@@ -44,12 +44,12 @@ namespace EInvoice
                 // lSmark has its quotes doubled so it can sit inside a SQL string literal.
                 // lPicPack is spliced in as a raw SQL expression, so it must be a valid column
                 // expression, not a value.
-                mStrsql = "select E.Srlno as Sr,i.ItCase as ItCase,'" + (lSmark ?? "").Replace("'", "''") + "' as vno,substring(convert(varchar,E.vdt,105),0,9) as vdt,c.Name as CompName,E.Itemc,i.BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1, LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) as  Expiry," +
+                mStrsql = "select E.Srlno as Sr,i.ItCase as ItCase,'" + (lSmark ?? "").Replace("'", "''") + "' as vno,substring(convert(varchar,E.vdt,105),0,11) as vdt,c.Name as CompName,E.Itemc,i.BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1, LEFT(E.expiry,2) + '20'+RIGHT(E.Expiry,2) as  Expiry," +
                 "E.Qty / i.unit as qty,E.Fqty/ i.unit as fqty,E.HalfP,E.FTRate,E.Trate,E.MRP,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent, E.Scm1,E.Scm2,E.Scmper," +
                 "left(Convert(nvarchar,(E.vdt),103),2) as Invday,right(left(Convert(nvarchar,(E.vdt),103),5),2) as InvMonth, right(Convert(nvarchar,(E.vdt),103),4) as Invyear,'1' as Expday," +
                 "left(E.Expiry,2) as ExpMonth,right(E.Expiry,2) as Expyear,(select convert(decimal(18,2),round(sum(netamt+taxamt),0)) from " + mTableName + ") as TotInvAmt,i.hsncode,case when i.cgst is null then 0 else i.cgst end as cgst," +
                 "case when i.sgst is null then 0 else i.sgst end as sgst ,case when i.igst is null then 0 else i.igst end as igst,case when i.gstcess is null then 0 else i.gstcess end as GstCess,GSTvno,E.SgstAmt,E.CgstAmt,E.IgstAmt,e.GstCessAmt," +
-                "case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) " +
+                "case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt,i.CompUPC,i.compcode,E.scmperamt,E.disamt from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) " +
                 "inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
 
                 SqlDataReader lrssql = sqf.ExecuteDataReader(mStrsql);
@@ -90,7 +90,7 @@ namespace EInvoice
                             datastring = datastring + ",0";
                             datastring = datastring + "," + lrssql["NetAmt"].ToString();
                             datastring = datastring + "," + lrssql["BarCode"].ToString();
-                            datastring = datastring + "," + lrssql["ItName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["ItName"]);
                             datastring = datastring + "," + lrssql["pack"].ToString();
                             datastring = datastring + "," + lrssql["Batch1"].ToString();
                             datastring = datastring + "," + lrssql["qty"].ToString();
@@ -104,7 +104,7 @@ namespace EInvoice
                             // MrpIncl is always written as False.
                             datastring = datastring + ",False";
                             datastring = datastring + "," + lrssql["CompCode"].ToString();
-                            datastring = datastring + "," + lrssql["CompName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["CompName"]);
                             datastring = datastring + ",";
                             datastring = datastring + ",";
                             datastring = datastring + ",";
@@ -147,7 +147,7 @@ namespace EInvoice
                 int line = frame.GetFileLineNumber();
                 // The log file name is built from the current time with colons swapped for dots,
                 // because Windows file names cannot contain colons.
-                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
         }
 
@@ -170,7 +170,7 @@ namespace EInvoice
                 // out of the file. lAmt is spliced in as a SQL literal and repeated on every row
                 // as InvNetAmt.
                 mStrsql = "select E.GSTVno as billno,Convert(nvarchar,(E.vdt),103) as billdate,E.srlno as [srno],i.BarCode,i.Name as ItName," + lPicPack + " as pack,c.Shortname as manf ,c.name as companyname," +
-                "E.Batch as batchno,case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue," +
+                "E.Batch as batchno,case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expdt ,E.Trate as Rate,E.Ntrate as Ntrate,E.MRP,convert(decimal(18,2),((E.Qty / i.unit) * E.Trate)) as itemvalue," +
                 "convert(decimal(18,2),(E.Qty / i.unit)) as qnty,convert(decimal(18,2),(E.Fqty/ i.unit)) as fqty,(isnull(E.hsamt,0.00) + isnull(E.ScmPerAmt,0.00)) as [ScmPerAmt],E.Dis as cd,E.Disamt as disc ,0 as cnno,0 as cnamount,0 as [add]," + lAmt + " as InvNetAmt,'' as [upc] ," +
                 "Convert(nvarchar,(E.vdt),103) as duedate,E.Trate as ptr,convert(decimal(18,2),isnull(E.SGST,0.00)) as [SGST],convert(decimal(18,2),isnull(E.SGSTAmt,0.00)) as [SGSTAmt] ,convert(decimal(18,2),isnull(E.CGST,0.00)) as [CGST],convert(decimal(18,2),isnull(E.CGSTAmt,0.00)) as [CGSTAmt]," +
                 "convert(decimal(18,2),isnull(E.IGST,0.00)) as [IGST] ,convert(decimal(18,2),isnull(E.IGSTAmt,0.00)) as [IGSTAmt],convert(decimal(18,2),isnull(E.GSTCess,0.00)) as CESSPer,convert(decimal(18,2),isnull(E.GSTCessAmt,0.00)) as CESSAmt ,isnull(E.HSNCode,'') as [HSNCode] ,'"+lObj.gGSTNo+"' as gstin" +
@@ -192,10 +192,10 @@ namespace EInvoice
                             datastring = datastring + "," + lrssql["billdate"].ToString();
                             datastring = datastring + "," + lrssql["srno"].ToString();
                             datastring = datastring + "," + lrssql["BarCode"].ToString();
-                            datastring = datastring + "," + lrssql["ItName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["ItName"]);
                             datastring = datastring + "," + lrssql["pack"].ToString();
-                            datastring = datastring + "," + lrssql["manf"].ToString();
-                            datastring = datastring + "," + lrssql["companyname"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["manf"]);
+                            datastring = datastring + "," + CsvField(lrssql["companyname"]);
                             datastring = datastring + "," + lrssql["batchno"].ToString();
                             datastring = datastring + "," + lrssql["Expdt"].ToString();
                             // In GALAXY format the rate column carries Ntrate; in every other
@@ -253,7 +253,7 @@ namespace EInvoice
                 System.Diagnostics.StackTrace trace = new System.Diagnostics.StackTrace(Ex, true);
                 System.Diagnostics.StackFrame frame = trace.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
         }
 
@@ -269,7 +269,7 @@ namespace EInvoice
             {
                 // An empty barcode falls back to the item code, so the Code column is never blank
                 // when the item has a code.
-                mStrsql = "select E.vno as vno,Convert(nvarchar,(E.vdt),105) as vdt,c.Name as CompName,E.Itemc,case when i.BarCode='' then i.code else i.barcode end as BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1, case when E.Expiry<>'' or E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expiry,E.scmper as PDis," +
+                mStrsql = "select E.vno as vno,Convert(nvarchar,(E.vdt),105) as vdt,c.Name as CompName,E.Itemc,case when i.BarCode='' then i.code else i.barcode end as BarCode,i.Name as ItName," + lPicPack + " as pack,E.Batch1, case when E.Expiry<>'' and E.expiry is not null then '01-'+LEFT(E.expiry,2) + '-20'+RIGHT(E.Expiry,2) else '' End as Expiry,E.scmper as PDis," +
                 "0 as fDisp,E.dis as BDis,0 as Cst,0 as dnid,'False' as VATonMRP,'False' as VATonFREE,  convert(decimal(18,2),E.Qty/i.unit) as qty,convert(decimal(18,2),E.Fqty/i.unit) as fqty,E.HalfP,E.FTRate,E.Trate,E.MRP,E.Dis,E.Excise,E.Tax,E.AdnlVat,E.NetAmt,E.LocalCent, (E.igst+E.cgst+E.sgst) as igst,GSTvno,E.psrlno as Batchid," + lTCSAmt + " as TCSAmt," + lTCSPer + " as TCSPer from (" + mTableName + " E inner join Item i on E.Itemc = i.Code) " +
                 "inner join Company c on i.CompCode = c.Code where E.qty+E.fqty > 0 Order By E.Srlno";
                 
@@ -278,16 +278,16 @@ namespace EInvoice
                 {
                     using (StreamWriter writer = new StreamWriter(lfilename))
                     {
-                        // The header lists 20 columns, and each row appends 21 values, with fDisp
-                        // placed between PDis and BDis.
-                        datastring = "Code,Name,Company,BillNo,BillDt,PTR,Batch,ExDt,MRP,CST,st,Qty,Free,Pack,PDis,BDis,dnid,VATonMRP,VATonFREE,Batchid";
+                        // The header lists the 21 values each row appends, with fDisp placed
+                        // between PDis and BDis.
+                        datastring = "Code,Name,Company,BillNo,BillDt,PTR,Batch,ExDt,MRP,CST,st,Qty,Free,Pack,PDis,fDisp,BDis,dnid,VATonMRP,VATonFREE,Batchid";
                         writer.WriteLine(datastring);
 
                         while (lrssql.Read() == true)
                         {
                             datastring = lrssql["BarCode"].ToString();
-                            datastring = datastring + "," + lrssql["ItName"].ToString();
-                            datastring = datastring + "," + lrssql["CompName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["ItName"]);
+                            datastring = datastring + "," + CsvField(lrssql["CompName"]);
                             datastring = datastring + "," + lrssql["vno"].ToString();
                             datastring = datastring + "," + lrssql["vdt"].ToString();
                             datastring = datastring + "," + lrssql["Trate"].ToString();
@@ -320,7 +320,7 @@ namespace EInvoice
                 System.Diagnostics.StackTrace trace = new System.Diagnostics.StackTrace(Ex, true);
                 System.Diagnostics.StackFrame frame = trace.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
         }
 
@@ -360,10 +360,10 @@ namespace EInvoice
                             datastring = lCustName;
                             datastring = datastring + "," + lrssql["GSTvno"].ToString();
                             datastring = datastring + "," + lrssql["vdt"].ToString();
-                            datastring = datastring + "," + lrssql["CompName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["CompName"]);
                             datastring = datastring + "," + lrssql["Itemc"].ToString();
                             datastring = datastring + "," + lrssql["BarCode"].ToString();
-                            datastring = datastring + "," + lrssql["ItName"].ToString();
+                            datastring = datastring + "," + CsvField(lrssql["ItName"]);
                             datastring = datastring + "," + lrssql["pack"].ToString();
                             datastring = datastring + "," + lrssql["Batch1"].ToString();
                             datastring = datastring + "," + lrssql["Expiry"].ToString();
@@ -417,7 +417,7 @@ namespace EInvoice
                 System.Diagnostics.StackFrame frame = trace.GetFrame(0);
                 int line = frame.GetFileLineNumber();
                 // Unlike the other writers, this one appends the full SQL text to the log entry.
-                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString() + mStrsql, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(Ex.Message + " ErrorLine " + line.ToString() + mStrsql, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
         }
 
