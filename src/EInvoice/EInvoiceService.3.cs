@@ -101,7 +101,7 @@ namespace EInvoice
                             dr = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where GStvno = '" + SqlSafe(mstinvoiceno) + "' and Amt <> " + mstinvoiceval + "");
                             if (dr.HasRows)
                             {
-                                dr.Read();
+                                dr.Read(); dr.Close();
 
                                 sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + SqlSafe(mstinvoiceno) + "') and Sysip='" + SqlSafe(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
 
@@ -185,8 +185,9 @@ namespace EInvoice
                                             // Buyer, ship and seller details go through the same
                                             // bracket stripping, so each query is expected to
                                             // return exactly one row. Zero rows leaves an empty
-                                            // string and the assembled JSON becomes invalid; two
-                                            // rows leave two objects separated by a comma.
+                                            // string: ShipDtls is then left out, while an empty
+                                            // buyer or seller makes the JSON invalid; two rows
+                                            // leave two objects separated by a comma.
                                             mSBuyerDtls = mSBuyerDtls.Replace("[", "");
                                             mSBuyerDtls = mSBuyerDtls.Replace("]", "");
                                             dttblship = sqf.ExecuteDataTable(@"select convert(varchar,a.Altercode) as Addr2,isnull(a.contactperson2,'')+a.name as LglNm,  left(a.statecode,2)  as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,  isnull(ae.city,'') as Loc,convert(varchar,isnull(ae.pin,'')) as Pin,substring(a.statecode,4,20) as State,  convert(varchar,left(a.statecode,2)) as Stcd from Acm a with(nolock)  left join AcmExtra ae with(nolock) on a.code=ae.code   where a.code ='" + SqlSafe(mDBuyerCode) + "' and a.slcd='CL'");
@@ -196,7 +197,7 @@ namespace EInvoice
                                             // The trailing comma is part of the fragment, so
                                             // mSHDocDtls must be empty or end with a comma for the
                                             // document built below to stay valid JSON.
-                                            mSHDocDtls = @"""ShipDtls"":" + mDShipDtls + @",";
+                                            mSHDocDtls = mDShipDtls == "" ? "" : @"""ShipDtls"":" + mDShipDtls + @",";
                                         }
                                         else if (mSBillToCode != "0")
                                         {
@@ -217,7 +218,7 @@ namespace EInvoice
                                             mDShipDtls = JsonConvert.SerializeObject(dttblship);
                                             mDShipDtls = mDShipDtls.Replace("[", "");
                                             mDShipDtls = mDShipDtls.Replace("]", "");
-                                            mSHDocDtls = @"""ShipDtls"":" + mDShipDtls + @",";
+                                            mSHDocDtls = mDShipDtls == "" ? "" : @"""ShipDtls"":" + mDShipDtls + @",";
                                         }
                                         else if (mSTrfac != "" && mSTrfac != "*")
                                         {
@@ -277,9 +278,6 @@ namespace EInvoice
 
 
                                     }
-                                    // mJuDoctoCreate is not cleared on the error path below, so a
-                                    // document left over from an earlier invoice can be posted
-                                    // again on a later pass.
                                     if (mJuDoctoCreate != "")
                                     {
                                         // The provider expects a wrapper object holding an
@@ -289,8 +287,8 @@ namespace EInvoice
                                         // Request and response are logged to files whose names are
                                         // built from the current time with ":" replaced by ".",
                                         // because a colon is not allowed in Windows file names.
-                                        lib.WriteErroLog(mJuDoctoCreate, "E-Invoice_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
-                                        lib.WriteErroLog(mStrResponse, "E-Invoice_Gov_Response_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
+                                        lib.WriteErroLog(mJuDoctoCreate, "E-Invoice_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
+                                        lib.WriteErroLog(mStrResponse, "E-Invoice_Gov_Response_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
                                         // On an error status the invoice is logged in
                                         // EInvoiceError with the numeric status code and no
                                         // acknowledgement is stored.
@@ -298,6 +296,7 @@ namespace EInvoice
                                         {
                                             lib.WriteErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
                                             sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + SqlSafe(mstinvoiceno) + "') and Sysip='" + SqlSafe(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            mJuDoctoCreate = string.Empty;
                                         }
                                         else
                                         {
@@ -476,17 +475,18 @@ namespace EInvoice
                 var st = new StackTrace(err, true);
                 var frame = st.GetFrame(0);
                 var line = frame.GetFileLineNumber();
-                lib.WriteErroLog(err.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
+                lib.WriteErroLog(err.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
-            catch (IOException)
+            catch (IOException ioex)
             {
+                lib.WriteErroLog(ioex);
             }
             catch (Exception ex)
             {
                 var st = new StackTrace(ex, true);
                 var frame = st.GetFrame(0);
                 var line = frame.GetFileLineNumber();
-                lib.WriteErroLog(ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
+                lib.WriteErroLog(ex.Message + " ErrorLine " + line.ToString(), "EINVOICE_Errlog_" + System.Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {

@@ -85,7 +85,7 @@ namespace EInvoice
 
                             if (drCheck.HasRows)
                             {
-                                drCheck.Read();
+                                drCheck.Read(); drCheck.Close();
                                 sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                 //Mismatch
                                 sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "'");
@@ -98,7 +98,7 @@ namespace EInvoice
 
                                 if (drCheck.HasRows)
                                 {
-                                    drCheck.Read();
+                                    drCheck.Read(); drCheck.Close();
                                     sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                     sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "'");
                                 }
@@ -284,7 +284,7 @@ namespace EInvoice
                                             mJsonInvoice = string.Empty;
 
                                             json = JObject.Parse(mStrResponse);
-                                            if (json.GetValue("response_data").HasValues)
+                                            if (json.GetValue("response_data") != null && json.GetValue("response_data").HasValues)
                                             {
                                                 mItemArr = json.GetValue("response_data") as JArray;
                                             }
@@ -322,14 +322,14 @@ namespace EInvoice
 
                                                         try
                                                         {
-                                                            if (!Directory.Exists(lObj.gQRPath + mFilePath))
+                                                            if (!Directory.Exists(lObj.gQRPath))
                                                             {
-                                                                Directory.CreateDirectory(lObj.gQRPath + mFilePath);
+                                                                Directory.CreateDirectory(lObj.gQRPath);
                                                             }
                                                             else
                                                             {
-                                                                DirectoryInfo di = new DirectoryInfo(lObj.gQRPath + mFilePath);
-                                                                foreach (FileInfo file in di.GetFiles())
+                                                                DirectoryInfo di = new DirectoryInfo(lObj.gQRPath);
+                                                                foreach (FileInfo file in di.GetFiles(mFilePath))
                                                                 {
                                                                     file.Delete();
                                                                 }
@@ -345,8 +345,7 @@ namespace EInvoice
                                                         {
                                                             WebClient client = new WebClient();
                                                             string ss = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + SignedQRCode + "&choe=UTF-8";
-                                                            var name = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-                                                            var downloadLocation = name + "\\"+ mFilePath;
+                                                            var downloadLocation = lObj.gQRPath + mFilePath;
 
                                                             client.DownloadFile(ss, downloadLocation);
                                                             Console.ReadLine();
@@ -355,7 +354,7 @@ namespace EInvoice
                                                         }
                                                         catch (Exception ex)
                                                         {
-
+                                                            lib.WriteErroLog(ex);
                                                         }
 
                                                     }
@@ -376,7 +375,7 @@ namespace EInvoice
                                                         {
 
                                                          
-                                                            mInfCD = obj.GetValue("ErrorMessage").ToString();
+                                                            mInfCD += obj.GetValue("ErrorMessage").ToString();
                                                             mInfCD += ",";
                                                         
                                                         }
@@ -460,12 +459,12 @@ namespace EInvoice
                 StackFrame frame = st.GetFrame(0);
                 int CurrentLine = frame.GetFileLineNumber();
 
-                lib.CreateErroLog(sEx.Message + " ErrorLine " + CurrentLine, "EINVOICEGSTCAFFE_Errlog_" + Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(sEx.Message + " ErrorLine " + CurrentLine, "EINVOICEGSTCAFFE_Errlog_" + Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
 
             }
             catch (IOException ioex)
             {
-
+                lib.WriteErroLog(ioex);
             }
             catch (Exception E)
             {
@@ -474,7 +473,7 @@ namespace EInvoice
                 StackFrame frame = st.GetFrame(0);
                 int CurrentLine = frame.GetFileLineNumber();
 
-                lib.CreateErroLog(E.Message + " ErrorLine " + CurrentLine, "EINVOICEGSTCAFFE_Errlog_" + Convert.ToString(System.DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(E.Message + " ErrorLine " + CurrentLine, "EINVOICEGSTCAFFE_Errlog_" + Convert.ToString(System.DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {

@@ -277,6 +277,7 @@ namespace EInvoice
                                     {
                                         lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
                                         sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlText(mvSlcd) + "') and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                        mvInvList = string.Empty;
                                     }
                                     else
                                     {
@@ -330,14 +331,14 @@ namespace EInvoice
                                                         try
                                                         {
 
-                                                            if (!Directory.Exists(lObj.gQRPath + mvfilename))
+                                                            if (!Directory.Exists(lObj.gQRPath))
                                                             {
-                                                                Directory.CreateDirectory(lObj.gQRPath + mvfilename);
+                                                                Directory.CreateDirectory(lObj.gQRPath);
                                                             }
                                                             else
                                                             {
-                                                                DirectoryInfo di = new DirectoryInfo(lObj.gQRPath + mvfilename);
-                                                                foreach (FileInfo file in di.GetFiles())
+                                                                DirectoryInfo di = new DirectoryInfo(lObj.gQRPath);
+                                                                foreach (FileInfo file in di.GetFiles(mvfilename))
                                                                 {
                                                                     file.Delete();
                                                                 }
@@ -350,8 +351,7 @@ namespace EInvoice
                                                         {
                                                             WebClient wc3 = new WebClient();
                                                             string urlpath2 = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mvSignedQRCode + "&choe=UTF-8";
-                                                            string docPath2 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-                                                            string filepath2 = docPath2 + "\\" + mvfilename;
+                                                            string filepath2 = lObj.gQRPath + mvfilename;
                                                             wc3.DownloadFile(urlpath2, filepath2);
                                                             Console.ReadLine();
                                                             // OPENROWSET BULK reads the file on the SQL Server
@@ -359,8 +359,8 @@ namespace EInvoice
                                                             // server, not only by this service.
                                                             sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + SqlText(filepath2) + "', SINGLE_BLOB) AS x) where GStvno = '" + SqlText(mvgStvno) + "'");
                                                         }
-                                                        catch
-                                                        { }
+                                                        catch (Exception ex)
+                                                        { lib.WriteErroLog(ex); }
                                                     }
 
                                                     mvfilename = "";
@@ -416,16 +416,16 @@ namespace EInvoice
                 StackTrace st1 = new StackTrace(e, true);
                 StackFrame frame1 = st1.GetFrame(0);
                 int iLine1 = frame1.GetFileLineNumber();
-                lib.CreateErroLog(e.Message + " ErrorLine " + iLine1.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(e.Message + " ErrorLine " + iLine1.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
-            catch (IOException)
-            { }
+            catch (IOException ioex)
+            { lib.WriteErroLog(ioex); }
             catch (Exception e)
             {
                 StackTrace st1 = new StackTrace(e, true);
                 StackFrame frame1 = st1.GetFrame(0);
                 int iLine1 = frame1.GetFileLineNumber();
-                lib.CreateErroLog(e.Message + " ErrorLine " + iLine1.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(e.Message + " ErrorLine " + iLine1.ToString(), "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {

@@ -141,7 +141,7 @@ namespace EInvoice
                                     // account and ShipDtls from the sacno account. With neither,
                                     // the buyer comes from the temp buyer table and no ShipDtls is
                                     // sent. A transfer account of "*" counts as none.
-                                    if (mBillCode != "0" && mshipto != "")
+                                    if (mBillCode != "0" && mshipto != "" && mshipto != "*")
                                     {
                                         dt5 = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin,Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) where code ='" + SqlLiteral(mBillCode) + "'");
                                         mBillTo = JsonConvert.SerializeObject(dt5);
@@ -173,7 +173,7 @@ namespace EInvoice
                                         DataTable dt3;
                                         if (lObj.gTradename == "CYNOREX")
                                         {
-                                            dt3 = sqf.ExecuteDataTable("select Addr2,'"+SqlLiteral(mPersonName)+"'+LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mUsr) + "'");
+                                            dt3 = sqf.ExecuteDataTable("select Addr2,'"+SqlLiteral(mPersonName)+"'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mUsr) + "'");
 
                                         }
                                         else
@@ -284,6 +284,7 @@ namespace EInvoice
                                 {
                                     lib.CreateErroLog(mStrResponse, "EINVOICEStockTransfer" + lObj.mStatusCode + ".txt");
                                     sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlLiteral(mVryPosTax) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                    mUploadJson = string.Empty;
                                 }
                                 else
                                 {
@@ -399,18 +400,18 @@ namespace EInvoice
                 StackTrace sTrace = new StackTrace(ex, true);
                 StackFrame sFrame = sTrace.GetFrame(0);
                 int LineNumber = sFrame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + LineNumber, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + LineNumber, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             catch (IOException e)
             {
-
+                lib.WriteErroLog(e);
             }
             catch (Exception ex)
             {
                 StackTrace sTrace = new StackTrace(ex, true);
                 StackFrame sFrame = sTrace.GetFrame(0);
                 int LineNumber = sFrame.GetFileLineNumber();
-                lib.CreateErroLog(ex.Message + " ErrorLine " + LineNumber, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".") + ".txt");
+                lib.CreateErroLog(ex.Message + " ErrorLine " + LineNumber, "EINVOICE_Errlog_" + Convert.ToString(DateTime.Now).Replace(":", ".").Replace("/", "-") + ".txt");
             }
             finally
             {
@@ -490,10 +491,9 @@ namespace EInvoice
                 dr31.Read();
                 // Sets mapby='Y' on the first matching E-invoice provider row. The
                 // tpname='EINVOICE' query further down requires Mapby='Y', so this must run first.
-                // The reader is closed only when it had rows.
                 sqf.ExecuteQuery("update tpsettings set mapby='Y' where tpname='" + SqlLiteral(dr31["TPName"].ToString()) + "'");
-                dr31.Close();
             }
+            dr31.Close();
 
             SqlDataReader dr32 = sqf.ExecuteDataReader("select UserID,Pword,Interval,Token,group_org,websync from tpsettings where tpname='CLEARTAX'");
 
