@@ -82,7 +82,8 @@ namespace EInvoice
                     dr.Close();
                 }
 
-                string Finyear = "21-22";
+                DateTime lFyDate = Convert.ToDateTime(lVdt).AddMonths(-3);
+                string Finyear = lFyDate.ToString("yy") + "-" + lFyDate.AddYears(1).ToString("yy");
                 sqf.ExecuteQuery("select srl from BillTrackMst with(nolock) where name= '" + lObj.gType + "'");
                 dr = sqf.ExecuteDataReader("select * from defaults with (nolock) where upper(formname) = 'FRMSALES' and upper(taxt) = 'MULTIRATE'");
                 if (dr.HasRows)
@@ -506,7 +507,6 @@ namespace EInvoice
                         {
                             Multirate = "N";
 
-                            itemc = Convert.ToInt32(dr2["itemc"]);
                             if (boolPrintMr)
                             {
                                 total1trate = "TRate";
@@ -552,7 +552,7 @@ namespace EInvoice
                                 }
                                 else
                                 {
-                                    while (dr1.HasRows)
+                                    while (dr1.Read())
                                     {
                                         totTrate++;
                                         if (totTrate > 1)
@@ -574,6 +574,7 @@ namespace EInvoice
                                 }
 
                             }
+                            dr1.Close();
 
                             if (boolPrintMr2)
                             {
@@ -582,6 +583,7 @@ namespace EInvoice
                                 {
                                     Multirate = "Y";
                                 }
+                                dr1.Close();
                             }
                             if (MultiBatch == "Y")
                                 MultiBatch = "#";
@@ -600,7 +602,7 @@ namespace EInvoice
                                 else
                                     Strsql = "select srlno,isnull(psrlno,0)as psrlno,Refvno from salepurchase2 with (nolock) where vtype = '" + lVtype + "' and vdt = '" + lVdt + "' and vno = " + lVno + " and itemc = " + dr2["itemc"] + " and (" + Batch + " = '" + SqlText(dr2["batch"]) + "' or " + Batch + " is null) and ftrate = " + dr2["ftRate"] + " and dis = " + dr2["itdis"] + " and expiry = '" + SqlText(dr2["expiry"]) + "' and refvno = " + dr2["refvno"];
 
-                                if (lVtype == "SR" && lVdt != lPDt)
+                                if (lVtype == "SR" && lPDt != "" && lVdt != lPDt)
                                     Strsql = Strsql.Replace(lVdt, lPDt);
 
                                 System.Data.SqlClient.SqlDataReader srlReader = sqf.ExecuteDataReader(Strsql);
@@ -614,7 +616,7 @@ namespace EInvoice
                                         fifoReader = sqf.ExecuteDataReader("select wsrate,'' as MfgDt,'' as BatchRef,inclusive as Inc,'' as batch from item with (nolock) where code = " + dr2["itemc"] + "");
                                     if (mRetReplSlcd != "C")
                                     {
-                                        if (dr2["itemc"] != "-1")
+                                        if (dr2["itemc"].ToString() != "-1")
                                         {
                                             fifoReader.Read();
                                             if (fifoReader["BatchRef"].ToString() == "SR" && stringTxt.Right(dr2["batch"].ToString(), 1) == ".")
@@ -642,6 +644,7 @@ namespace EInvoice
 
 
                             mrp = AcnoTrate;
+                            itemc = Convert.ToInt32(dr2["itemc"]);
 
 
                         }
@@ -704,9 +707,9 @@ namespace EInvoice
                                 if (lPrintType > 1)
                                 {
                                     BillTypes += ",";
-                                    BillTypes = BillTypes + billReader["vtype"] + "/" + billReader["vno"] + " (Bal.Rs." + billReader["osamt"] + ")";
-                                    lPrintType++;
                                 }
+                                BillTypes = BillTypes + billReader["vtype"] + "/" + billReader["vno"] + " (Bal.Rs." + billReader["osamt"] + ")";
+                                lPrintType++;
                             }
                         }
                         billReader.Close();

@@ -206,6 +206,8 @@ namespace EInvoice
 
                 foreach (string lTableName1 in new string[] { "TempInvPrintMail", "Salepurchase2", "Item", "Rack" })
                 {
+                    // Outside multitables, TempInvPrint already holds the line items from the query above.
+                    if (lTableName1 == "TempInvPrintMail" && lObj.gReportFormat != "multitables") continue;
                     lTableName = lTableName1 + ".*";
                     if (lTableName1 == "Item")
                         lTableName = "distinct Item.code,Item.Barcode, Item.Compname, Item.Pic, Item.Location";
@@ -316,10 +318,8 @@ namespace EInvoice
 
                 Strsql = "select * from zzTmpUploadEINVOICEService with(nolock) where Sysip='" + lObj.gMachineName + "' and code = '" + System.Convert.ToString(lCust) + "' and vno not in (" + mVnoStr + ")";
                 SqlDataReader dr1 = sqf.ExecuteDataReader(Strsql);
-                if (dr1.HasRows)
-                {
-                    CR.Close();
-                }
+                dr1.Close();
+                CR.Close();
             }
 
             catch (Exception ex)
@@ -348,9 +348,9 @@ namespace EInvoice
                         var toMails = custemail.Split(';');
                         foreach (var toMail in toMails)
                         {
+                            if (string.IsNullOrWhiteSpace(toMail)) continue;
                             if (lObj.gSMTP.ToUpper() == "SMTP.GMAIL.COM")
                             {
-                                if (string.IsNullOrWhiteSpace(toMail)) continue;
                                 using (MailMessage mail = new MailMessage(lObj.gEmailID, toMail))
                                 {
                                     mail.Subject = "Invoice No.[" + string.Join(",", FileForSyncing.Where(c => c.cust_code == custcode).Select(c => c.vno)) + "]" + lObj.gCompName + " ";

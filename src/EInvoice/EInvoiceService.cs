@@ -229,7 +229,7 @@ namespace EInvoice
                         "[taxamt] [decimal](18, 2) NULL,[IdResult] [nvarchar](1) NULL," +
                         "[processgstin] [varchar](1)  NULL,[branchcode] [varchar](10) NULL,[Rem2] [nvarchar](255)  NULL," +
                         "  [Rem1] [nvarchar](255) NULL,[Rem1dt] [smalldatetime] NULL,[HsnCode] [nvarchar](10) NULL," +
-                        "[cgstper] [decimal](18, 2) NOT NULL,[sgstper] [decimal](18, 2) NOT NULL,	[igstper] [decimal](18, 2) NOT NULL,  [gston] [decimal](18, 2) NOT NULL,[cgstamt] [decimal](18, 2) NOT NULL,[sgstamt] [decimal](18, 2) NOT NULL,[igstamt] [decimal](18, 2) NOT NULL,[gstcessper] [decimal](18, 2) NOT NULL,[gstcessamt] [decimal](18, 2) NOT NULL,  [TotQty] [decimal](18, 3) NOT NULL,[Vno1] [int] NOT NULL,[appdt] [smalldatetime] NULL,[mRefVdt] [smalldatetime] NULL,[mRefvtype] [nvarchar](2) NULL,[mRefvno] [int] NULL, [GSTVnoParty] [nvarchar](50) NULL,  [GSTVnoPartyDT] [smalldatetime] NULL,[TransId] [int]  NULL,[UploadMsg] [nvarchar](max) NULL,[Localcent] [nvarchar](1) NULL,[GSTSale] [decimal](18, 3) NOT NULL,  [cgsttax] [decimal](18, 3) NOT NULL,[SGSTTax] [decimal](18, 3) NOT NULL,[igsttax] [decimal](18, 3) NOT NULL,[Pin] [int] NOT NULL,[City] [nvarchar](50)   NULL,  [BillToCode] [int] NOT NULL,[ShipToState] [nvarchar](50)   NULL,[Ackno] [nvarchar](30)   NULL,[PrdDesc] [nvarchar](250) NULL,[Trfac] [nvarchar](10)   NULL,  [contactperson2] [nvarchar](30)   NULL,[sacno] [int] NULL,[EwbNo] [nvarchar](20)   NULL,[QrImage] [varbinary](30) NULL,[Sysip] [varchar](255)   NULL,  [Irn] [nvarchar](255)   NULL, [AckDt] [smalldatetime]   NULL,[SignedInvoice] [nvarchar](max)   NULL,[SignedQRCode] [nvarchar](max) NULL,RefGstVno nvarchar(20),RefGstVdt smalldatetime,Users nvarchar(255),invexport nvarchar(1),FrBr nvarchar(1))");
+                        "[cgstper] [decimal](18, 2) NOT NULL,[sgstper] [decimal](18, 2) NOT NULL,	[igstper] [decimal](18, 2) NOT NULL,  [gston] [decimal](18, 2) NOT NULL,[cgstamt] [decimal](18, 2) NOT NULL,[sgstamt] [decimal](18, 2) NOT NULL,[igstamt] [decimal](18, 2) NOT NULL,[gstcessper] [decimal](18, 2) NOT NULL,[gstcessamt] [decimal](18, 2) NOT NULL,  [TotQty] [decimal](18, 3) NOT NULL,[Vno1] [int] NOT NULL,[appdt] [smalldatetime] NULL,[mRefVdt] [smalldatetime] NULL,[mRefvtype] [nvarchar](2) NULL,[mRefvno] [int] NULL, [GSTVnoParty] [nvarchar](50) NULL,  [GSTVnoPartyDT] [smalldatetime] NULL,[TransId] [int]  NULL,[UploadMsg] [nvarchar](max) NULL,[Localcent] [nvarchar](1) NULL,[GSTSale] [decimal](18, 3) NOT NULL,  [cgsttax] [decimal](18, 3) NOT NULL,[SGSTTax] [decimal](18, 3) NOT NULL,[igsttax] [decimal](18, 3) NOT NULL,[Pin] [int] NOT NULL,[City] [nvarchar](50)   NULL,  [BillToCode] [int] NOT NULL,[ShipToState] [nvarchar](50)   NULL,[Ackno] [nvarchar](30)   NULL,[PrdDesc] [nvarchar](250) NULL,[Trfac] [nvarchar](10)   NULL,  [contactperson2] [nvarchar](30)   NULL,[sacno] [int] NULL,[EwbNo] [nvarchar](20)   NULL,[QrImage] [varbinary](max) NULL,[Sysip] [varchar](255)   NULL,  [Irn] [nvarchar](255)   NULL, [AckDt] [smalldatetime]   NULL,[SignedInvoice] [nvarchar](max)   NULL,[SignedQRCode] [nvarchar](max) NULL,RefGstVno nvarchar(20),RefGstVdt smalldatetime,Users nvarchar(255),invexport nvarchar(1),FrBr nvarchar(1))");
                 }
                 catch { }
 
@@ -295,8 +295,8 @@ namespace EInvoice
                 {
 
 
-                    // Each provider call is wrapped in its own empty catch, so a failed upload
-                    // leaves no log entry here. The run then carries on and closes drFinalRecord.
+                    // Each provider call is wrapped in its own catch, so a failed upload is
+                    // logged and the run carries on and closes drFinalRecord.
                     if (lObj.gEInvoice)
                     {
                         if (lObj.gSuperTaxEInvoice)
@@ -307,7 +307,7 @@ namespace EInvoice
                                 {
                                     UploadDataSuperTax();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                             else if(lObj.gType == "CDNR")
                             {
@@ -315,7 +315,7 @@ namespace EInvoice
                                 {
                                     UploadDataSuperTax();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                         }
                         else if (lObj.gGSTCAFEEInvoice)
@@ -326,7 +326,7 @@ namespace EInvoice
                                 {
                                     UploadDataGSTCAFFE();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                             else if (lObj.gType == "CDNR")
                             {
@@ -334,7 +334,7 @@ namespace EInvoice
                                 {
                                     UploadDataGSTCAFFE();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                             else if (lObj.gType == "TRANSFER")
                             {
@@ -350,7 +350,7 @@ namespace EInvoice
                                 {
                                     UploadData();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                             else if (lObj.gType == "CDNR")
                             {
@@ -358,7 +358,7 @@ namespace EInvoice
                                 {
                                     UploadDataCDN();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                             else if (lObj.gType == "TRANSFER")
                             {
@@ -366,7 +366,7 @@ namespace EInvoice
                                 {
                                     UploadDataTransfer();
                                 }
-                                catch { }
+                                catch (Exception ex) { lib.WriteErroLog(ex); }
                             }
                         }
                         if (lObj.gMail)
@@ -409,6 +409,10 @@ namespace EInvoice
             {
                 lib.WriteErroLog(ex);
             }
+            finally
+            {
+                drFinalRecord?.Close();
+            }
         }
 
         private void FillINVOICE()
@@ -448,10 +452,8 @@ namespace EInvoice
                     // The value is compared as a string.
                     mMailStage = Convert.ToInt32(dr1["MailStage"].ToString());
                     lSynctag = "and S.synctag >= '" + mMailStage.ToString() + "'";
-                    // dr1 is closed only when the row exists. If there is no row, the reader is
-                    // left open.
-                    dr1.Close();
                 }
+                dr1.Close();
 
                 lEinvoiceJoin = "left join";
 
@@ -475,9 +477,9 @@ namespace EInvoice
                     " Select s.vdt,s.vtyp,s.vno,isnull(a.altercode,'') as Altercode,a.Code,  case when ab.name is not null and ab.name <> ''  then  ab.name " +
                     "when  a1.name is not null and a1.name <> '' then a1.name else a.name end PartyName,  a.statecode,isnull(a.Address,'') as Address," + lState + " as state, case when ab.gstno is not null and ab.gstno <> ''  then  ab.gstno " +
                     "when  a1.gstno is not null and a1.gstno <> '' then a1.gstno else a.gstno end  as GSTNo, " +
-                    "  isnull(s.GSTvno,'') as GstVno,S.amt,s.amt01,S.taxamt, '" + QuoteSqlText(lObj.gBranch) + "' as branchcode,   sg.hsncode,isnull(sg.cgstper,0),isnull(sg.sgstper,0),isnull(sg.igstper,0),isnull(sg.gston,0),isnull(sg.cgstamt,0),isnull(sg.sgstamt,0),isnull(sg.igstamt,0),isnull(sg.gstcessper,0),isnull(sg.gstcessamt,0),isnull(sg.TotQty,0),0 as Vno1,ae.appdt,s.mRefVdt,s.mRefvtype,s.mRefvno,s.GSTVnoParty,  s.GSTVnoPartyDT,E.UploadMsg,s.Localcent,0,0,0,0,isnull(ae.Pin,'') as Pin,isnull(ae.City,'') as City,  isnull(a.BillToCode,0) as BillToCode,isnull(a.ShipToState,'') as ShipToState,isnull(E.Ackno,'') as Ackno,'',  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary,E.QrImage) as QrImage,'" + QuoteSqlText(lObj.gMachineName) + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,isnull(s.ouid,'') as Users,a.invexport,s.FrBr  " +
+                    "  isnull(s.GSTvno,'') as GstVno,S.amt,s.amt01,S.taxamt, '" + QuoteSqlText(lObj.gBranch) + "' as branchcode,   sg.hsncode,isnull(sg.cgstper,0),isnull(sg.sgstper,0),isnull(sg.igstper,0),isnull(sg.gston,0),isnull(sg.cgstamt,0),isnull(sg.sgstamt,0),isnull(sg.igstamt,0),isnull(sg.gstcessper,0),isnull(sg.gstcessamt,0),isnull(sg.TotQty,0),0 as Vno1,ae.appdt,s.mRefVdt,s.mRefvtype,s.mRefvno,s.GSTVnoParty,  s.GSTVnoPartyDT,E.UploadMsg,s.Localcent,0,0,0,0,isnull(ae.Pin,'') as Pin,isnull(ae.City,'') as City,  isnull(a.BillToCode,0) as BillToCode,isnull(a.ShipToState,'') as ShipToState,isnull(E.Ackno,'') as Ackno,'',  case when a.trfac is null then '' when left(a.trfac ,1) = '#' then '' else a.trfac end as Trfac,isnull(a.contactperson2,'') as contactperson2,s.acno as sacno,isnull(E.EwbNo,'') as EwbNo,convert(varbinary(max),E.QrImage) as QrImage,'" + QuoteSqlText(lObj.gMachineName) + "' as Sysip,  isnull(E.Irn,'') as Irn,isnull(E.AckDt,'1900-01-01') as AckDt,isnull(E.SignedInvoice,'') as SignedInvoice,isnull(E.SignedQRCode,'') as SignedQRCode,isnull(s.ouid,'') as Users,a.invexport,s.FrBr  " +
                     " from Salepurchase1 s with(nolock) left join Sp1Gst sg with(nolock) on S.vdt=sg.vdt  and S.vtyp=sg.vtype and S.vno=sg.vno " +
-                    " inner join acm a with(nolock) on s.acno=a.code left join acm a1 with(nolock)  on s.TrfAc =convert(varchar,a1.code)  left join acmbillto ab with(nolock)  on a1.BillToCode = ab.code left join acmextra ae with(nolock) on a.code=ae.code and a.slcd=ae.slcd  " + lEinvoiceJoin + " einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno)  where s.vdt >='" + DateTime.Now.AddDays(-18).ToString("dd-MMM-yy") + "'  " + lSynctag + " and  (s.Vtyp like 'S[0-9B]' or s.vtyp like 'Z[1-9]' or (s.vtyp like 'BT' and s.Localcent = 'C'))  and (s.Status <> 'C' or s.Status is null) and  s.vno > 0  and isnull(s.FrBr,'')<>'Y' ";
+                    " inner join acm a with(nolock) on s.acno=a.code left join acm a1 with(nolock)  on s.TrfAc =convert(varchar,a1.code)  left join acmbillto ab with(nolock)  on a1.BillToCode = ab.code left join acmextra ae with(nolock) on a.code=ae.code and a.slcd=ae.slcd  " + lEinvoiceJoin + " einvoice E With(nolock) on (S.Vdt = E.Vdt and S.vtyp = E.Vtype and S.Vno = E.Vno)  where s.vdt >='" + DateTime.Now.AddDays(-18).ToString("dd-MMM-yy", System.Globalization.CultureInfo.InvariantCulture) + "'  " + lSynctag + " and  (s.Vtyp like 'S[0-9B]' or s.vtyp like 'Z[1-9]' or (s.vtyp like 'BT' and s.Localcent = 'C'))  and (s.Status <> 'C' or s.Status is null) and  s.vno > 0  and isnull(s.FrBr,'')<>'Y' ";
 
                 sqf.ExecuteQuery(Strsql);
 
