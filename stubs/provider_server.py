@@ -139,7 +139,7 @@ def gstcafe(headers, body):
                      body.get('DocumentType'), body.get('DocumentNumber'), body.get('DocumentDate'), body.get('ItemDetails'),
                      'TotItemVal', (body.get('ValueDetails') or {}).get('TotalInvoiceValue'))
     except Refused as e:
-        out = {'status_cd': '0', 'response_data': None, 'Error': [{'ErrorCode': e.code, 'ErrorMessage':
+        out = {'status_cd': '0', 'Error': [{'ErrorCode': e.code, 'ErrorMessage':
                ('Error from IRP ' if e.issued else '') + e.message}]}
         if e.issued:
             out['infodtls'] = [{'InfCd': 'DUPIRN', 'Desc': e.issued}]

@@ -86,6 +86,19 @@ namespace EInvoice.Tests
         }
 
         [Fact]
+        public void ConvertNullToString_TurnsTypedColumnsAndNullsIntoStrings()
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Qty", typeof(int));
+            table.Columns.Add("Dt", typeof(DateTime));
+            table.Rows.Add(5, DBNull.Value);
+            var result = table.ConvertNullToString();
+            Assert.Equal(typeof(string), result.Columns["Qty"].DataType);
+            Assert.Equal("5", result.Rows[0]["Qty"]);
+            Assert.Equal("", result.Rows[0]["Dt"]);
+        }
+
+        [Fact]
         public void CompressStringRoundTrips()
         {
             string text = "{\"Irn\":\"abc\",\"Name\":\"Ünïcode ₹\"}";
@@ -146,6 +159,13 @@ namespace EInvoice.Tests
                 Assert.Equal(404, lObj.mStatusCode);
                 Assert.Equal("GET:", mLib.GetRequest(url + "ok"));
                 Assert.Equal(200, lObj.mStatusCode);
+
+                // Nothing listens on port 1: no HTTP response, reported as 503 with the message.
+                Assert.StartsWith(" Message :", mLib.PostRequest("http://127.0.0.1:1/", "x"));
+                Assert.Equal(503, lObj.mStatusCode);
+                mLib.GetRequest(url + "ok");
+                Assert.StartsWith(" Message :", mLib.GetRequest("http://127.0.0.1:1/"));
+                Assert.Equal(503, lObj.mStatusCode);
             }
             finally { listener.Stop(); }
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using EInvoice;
 using Xunit;
 using static EInvoice.Tests.SqlStandIn;
@@ -32,6 +33,7 @@ namespace EInvoice.Tests
             Row("select acno from TempInvPrintMail", "acno", 501),
             Row("as Email from acm with\\(nolock\\) where code=501", "Email", email),
             Row("TempInvPrintMail.Pname", "vno", 42, "Pname", "Buyer Ltd", "Itname", "PARACETAMOL 500", "qty", 10.0, "billamt", 1180.0),
+            Row("SELECT TempInvPrintMail\\.\\* FROM", "vno", 42, "Pname", "Buyer Ltd", "Itname", "PARACETAMOL 500", "qty", 10.0, "billamt", 1180.0),
             Row("as custaltercode", "vdt", "2026-12-10", "vtype", "SB", "vno", 42, "GSTvno", "SB-0042", "custname", "Buyer Ltd", "custaltercode", "B01", "Amount", 1180.0,
                 "Code", 501, "SeriesLock", "", "emailId", Customer, "invexport", "Y", "type", "1", "State", "Mumbai", "TCSAmt", 0.0, "TCSPer", 0.0),
             Row("as PSRLNO", "vno", "42", "vdt", "10/12/2026", "CompName", "Cipla", "Itemc", 7, "BarCode", "890", "ItName", "PARACETAMOL 500", "pack", "10S", "Batch1", "B1",
@@ -65,6 +67,9 @@ namespace EInvoice.Tests
                 Assert.Contains("To: " + Customer, mail);
                 Assert.Contains("E_Invoice42.pdf", mail);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4\n")), mail);
+                string pdf = Encoding.ASCII.GetString(Convert.FromBase64String(Regex.Match(mail, "E_Invoice42.pdf[\\s\\S]*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value));
+                Assert.Single(Regex.Matches(pdf, "PARACETAMOL 500"));
+                Assert.Contains(sql.Log, s => s.Contains("Finyear = '26-27'"));
                 Assert.Contains("CSV42.csv", mail);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("SUPPLIER, BILL NO., DATE")), mail);
                 Assert.Contains(sql.Log, s => s == "update salepurchase1 set FrBr='Y' where vno=42 and vdt='2026-12-10' and vtyp='SB'");
@@ -118,6 +123,21 @@ namespace EInvoice.Tests
                 var lines = File.ReadAllLines(Export(sql, service, "MALU"));
                 Assert.Equal("H,1.0,42,2026-12-10,,,,,,,,,,Mumbai ,,", lines[0]);
                 Assert.Equal("T,010,Acme,U1,7,PARA,10S,Cipla,B1,10327,100,95,120,,,10,0,0,0,0,0,1000,6,60.5,7,70.5,8,80.5,,,3004", lines[1]);
+            }
+        }
+
+        [Fact]
+        public void CsvWriter_ReliableNamesEveryColumnAndQuotesNamesWithCommas()
+        {
+            using (var sql = new SqlStandIn(Invoice()))
+            {
+                var service = Run(sql);
+                sql.Answer(Invoice().Concat(new[] { Row("as fDisp", "vno", 42, "vdt", "10-12-2026", "CompName", "Cipla, Ltd", "BarCode", "890", "ItName", "PARA 500",
+                    "pack", "10S", "Batch1", "B1", "Expiry", "03/27", "PDis", 0, "fDisp", 0, "BDis", 2.0, "Cst", 0, "dnid", 0, "VATonMRP", "False", "VATonFREE", "False",
+                    "qty", 10.0, "fqty", 0.0, "Trate", 95.0, "MRP", 120.0, "igst", 0.0, "Batchid", "B1") }).ToArray());
+                var lines = File.ReadAllLines(Export(sql, service, "RELIABLE"));
+                Assert.Equal(21, lines[0].Split(',').Length);
+                Assert.Equal("890,PARA 500,\"Cipla, Ltd\",42,10-12-2026,95,B1,03/27,120,0,0,10,0,10S,0,0,2,0,False,False,B1", lines[1]);
             }
         }
     }

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using EInvoice;
 using Xunit;
 using static EInvoice.Tests.SqlStandIn;
@@ -62,11 +65,11 @@ namespace EInvoice.Tests
             string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Seller + "2026-27" + typ + DocNo)).Select(b => b.ToString("x2")));
 
         /// <summary>Starts the service and runs one tick, in the given mode, against both stand-ins.</summary>
-        static void Run(SqlStandIn sql, StandIn provider, string type)
+        static void Run(SqlStandIn sql, int port, string type)
         {
             Settings.Reset(sql.Port, type, "EINVOICE");
             Settings.Write("Path.txt", sql.Folder + "/");
-            string root = "http://127.0.0.1:" + provider.Port;
+            string root = "http://127.0.0.1:" + port;
             EInvoiceService.mUrl_EINVOICE = root + "/v2/eInvoice/generate";
             EInvoiceService.mUrl_EINVOICESuperTax = root + "/api/integration/einvoices/v1.01/sales/save";
             EInvoiceService.mUrl_EINVOICEGSTCAFFE = root + "/einvoice/api/v1/generateirn";
@@ -90,8 +93,9 @@ namespace EInvoice.Tests
             using (var sql = new SqlStandIn(Invoice(provider, typ).ToArray()))
             using (var api = Provider())
             {
-                Run(sql, api, type);
+                Run(sql, api.Port, type);
                 Assert.Contains("'" + Irn(typ) + "'", Registered(sql));
+                Assert.Contains(sql.Log, s => s.Contains("into [zzTmpUpEINV") && s.Contains("GSTvno in (@gstvno)"));
                 Assert.Contains("gstin=" + Seller, File.ReadAllText(api.File("provider.log")), StringComparison.OrdinalIgnoreCase);
             }
         }
@@ -102,7 +106,7 @@ namespace EInvoice.Tests
             using (var sql = new SqlStandIn(Invoice("default", buyerGstin: "27AABCB").ToArray()))
             using (var api = Provider())
             {
-                Run(sql, api, "B2B");
+                Run(sql, api.Port, "B2B");
                 Assert.Contains(sql.Log, s => s.StartsWith("insert into EInvoiceError") && s.Contains("'Buyer GSTIN must be 15 characters'"));
                 Assert.DoesNotContain(sql.Log, s => s.StartsWith("insert into einvoice("));
             }
@@ -116,9 +120,42 @@ namespace EInvoice.Tests
             using (var sql = new SqlStandIn(Invoice(provider, token: "").ToArray()))
             using (var api = Provider())
             {
-                Run(sql, api, "B2B");
+                Run(sql, api.Port, "B2B");
                 Assert.Contains(sql.Log, s => s.StartsWith("insert into EInvoiceError") && s.Contains("'401'"));
             }
+        }
+
+        [Theory]
+        [InlineData("default")]
+        [InlineData("supertax")]
+        [InlineData("gstcafe")]
+        public void Upload_NoHttpAnswerEndsInEInvoiceErrorAs503(string provider)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                // Reads the request, then closes the connection without an answer.
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            client.ReceiveTimeout = 500;
+                            try { while (client.GetStream().Read(new byte[65536], 0, 65536) > 0) { } } catch (IOException) { }
+                        }
+                }
+                catch (SocketException) { }
+            });
+            try
+            {
+                using (var sql = new SqlStandIn(Invoice(provider).ToArray()))
+                {
+                    Run(sql, ((IPEndPoint)listener.LocalEndpoint).Port, "B2B");
+                    Assert.Contains(sql.Log, s => s.StartsWith("insert into EInvoiceError") && s.Contains("'503'"));
+                }
+            }
+            finally { listener.Stop(); }
         }
 
         [Fact]
@@ -127,15 +164,15 @@ namespace EInvoice.Tests
             using (var api = Provider())
             using (var sql = new SqlStandIn(Invoice("default").ToArray()))
             {
-                Run(sql, api, "B2B");
-                Run(sql, api, "B2B");
+                Run(sql, api.Port, "B2B");
+                Run(sql, api.Port, "B2B");
                 Assert.Contains(sql.Log, s => s.StartsWith("insert into EInvoiceError") && s.Contains("'Duplicate IRN'"));
             }
             using (var api = Provider())
             using (var sql = new SqlStandIn(Invoice("gstcafe").ToArray()))
             {
-                Run(sql, api, "B2B");
-                Run(sql, api, "B2B");
+                Run(sql, api.Port, "B2B");
+                Run(sql, api.Port, "B2B");
                 var rows = sql.Log.Where(s => s.StartsWith("insert into einvoice(")).ToList();
                 Assert.Equal(2, rows.Count);
                 Assert.DoesNotContain("'MANNUAL'", rows[0]);

@@ -51,6 +51,19 @@ namespace EInvoice.Tests
         }
 
         [Fact]
+        public void Tick_VoucherFillKeepsTheStateCodeForPlaceOfSupply()
+        {
+            using (var sql = new SqlStandIn(Control()))
+            {
+                Settings.Reset(sql.Port, "VOUCHER", "EINVOICE");
+                var service = new HostedService();
+                service.Start();
+                service.Tick();
+                Assert.Contains(sql.Log, s => s.Contains("from SP1GstSumm sp1") && s.Contains("S.suppName,s.statecode,s.GSTNo"));
+            }
+        }
+
+        [Fact]
         public void Connect_IsFalseWhenNothingListens()
         {
             using (var sql = new SqlStandIn()) Settings.Reset(sql.Port, "B2B", "EINVOICE");
