@@ -81,14 +81,14 @@ namespace EInvoice
                             }
 
 
-                            drCheck = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where VTYP='" + mVtype + "' AND GStvno = '" + mInvno + "' and Amt <> " + mInvAmt + "");
+                            drCheck = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where VTYP='" + mVtype + "' AND GStvno = @gstvno and Amt <> " + mInvAmt + "", new SqlParameter("@gstvno", mInvno));
 
                             if (drCheck.HasRows)
                             {
                                 drCheck.Read(); drCheck.Close();
-                                sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvno));
                                 //Mismatch
-                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "'");
+                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
                             }
                             else
                             {
@@ -99,13 +99,13 @@ namespace EInvoice
                                 if (drCheck.HasRows)
                                 {
                                     drCheck.Read(); drCheck.Close();
-                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
-                                    sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "'");
+                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvno));
+                                    sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
                                 }
                                 else
                                 {
                                     drCheck.Close();
-                                    sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + mInvno + "'");
+                                    sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = @gstvno", new SqlParameter("@gstvno", mInvno));
                                     sqf.ExecuteQuery("delete  from zzTmpUploadEINVOICEService  where Sysip='" + lObj.gMachineName + "' and uploadmsg='ACT'");
 
                                     DateTime dt4 = System.DateTime.Now;
@@ -148,11 +148,11 @@ namespace EInvoice
                                             mcontactperson = dr["contactperson2"].ToString();
 
 
-                                            dt = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsEINVOICE + " where GSTvno ='" + mDocumentNo + "'");
+                                            dt = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsEINVOICE + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mDocumentNo));
                                             dt.Columns.Remove("GSTvno");
                                             mJsonItemDtl = JsonConvert.SerializeObject(dt);
 
-                                            dtValue = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno ='" + mDocumentNo + "'");
+                                            dtValue = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mDocumentNo));
                                             dtValue.Columns.Remove("GSTvno");
                                             mJSonValueDtl = JsonConvert.SerializeObject(dtValue);
                                             mJSonValueDtl = mJSonValueDtl.Replace("[", "");
@@ -277,7 +277,7 @@ namespace EInvoice
                                         {
 
                                             lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
-                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvno));
                                         }
                                         else
                                         {
@@ -399,10 +399,10 @@ namespace EInvoice
 
                                                                 qry = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,"
                                                                 + "SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + QuoteLiteral(Status) + "','" + DocNo + "',"
-                                                                + "'" + QuoteLiteral(AckNo) + "','" + QuoteLiteral(AckDt) + "','" + QuoteLiteral(IRN) + "','" + SignedInv + "','" + SignedQRCode + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = ('" + mInvno + "') and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
-                                                                sqf.ExecuteQuery(qry);
-                                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + DocNo + "'  where GStvno = '" + mInvno + "' and Sysip='" + lObj.gMachineName + "'");
-                                                                sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + mInvno + "'");
+                                                                + "'" + QuoteLiteral(AckNo) + "','" + QuoteLiteral(AckDt) + "','" + QuoteLiteral(IRN) + "','" + SignedInv + "','" + SignedQRCode + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = (@gstvno) and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
+                                                                sqf.ExecuteQuery(qry, new SqlParameter("@gstvno", mInvno));
+                                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + DocNo + "'  where GStvno = @gstvno and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
+                                                                sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = @gstvno", new SqlParameter("@gstvno", mInvno));
 
                                                             }
 
@@ -410,9 +410,9 @@ namespace EInvoice
                                                         else
                                                         {
 
-                                                            qry = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mInfCD + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in ('" + mInvno + "') group by vtyp,vno,vdt,GSTNo,gstvno";
-                                                            sqf.ExecuteQuery(qry);
-                                                            sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + mInfCD + "'  where GStvno = '" + mInvno + "' and Sysip='" + lObj.gMachineName + "'");
+                                                            qry = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mInfCD + "','' from zzTmpUploadEINVOICEService with(nolock) where Gstvno in (@gstvno) group by vtyp,vno,vdt,GSTNo,gstvno";
+                                                            sqf.ExecuteQuery(qry, new SqlParameter("@gstvno", mInvno));
+                                                            sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + mInfCD + "'  where GStvno = @gstvno and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
                                                             mInfCD = "";
                                                         }
 

@@ -52,12 +52,12 @@ namespace EInvoice
                             {
                             }
                         }
-                        dr = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where GStvno = '" + mInvNo + "' and Amt <> " + mInvValue + "");
+                        dr = sqf.ExecuteDataReader("Select vno from SalePurchase1 with(nolock) where GStvno = @gstvno and Amt <> " + mInvValue + "", new SqlParameter("@gstvno", mInvNo));
                         if (dr.HasRows)
                         {
                             dr.Read(); dr.Close();
-                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
-                            sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
+                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Amt Mismatch','' from zzTmpUploadEINVOICEService  where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvNo));
+                            sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Amt Mismatch'  where GStvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvNo));
                         }
                         else
                         {
@@ -66,14 +66,14 @@ namespace EInvoice
                             if (dr.HasRows)
                             {
                                 dr.Read(); dr.Close();
-                                sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService  where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
-                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "'");
+                                sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'Picker Stage','' from zzTmpUploadEINVOICEService  where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvNo));
+                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService   set uploadmsg='Picker Stage'  where GStvno in (@gstvno) and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvNo));
                             }
                             else
                             {
                                 dr.Close();
 
-                                sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + mInvNo + "'");
+                                sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = @gstvno", new SqlParameter("@gstvno", mInvNo));
 
                                 mPrevPostDate = System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy");
                                 mPrevPDCFlag = System.DateTime.Now.ToString("dd-MMM-yy");
@@ -110,10 +110,10 @@ namespace EInvoice
                                         osqty_Code = dr1["sacno"].ToString();
                                         mGenDate = dr1["contactperson2"].ToString();
                                         //'ItemList
-                                        dtReq = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsEINVOICE) + " where GSTvno ='" + mTransactionID + "'");
+                                        dtReq = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsEINVOICE) + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
                                         dtReq.Columns.Remove("GSTvno");
                                         mItemList = JsonConvert.SerializeObject(dtReq);
-                                        dt_Val = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsVatEINVOICE) + " where GSTvno ='" + mTransactionID + "'");
+                                        dt_Val = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsVatEINVOICE) + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
                                         dt_Val.Columns.Remove("GSTvno");
                                         mValDtls = JsonConvert.SerializeObject(dt_Val);
                                         mValDtls = mValDtls.Replace("[", "");
@@ -221,7 +221,7 @@ namespace EInvoice
                                         if (lib.CheckStatusErr())
                                         {
                                             lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
-                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + mInvNo + "') and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                            sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in (@gstvno) and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno", new SqlParameter("@gstvno", mInvNo));
                                         }
                                         else
                                         {
@@ -290,7 +290,7 @@ namespace EInvoice
                                                                 client.DownloadFile(url, sb.ToString());
                                                                 Console.ReadLine();
 
-                                                                sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + sb.ToString() + "', SINGLE_BLOB) AS x) where GStvno = '" + mTransactionID + "'");
+                                                                sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + sb.ToString() + "', SINGLE_BLOB) AS x) where GStvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
 
                                                             }
                                                             catch (Exception ex)

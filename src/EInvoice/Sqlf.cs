@@ -11,8 +11,8 @@ namespace EInvoice
     {
         bool Connect();
         void ExecuteQuery(string lQuery, params SqlParameter[] lParams);
-        SqlDataReader ExecuteDataReader(string lQuery);
-        DataTable ExecuteDataTable(string lQuery);
+        SqlDataReader ExecuteDataReader(string lQuery, params SqlParameter[] lParams);
+        DataTable ExecuteDataTable(string lQuery, params SqlParameter[] lParams);
         object ExecuteScalar(string lQuery);
     }
 
@@ -20,7 +20,7 @@ namespace EInvoice
     /// Runs SQL text as it is against the database named in lObj. Connect builds the connection
     /// string and opens lObj.con; each Execute call takes its own pooled connection from
     /// lObj.mConnString, so readers may stay open side by side. SqlExceptions reach the caller.
-    /// ExecuteQuery takes the values of its SQL text as parameters (@name).
+    /// The Execute calls take the values of their SQL text as parameters (@name).
     /// </summary>
     public class Sqlf : ISqlf
     {
@@ -55,13 +55,15 @@ namespace EInvoice
             }
         }
 
-        public SqlDataReader ExecuteDataReader(string lQuery)
+        public SqlDataReader ExecuteDataReader(string lQuery, params SqlParameter[] lParams)
         {
             SqlConnection lCon = new SqlConnection(lObj.mConnString);
             try
             {
                 lCon.Open();
-                return new SqlCommand(lQuery, lCon).ExecuteReader(CommandBehavior.CloseConnection);
+                SqlCommand lCmd = new SqlCommand(lQuery, lCon);
+                lCmd.Parameters.AddRange(lParams);
+                return lCmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch
             {
@@ -70,12 +72,14 @@ namespace EInvoice
             }
         }
 
-        public DataTable ExecuteDataTable(string lQuery)
+        public DataTable ExecuteDataTable(string lQuery, params SqlParameter[] lParams)
         {
             DataTable lTable = new DataTable();
             using (SqlConnection lCon = new SqlConnection(lObj.mConnString))
             {
-                new SqlDataAdapter(lQuery, lCon).Fill(lTable);
+                SqlDataAdapter lAdapter = new SqlDataAdapter(lQuery, lCon);
+                lAdapter.SelectCommand.Parameters.AddRange(lParams);
+                lAdapter.Fill(lTable);
             }
             return lTable;
         }
