@@ -159,6 +159,20 @@ namespace EInvoice.Tests
         }
 
         [Fact]
+        public void Upload_SqlErrorIsLoggedInTheErrlogFile()
+        {
+            var answers = Invoice("default");
+            answers.Insert(0, new { match = "^insert into einvoice\\(", error = "Cannot insert duplicate key" });
+            using (var sql = new SqlStandIn(answers.ToArray()))
+            using (var api = Provider())
+            {
+                Run(sql, api.Port, "B2B");
+                string log = Directory.GetFiles(lObj.mDir, "EINVOICE_Errlog_*.txt").Single();
+                Assert.Contains("Cannot insert duplicate key", File.ReadAllText(log));
+            }
+        }
+
+        [Fact]
         public void Upload_DuplicateIrn()
         {
             using (var api = Provider())
