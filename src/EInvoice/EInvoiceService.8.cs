@@ -629,6 +629,7 @@ namespace EInvoice
                                     }
                                     else
                                     {
+                                        fifoReader.Read();
                                         Strsql = "update " + TmpSI1 + " set srlno = case when srlno is null or srlno = 0 then " + srlReader["srlno"] + " else Srlno end,wsrate= " + fifoReader["wsrate"] + ",MultiRate='" + Multirate + "',MfgDt = '" + SqlText(fifoReader["MfgDt"]) + "', BatchRef='" + SqlText(fifoReader["BatchRef"]) +
                                             "',BatchInc = '" + SqlText(fifoReader["Inc"]) + "' where sysip='AutoMail" + lObj.gMachineName + "' and itemc=" + dr2["itemc"] + " and batch='" + SqlText(dr2["batch"]) + "' and ftrate=" + dr2["ftRate"] + " and itdis=" + dr2["itdis"] + " and expiry='" + SqlText(dr2["expiry"]) + "'";
                                     }

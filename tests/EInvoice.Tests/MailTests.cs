@@ -30,6 +30,10 @@ namespace EInvoice.Tests
             Row("select itemc,batch,ftrate,itdis,expiry,refvno", "itemc", 7, "batch", "B1", "ftrate", 100.0, "itdis", 0.0, "expiry", "0327", "refvno", null,
                 "NtRate", 100.0, "Trate", 100.0, "MRP", 120.0, "psrlno", 0),
             new { match = "refvno = $", error = "Incorrect syntax near '='." },
+            Row("upper\\(taxt\\) = 'MULTIRATE'", "FormName", "FRMSALES"),
+            Row("select distinct TRate from fifo", "TRate", 100.0),
+            Row("select srlno,psrlno,Refvno from salepurchase2", "srlno", 1, "psrlno", 0, "Refvno", 0),
+            Row("inclusive as Inc", "wsrate", 100.0, "MfgDt", "", "BatchRef", "", "Inc", "N", "batch", ""),
             Row("select acno from TempInvPrintMail", "acno", 501),
             Row("as Email from acm with\\(nolock\\) where code=501", "Email", email),
             Row("TempInvPrintMail.Pname", "vno", 42, "Pname", "Buyer Ltd", "Itname", "PARACETAMOL 500", "qty", 10.0, "billamt", 1180.0),
@@ -70,6 +74,7 @@ namespace EInvoice.Tests
                 string pdf = Encoding.ASCII.GetString(Convert.FromBase64String(Regex.Match(mail, "E_Invoice42.pdf[\\s\\S]*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value));
                 Assert.Single(Regex.Matches(pdf, "PARACETAMOL 500"));
                 Assert.Contains(sql.Log, s => s.Contains("Finyear = '26-27'"));
+                Assert.Contains(sql.Log, s => s.StartsWith("update zzTmpTempinvPrintMail") && s.Contains("wsrate= 100") && s.Contains("MultiRate='N'"));
                 Assert.Contains("CSV42.csv", mail);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("SUPPLIER, BILL NO., DATE")), mail);
                 Assert.Contains(sql.Log, s => s == "update salepurchase1 set FrBr='Y' where vno=42 and vdt='2026-12-10' and vtyp='SB'");
