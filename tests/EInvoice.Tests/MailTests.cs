@@ -19,7 +19,8 @@ namespace EInvoice.Tests
         {
             Control(),
             Row("PartyName as CustomerName", "invoiceNo", "SB-0042", "invoiceValue", 1180.0, "Vno", 42, "Vtype", "SB", "Vdt", "2026-12-10", "invexport", "Y", "FrBr", "", "code", 501),
-            Row("select BatchMergeLock,DLPrintInv from info", "BatchMergeLock", "C", "DLPrintInv", "N"),
+            Row("select BatchMergeLock,DLPrintInv from info", "BatchMergeLock", "C", "DLPrintInv", "Y"),
+            Row("select vtype,vno,osamt from billost", "vtype", "SB", "vno", 40, "osamt", 500.0),
             Row("select ae.appdt,ae.leavedt", "Acno", 501, "slcd", "CL", "acno1", 0, "Slcd1", "", "totax", 0, "totaxamt", 0.0, "PNLCAT", 0, "pan", "", "sp1trfac", "",
                 "add_sc", "N", "TDSApplicable", "", "Type", "", "PbillNo", "", "Gacno", 0, "Custname", "Buyer Ltd", "telephone1", "", "mobile", "", "Gstno", "27AABCB5678B1Z3",
                 "Area", 1, "GSTVno", "SB-0042", "Amt", 1180.0, "mAddress", "1 Road", "mAddress1", "Mumbai", "maddress2", "", "centlessamt", 0, "wrtype", "", "amtrecd", 0.0,
@@ -74,6 +75,7 @@ namespace EInvoice.Tests
                 string pdf = Encoding.ASCII.GetString(Convert.FromBase64String(Regex.Match(mail, "E_Invoice42.pdf[\\s\\S]*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value));
                 Assert.Single(Regex.Matches(pdf, "PARACETAMOL 500"));
                 Assert.Contains(sql.Log, s => s.Contains("Finyear = '26-27'"));
+                Assert.Contains(sql.Log, s => s.Contains("set DLPrintInv= 'SB/40 (Bal.Rs.500)'"));
                 Assert.Contains(sql.Log, s => s.StartsWith("update zzTmpTempinvPrintMail") && s.Contains("wsrate= 100") && s.Contains("MultiRate='N'"));
                 Assert.Contains("CSV42.csv", mail);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("SUPPLIER, BILL NO., DATE")), mail);
