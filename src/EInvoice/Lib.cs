@@ -451,12 +451,9 @@ namespace EInvoice
             }
             catch (System.Exception ex)
             {
-                WebException ex1 = ex as WebException;
-                HttpWebResponse ErrorResponse = ex1 == null ? null : ex1.Response as HttpWebResponse;
-                if (ErrorResponse != null) lObj.mStatusCode = Convert.ToInt32(ErrorResponse.StatusCode);
                 // Without an HTTP response, 503 makes CheckStatusErr report the failure, and the
                 // body is the message alone.
-                else lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
+                lObj.mStatusCode = (int)HttpStatusCode.ServiceUnavailable;
                 lObj.mStrResponse = "";
                 return lObj.mStrResponse + " Message :" + ex.Message;
             }
