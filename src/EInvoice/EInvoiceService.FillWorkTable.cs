@@ -287,9 +287,9 @@ namespace EInvoice
         }
 
         /// <summary>
-        ///  EINVOCIEJsonSuperTax
+        ///  EINVOICEJsonSuperTax
         /// </summary>
-        public static bool EINVOCIEJsonSuperTax(string dtfrom, string dtto, string gstvno)
+        public static bool EINVOICEJsonSuperTax(string dtfrom, string dtto, string gstvno)
         {
             bool lRetvalue = false;
             string Strsql = "";

@@ -84,7 +84,7 @@ namespace EInvoice
         }
 
       
-        public static bool EINVOCIEJsonGSTCAFFE(String dtfrom, String dtto, String gstvno)
+        public static bool EINVOICEJsonGSTCAFFE(String dtfrom, String dtto, String gstvno)
         {
             bool isdone = false;
 
@@ -182,7 +182,7 @@ namespace EInvoice
         }
 
 
-        public static bool EINVOCIEJson(String dtfrom, String dtto, String gstvno)
+        public static bool EINVOICEJson(String dtfrom, String dtto, String gstvno)
         {
             bool isdone = false;
 
@@ -274,7 +274,7 @@ namespace EInvoice
 
 
 
-        public static bool EINVOCIECDNJson(String dtfrom, String dtto, String gstvno)
+        public static bool EINVOICECDNJson(String dtfrom, String dtto, String gstvno)
         {
             bool isdone = false;
 
@@ -362,7 +362,7 @@ namespace EInvoice
         }
 
 
-        public static bool EINVOCIETRANSFERJson(String dtfrom, String dtto, String gstvno)
+        public static bool EINVOICETRANSFERJson(String dtfrom, String dtto, String gstvno)
         {
             bool isdone = false;
 

@@ -26,46 +26,46 @@ namespace EInvoice
             string mvJSBuyerDtls = "";
             string mvTranID = "";
             string mvJSShipDtls = "";
-            string mvItemsInfo = "";
+            string mvJSValDtls = "";
             string mvInvList = "";
-            string mvJSTranDtls = "";
+            string mvJSRows = "";
             string mvJSDocDtls = "";
             string mvAcno = "";
-            string mvITemsInfoValDtls = "";
+            string mvJSTranDtls = "";
             string mvError = "";
             string mvBuyerPartyName = "";
             string mvBillTocode = "";
             string mvSACNO = "";
-            string mvShipTocode = "";
+            string mvTrfac = "";
             string mvContactPerson2 = "";
-            string mvSlcd = "";
+            string mvInvNo = "";
             string mvgStvno = "";
-            string mvRemark = "";
+            string mvSqlQuery = "";
             string mvUploadMsg = "";
-            string mvGovResponse = "";
+            string mvSuccess = "";
             string mvAckNo = "";
             string mvAckDt = "";
-            string mvEInvoiceNo = "";
+            string mvIrn = "";
             string mvSignedInvoice = "";
             string mvSignedQRCode = "";
             string ShipDtlsString = "";
             string mvPath = "";
             string mvfilename = "";
-            string mvparStr = "";
+            string mvCheckInvNo = "";
 
             int mvBatch = lObj.gClearTaxBatch;
-            JArray mvCustomerId = new JArray();
-            DataTable dtd, dtd1, dtd3, dtd6, dtd4, dtd5, dtdc;
+            JArray mvResults = new JArray();
+            DataTable dtd, dtd1, dtd3, dtd6, dtd4, dtd5;
             bool blnResult;
-            JArray aries = new JArray();
+            JArray mvErrorDetails = new JArray();
             try
             {
                 if (drFinalRecord.HasRows)
                 {
                     while (drFinalRecord.Read())
                     {
-                        mvSlcd = drFinalRecord["invoiceNo"].ToString();
-                        if (mvSlcd != "")
+                        mvInvNo = drFinalRecord["invoiceNo"].ToString();
+                        if (mvInvNo != "")
                         {
                             // Drops any work tables left over from an earlier invoice so they do
                             // not carry its rows into this one. Each drop is wrapped separately
@@ -77,27 +77,27 @@ namespace EInvoice
                             try { sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadItemsVatEINVOICE); } catch { }
                             // Earlier errors for this invoice are cleared first, so EInvoiceError
                             // only holds the outcome of this attempt.
-                            sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlText(mvSlcd) + "'");
-                            DateTime dtString = DateTime.Now;
+                            sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlText(mvInvNo) + "'");
+                            DateTime dtDate = DateTime.Now;
                             // The date window runs from two days before now up to today, both as
                             // dd-MMM-yy text. For example, a run at noon on the 10th covers the
                             // 8th through the 10th.
-                            dtString = dtString.AddDays(-2);
-                            string date = dtString.ToString("dd-MMM-yy");
+                            dtDate = dtDate.AddDays(-2);
+                            string date = dtDate.ToString("dd-MMM-yy");
 
-                            dtString = DateTime.Now;
-                            string date1 = dtString.ToString("dd-MMM-yy");
+                            dtDate = DateTime.Now;
+                            string date1 = dtDate.ToString("dd-MMM-yy");
                             // The work tables are read below only when this returns true. On
                             // false, nothing is uploaded for this invoice.
-                            blnResult = EINVOCIECDNJson(date, date1, mvSlcd);
+                            blnResult = EINVOICECDNJson(date, date1, mvInvNo);
 
                             if (blnResult)
                             {
                                 dtd = sqf.ExecuteDataTable("select   *  from " + mTmpUploadEInv + "");
-                                mvJSTranDtls = JsonConvert.SerializeObject(dtd);
-                                // The parsed rows are kept in mvCustomerId until the response
+                                mvJSRows = JsonConvert.SerializeObject(dtd);
+                                // The parsed rows are kept in mvResults until the response
                                 // handling reuses that variable.
-                                mvCustomerId = JArray.Parse(mvJSTranDtls); mvJSTranDtls = string.Empty;
+                                mvResults = JArray.Parse(mvJSRows); mvJSRows = string.Empty;
                                 foreach (DataRow dr in dtd.Rows)
                                 {
                                     TranDtls tran = new TranDtls();
@@ -106,20 +106,20 @@ namespace EInvoice
                                     tran.TaxSch = "GST";
                                     tran.RegRev = "N";
                                     tran.SupTyp = "B2B";
-                                    mvITemsInfoValDtls = JsonConvert.SerializeObject(tran);
+                                    mvJSTranDtls = JsonConvert.SerializeObject(tran);
 
-                                    DocDtls cm = new DocDtls();
+                                    DocDtls docDtls = new DocDtls();
                                     // The document type is CRN, so the request is always sent as a
                                     // credit note.
-                                    cm.Typ = "CRN";
-                                    cm.No = dr["transaction_id"].ToString();
-                                    cm.Dt = dr["Dt"].ToString();
-                                    mvJSDocDtls = JsonConvert.SerializeObject(cm);
+                                    docDtls.Typ = "CRN";
+                                    docDtls.No = dr["transaction_id"].ToString();
+                                    docDtls.Dt = dr["Dt"].ToString();
+                                    mvJSDocDtls = JsonConvert.SerializeObject(docDtls);
 
-                                    PrecDocDtls ProCm = new PrecDocDtls();
-                                    ProCm.InvNo = dr["RefGstVno"].ToString();
-                                    ProCm.InvDt = dr["RefGstVdt"].ToString();
-                                    string mvJSPrecDocDtls = JsonConvert.SerializeObject(ProCm);
+                                    PrecDocDtls precDocDtls = new PrecDocDtls();
+                                    precDocDtls.InvNo = dr["RefGstVno"].ToString();
+                                    precDocDtls.InvDt = dr["RefGstVdt"].ToString();
+                                    string mvJSPrecDocDtls = JsonConvert.SerializeObject(precDocDtls);
                                     // This string leaves the outer object open. The final "}}}" in
                                     // the request closes it, along with "transaction" and the
                                     // entry object. Any change to one must keep the braces matched
@@ -130,7 +130,7 @@ namespace EInvoice
                                     mvAcno = dr["Code"].ToString();
                                     mvBuyerPartyName = dr["LglNm"].ToString();
                                     mvBillTocode = dr["BillToCode"].ToString();
-                                    mvShipTocode = dr["Trfac"].ToString();
+                                    mvTrfac = dr["Trfac"].ToString();
                                     mvSACNO = dr["sacno"].ToString();
                                     mvContactPerson2 = dr["contactperson2"].ToString();
 
@@ -143,16 +143,16 @@ namespace EInvoice
 
                                     dtd1 = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno ='" + SqlText(mvTranID) + "'");
                                     dtd1.Columns.Remove("GSTvno");
-                                    mvItemsInfo = JsonConvert.SerializeObject(dtd1);
+                                    mvJSValDtls = JsonConvert.SerializeObject(dtd1);
                                     // Removing the brackets turns a one-row table into a single
                                     // JSON object, which ValDtls expects. This relies on the query
                                     // returning exactly one row.
-                                    mvItemsInfo = mvItemsInfo.Replace("[", "");
-                                    mvItemsInfo = mvItemsInfo.Replace("]", "");
+                                    mvJSValDtls = mvJSValDtls.Replace("[", "");
+                                    mvJSValDtls = mvJSValDtls.Replace("]", "");
 
                                     //==================================Buyer Dtls================================
 
-                                    if ((mvBillTocode != "0") && (mvShipTocode != ""))
+                                    if ((mvBillTocode != "0") && (mvTrfac != ""))
                                     {
                                         dtd4 = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin,Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) where code ='" + SqlText(mvBillTocode) + "' and slcd='CL'");
                                         mvJSBuyerDtls = JsonConvert.SerializeObject(dtd4);
@@ -190,8 +190,8 @@ namespace EInvoice
                                         mvJSShipDtls = mvJSShipDtls.Replace("]", "");
                                         ShipDtlsString = "\"ShipDtls\":" + mvJSShipDtls + ",";
                                     }
-                                    else if ((mvShipTocode != "") && (mvShipTocode != "*"))
-                                    {dtd4 = sqf.ExecuteDataTable("select  isnull(a.address,'') as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos,GSTNo as Gstin,(a.address1+a.address2) as Addr1,City as Loc,convert(varchar,Pin) as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where convert(varchar,a.Code)='" + SqlText(mvShipTocode) + "'");
+                                    else if ((mvTrfac != "") && (mvTrfac != "*"))
+                                    {dtd4 = sqf.ExecuteDataTable("select  isnull(a.address,'') as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos,GSTNo as Gstin,(a.address1+a.address2) as Addr1,City as Loc,convert(varchar,Pin) as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where convert(varchar,a.Code)='" + SqlText(mvTrfac) + "'");
                                         mvJSBuyerDtls = JsonConvert.SerializeObject(dtd4);
                                         mvJSBuyerDtls = mvJSBuyerDtls.Replace("[", "");
                                         mvJSBuyerDtls = mvJSBuyerDtls.Replace("]", "");
@@ -236,26 +236,26 @@ namespace EInvoice
                                     if (mvTranID != "" && mvJSItems != "")
                                     {
                                         mvInvList = "{\"transaction_id\":\"" + mvTranID + "\"," +
-                                         "\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mvITemsInfoValDtls +
+                                         "\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mvJSTranDtls +
                                          "," +
                                          "\"DocDtls\":" + mvJSDocDtls + "," +
                                          "\"SellerDtls\":" + mvJSSellerDtls + "," +
                                          "\"BuyerDtls\":" + mvJSBuyerDtls + "," + ShipDtlsString +
                                          " \"ItemList\":" + mvJSItems +
                                          "," +
-                                         "\"ValDtls\":" + mvItemsInfo +
+                                         "\"ValDtls\":" + mvJSValDtls +
                                          "," +
                                          "\"RefDtls\":" + mvJSRefDocDtls
                                          + "}}}";
                                     }
 
                                     dtd3.Dispose(); dtd4.Dispose(); dtd6.Dispose(); dtd1.Dispose();
-                                    mvJSItems = ""; mvJSSellerDtls = ""; mvBuyerPartyName = ""; mvJSBuyerDtls = ""; mvItemsInfo = ""; mvITemsInfoValDtls = "";
-                                    mvJSTranDtls = ""; mvJSDocDtls = ""; mvJSShipDtls = ""; mvAcno = ""; mvTranID = ""; mvSACNO = "";
+                                    mvJSItems = ""; mvJSSellerDtls = ""; mvBuyerPartyName = ""; mvJSBuyerDtls = ""; mvJSValDtls = ""; mvJSTranDtls = "";
+                                    mvJSRows = ""; mvJSDocDtls = ""; mvJSShipDtls = ""; mvAcno = ""; mvTranID = ""; mvSACNO = "";
                                     ShipDtlsString = "";
                                     // mvBillTocode is reset to "0", not "", because "0" is the
                                     // value that means "no bill-to" in the branch tests above.
-                                    mvBillTocode = "0"; mvShipTocode = ""; mvContactPerson2 = ""; mvJSRefDocDtls = ""; mvJSPrecDocDtls = "";
+                                    mvBillTocode = "0"; mvTrfac = ""; mvContactPerson2 = ""; mvJSRefDocDtls = ""; mvJSPrecDocDtls = "";
 
                                 }
 
@@ -276,47 +276,47 @@ namespace EInvoice
                                     if (lib.CheckStatusErr())
                                     {
                                         lib.CreateErroLog(mStrResponse, "EINVOICE" + lObj.mStatusCode.ToString() + ".txt");
-                                        sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlText(mvSlcd) + "') and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                        sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode.ToString() + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlText(mvInvNo) + "') and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                         mvInvList = string.Empty;
                                     }
                                     else
                                     {
                                         mvInvList = string.Empty;
-                                        mvCustomerId = JArray.Parse(mStrResponse);
-                                        if (mvCustomerId != null && mvCustomerId.Count > 0)
+                                        mvResults = JArray.Parse(mStrResponse);
+                                        if (mvResults != null && mvResults.Count > 0)
                                         {
-                                            foreach (JToken p in mvCustomerId)
+                                            foreach (JToken p in mvResults)
                                             {
                                                 JObject o = (JObject)p;
                                                 // A govt_response Success of "Y" marks acceptance.
                                                 // Anything else, including a missing value, goes to
                                                 // the error path.
-                                                mvGovResponse = (string)o["govt_response"]["Success"];
-                                                if (NullToString(mvGovResponse) == "Y")
+                                                mvSuccess = (string)o["govt_response"]["Success"];
+                                                if (NullToString(mvSuccess) == "Y")
                                                 {
                                                     mvgStvno = (string)o["transaction_id"];
                                                     mvUploadMsg = (string)o["document_status"];
                                                     mvAckNo = (string)o["govt_response"]["AckNo"];
                                                     mvAckDt = (string)o["govt_response"]["AckDt"];
-                                                    mvEInvoiceNo = (string)o["govt_response"]["Irn"];
+                                                    mvIrn = (string)o["govt_response"]["Irn"];
                                                     mvSignedInvoice = (string)o["govt_response"]["SignedInvoice"];
                                                     mvSignedQRCode = (string)o["govt_response"]["SignedQRCode"];
-                                                    mvparStr = "";
-                                                    mvparStr = mvSlcd;
-                                                    mvparStr = mvparStr.Replace("'", "");
+                                                    mvCheckInvNo = "";
+                                                    mvCheckInvNo = mvInvNo;
+                                                    mvCheckInvNo = mvCheckInvNo.Replace("'", "");
                                                     // Stored rows are keyed by the invoice number taken
                                                     // from the reader, with quotes removed, rather than
                                                     // by the id echoed back in the response.
-                                                    if (mvgStvno != mvparStr) mvgStvno = mvparStr;
+                                                    if (mvgStvno != mvCheckInvNo) mvgStvno = mvCheckInvNo;
                                                     // One einvoice row is inserted per voucher from this
                                                     // machine's work rows. The grouping collapses
                                                     // item-level rows to the voucher totals.
-                                                    mvRemark = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) " +
-                                                    "select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlText(mvGovResponse) + "','" + SqlText(mvUploadMsg) + "',  " +
-                                                    "'" + SqlText(mvAckNo) + "','" + SqlText(mvAckDt) + "','" + SqlText(mvEInvoiceNo) + "','" + SqlText(mvSignedInvoice) + "','" + SqlText(mvSignedQRCode) + "','" + SqlText(lObj.gHostName) + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlText(mvgStvno) + "') and Sysip='" + SqlText(lObj.gMachineName) + "'" +
+                                                    mvSqlQuery = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) " +
+                                                    "select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlText(mvSuccess) + "','" + SqlText(mvUploadMsg) + "',  " +
+                                                    "'" + SqlText(mvAckNo) + "','" + SqlText(mvAckDt) + "','" + SqlText(mvIrn) + "','" + SqlText(mvSignedInvoice) + "','" + SqlText(mvSignedQRCode) + "','" + SqlText(lObj.gHostName) + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlText(mvgStvno) + "') and Sysip='" + SqlText(lObj.gMachineName) + "'" +
                                                     "  group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
 
-                                                    sqf.ExecuteQuery(mvRemark);
+                                                    sqf.ExecuteQuery(mvSqlQuery);
 
                                                     sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlText(mvUploadMsg) + "'  where GStvno = '" + SqlText(mvgStvno) + "' and Sysip='" + SqlText(lObj.gMachineName) + "'");
 
@@ -349,15 +349,15 @@ namespace EInvoice
 
                                                         try
                                                         {
-                                                            WebClient wc3 = new WebClient();
-                                                            string urlpath2 = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mvSignedQRCode + "&choe=UTF-8";
-                                                            string filepath2 = lObj.gQRPath + mvfilename;
-                                                            wc3.DownloadFile(urlpath2, filepath2);
+                                                            WebClient client = new WebClient();
+                                                            string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mvSignedQRCode + "&choe=UTF-8";
+                                                            string filePath = lObj.gQRPath + mvfilename;
+                                                            client.DownloadFile(url, filePath);
                                                             Console.ReadLine();
                                                             // OPENROWSET BULK reads the file on the SQL Server
                                                             // side. The path therefore has to be readable by the
                                                             // server, not only by this service.
-                                                            sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + SqlText(filepath2) + "', SINGLE_BLOB) AS x) where GStvno = '" + SqlText(mvgStvno) + "'");
+                                                            sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + SqlText(filePath) + "', SINGLE_BLOB) AS x) where GStvno = '" + SqlText(mvgStvno) + "'");
                                                         }
                                                         catch (Exception ex)
                                                         { lib.WriteErroLog(ex); }
@@ -368,17 +368,17 @@ namespace EInvoice
                                                 else
                                                 {
                                                     mvgStvno = (string)o["transaction_id"];
-                                                    aries = (JArray)o["govt_response"]["ErrorDetails"];
+                                                    mvErrorDetails = (JArray)o["govt_response"]["ErrorDetails"];
                                                     // Only the last error message is kept. Each one
                                                     // overwrites the previous value before it is stored.
-                                                    foreach (JToken k in aries)
+                                                    foreach (JToken k in mvErrorDetails)
                                                     {
                                                         JObject j = (JObject)k;
                                                         mvError = j["error_message"].ToString();
                                                     }
                                                     sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlText(mvError) + "'  where GStvno = '" + SqlText(mvgStvno) + "' and Sysip='" + SqlText(lObj.gMachineName) + "'");
-                                                    mvRemark = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + SqlText(mvError) + "','' from zzTmpUploadEINVOICEService where Gstvno = '" + SqlText(mvgStvno) + "' and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno";
-                                                    sqf.ExecuteQuery(mvRemark);
+                                                    mvSqlQuery = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + SqlText(mvError) + "','' from zzTmpUploadEINVOICEService where Gstvno = '" + SqlText(mvgStvno) + "' and Sysip='" + SqlText(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno";
+                                                    sqf.ExecuteQuery(mvSqlQuery);
                                                     // This is cleared so a later transaction without
                                                     // errors does not inherit this message.
                                                     mvError = "";
@@ -388,7 +388,7 @@ namespace EInvoice
                                     }
                                 }
                             }
-                            mvSlcd = "";
+                            mvInvNo = "";
                             // mvBatch grows by one batch size per invoice processed.
                             mvBatch += lObj.gClearTaxBatch;
 
@@ -432,7 +432,7 @@ namespace EInvoice
                 // The work tables are dropped again on every exit path, including after
                 // exceptions, so the next run starts clean.
                 dtd = null;
-                mvCustomerId = null;
+                mvResults = null;
                 try { sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv); } catch { }
                 try { sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadBuyer); } catch { }
                 try { sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadItemsEINVOICE); } catch { }

@@ -17,7 +17,7 @@ namespace EInvoice
 {
     public partial class EInvoiceService : ServiceBase
     {
-        #region Schedule Mail Invoice
+        #region GSTCafe Upload
 
         private void UploadDataGSTCAFFE()
         {
@@ -112,7 +112,7 @@ namespace EInvoice
                                     dt4 = dt4.AddDays(-2);
                                     string fromDt = dt4.ToString("dd-MMM-yy");
                                     dt4 = System.DateTime.Now;
-                                    bSuccess = EINVOCIEJsonGSTCAFFE(fromDt,  dt4.ToString("dd-MMM-yy"),  mInvno);
+                                    bSuccess = EINVOICEJsonGSTCAFFE(fromDt,  dt4.ToString("dd-MMM-yy"),  mInvno);
 
 
                                     if (bSuccess == true)

@@ -18,19 +18,19 @@ namespace EInvoice
     {         
         void UploadData()
         {
-            string mItemList = string.Empty, mBuyer = string.Empty, mSeller = string.Empty, mValDtls = "",
+            string mItemList = string.Empty, mInvList = string.Empty, mSeller = string.Empty, mValDtls = "",
                 mInvNo = "", mInvValue = "", mTransactionID = "", mBillToCode = "",
-                mLegName = "", mCode = "", mChkTrfAC = "", mAccount_Code = "",
-                mShipDtls = "", mShipBuyer = "", mAddr2 = "", mGenDate = "",
-                mTransaction_Details = "", mDocumentDetails = "", osqty_Code = "", mSucces = "", mInvoiceStatus = "", mAcknowledgementNumber = "", mAcknowledgementDate = "",
+                mLegName = "", mSqlQuery = "", mChkTrfAC = "", mAccount_Code = "",
+                mShipDtls = "", mShipBuyer = "", mBuyerDtls = "", mContactPerson2 = "",
+                mTransaction_Details = "", mDocumentDetails = "", mSacno = "", mSucces = "", mInvoiceStatus = "", mAcknowledgementNumber = "", mAcknowledgementDate = "",
                 mIrn = "", mSignedInvoice = "", mSignedQRCode = "", sQR_CodeImageFilePath = "", mErrorMsg = "", mCheckInvNo = "";
             int ClearTaxBatch = lObj.gClearTaxBatch;
             JArray invvalue = new JArray();
-            DataTable dtReq, dtBuyer, dtSeller, dtEINVOICE, dtTaxItem, dt_Val;
-            bool mInsertUpdateError = false;
-            JArray outputvalue = new JArray();
-            long mFyearVno = 0;
-            string mPrevPostDate = "", mPrevPDCFlag = "", mInvType = "", mInvDate = "";
+            DataTable dtItems, dtBuyer, dtSeller, dtEINVOICE, dtShip, dt_Val;
+            bool mIsBuilt = false;
+            JArray errors = new JArray();
+            long mVno = 0;
+            string mFromDate = "", mToDate = "", mInvType = "", mInvDate = "";
             try
             {
                 if (drFinalRecord.HasRows)
@@ -39,7 +39,7 @@ namespace EInvoice
                     {
                         mInvNo = drFinalRecord["invoiceNo"].ToString();
                         mInvValue = drFinalRecord["invoiceValue"].ToString();
-                        mFyearVno = Convert.ToInt64(drFinalRecord["Vno"].ToString());
+                        mVno = Convert.ToInt64(drFinalRecord["Vno"].ToString());
                         mInvType = drFinalRecord["Vtype"].ToString();
                         mInvDate = drFinalRecord["invoiceDate"].ToString();
                         if (mInvNo != "")
@@ -62,7 +62,7 @@ namespace EInvoice
                         else
                         {
                             dr.Close();
-                            dr = sqf.ExecuteDataReader("Select InvNum from SaleAutoMod with(nolock) where InvType = '" + mInvType + "' and InvDate = '" + mInvDate + "' and InvNum = " + mFyearVno.ToString() + " ");
+                            dr = sqf.ExecuteDataReader("Select InvNum from SaleAutoMod with(nolock) where InvType = '" + mInvType + "' and InvDate = '" + mInvDate + "' and InvNum = " + mVno.ToString() + " ");
                             if (dr.HasRows)
                             {
                                 dr.Read(); dr.Close();
@@ -75,14 +75,14 @@ namespace EInvoice
 
                                 sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = @gstvno", new SqlParameter("@gstvno", mInvNo));
 
-                                mPrevPostDate = System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy");
-                                mPrevPDCFlag = System.DateTime.Now.ToString("dd-MMM-yy");
+                                mFromDate = System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy");
+                                mToDate = System.DateTime.Now.ToString("dd-MMM-yy");
                                 //'Reading Parent tables                        
-                                mInsertUpdateError = EINVOCIEJson(mPrevPostDate, mPrevPDCFlag, mInvNo);
-                                if (mInsertUpdateError == true)
+                                mIsBuilt = EINVOICEJson(mFromDate, mToDate, mInvNo);
+                                if (mIsBuilt == true)
                                 {
                                     //'Reading Common tables        
-                                    dtEINVOICE = sqf.ExecuteDataTable("select   *  from " + EInvoiceService.mTmpUploadEInv + "");
+                                    dtEINVOICE = sqf.ExecuteDataTable("select   *  from " + mTmpUploadEInv + "");
                                     mTransactionID = JsonConvert.SerializeObject(dtEINVOICE);
                                     invvalue = JArray.Parse(mTransactionID);
                                     mTransactionID = string.Empty;
@@ -107,13 +107,13 @@ namespace EInvoice
                                         mLegName = dr1["LglNm"].ToString();
                                         mBillToCode = dr1["BillToCode"].ToString();
                                         mChkTrfAC = dr1["Trfac"].ToString();
-                                        osqty_Code = dr1["sacno"].ToString();
-                                        mGenDate = dr1["contactperson2"].ToString();
+                                        mSacno = dr1["sacno"].ToString();
+                                        mContactPerson2 = dr1["contactperson2"].ToString();
                                         //'ItemList
-                                        dtReq = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsEINVOICE) + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
-                                        dtReq.Columns.Remove("GSTvno");
-                                        mItemList = JsonConvert.SerializeObject(dtReq);
-                                        dt_Val = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadItemsVatEINVOICE) + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
+                                        dtItems = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsEINVOICE + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
+                                        dtItems.Columns.Remove("GSTvno");
+                                        mItemList = JsonConvert.SerializeObject(dtItems);
+                                        dt_Val = sqf.ExecuteDataTable("select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno = @gstvno", new SqlParameter("@gstvno", mTransactionID));
                                         dt_Val.Columns.Remove("GSTvno");
                                         mValDtls = JsonConvert.SerializeObject(dt_Val);
                                         mValDtls = mValDtls.Replace("[", "");
@@ -124,15 +124,15 @@ namespace EInvoice
                                             //'BuyerDtls
                                             dtBuyer = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin," +
                                                 "Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) where code ='" + mBillToCode + "'");
-                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
-                                            mAddr2 = mAddr2.Replace("[", "");
-                                            mAddr2 = mAddr2.Replace("]", "");
+                                            mBuyerDtls = JsonConvert.SerializeObject(dtBuyer);
+                                            mBuyerDtls = mBuyerDtls.Replace("[", "");
+                                            mBuyerDtls = mBuyerDtls.Replace("]", "");
 
-                                            dtTaxItem = sqf.ExecuteDataTable("select convert(varchar,a.Altercode) as Addr2," +
+                                            dtShip = sqf.ExecuteDataTable("select convert(varchar,a.Altercode) as Addr2," +
                                                 "isnull(a.contactperson2,'')+a.name as LglNm,  left(a.statecode,2)  as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,  " +
                                                 "isnull(ae.city,'') as Loc,isnull(ae.pin,'') as Pin,substring(a.statecode,4,20) as State,  convert(varchar,left(a.statecode,2)) as Stcd from Acm a with(nolock)  left join AcmExtra ae with(nolock) on a.code=ae.code  " +
                                                 " where a.code ='" + mAccount_Code + "' AND a.slcd='CL'");
-                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = JsonConvert.SerializeObject(dtShip);
                                             mShipBuyer = mShipBuyer.Replace("[", "");
                                             mShipBuyer = mShipBuyer.Replace("]", "");
 
@@ -143,20 +143,20 @@ namespace EInvoice
                                             dtBuyer = sqf.ExecuteDataTable("select isnull(Address1,'') as Addr2,name as LglNm,convert(varchar,left(statecode,2)) as Pos,GSTNo as Gstin," +
                                                "Address2+Address3  as Addr1,Place as Loc,convert(varchar,Pin) as Pin,StateCode  as State,convert(varchar,left(statecode,2)) as Stcd from acmbillto with(nolock) " +
                                                "where code ='" + mBillToCode + "' AND slcd='CL'");
-                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
-                                            mAddr2 = mAddr2.Replace("[", "");
-                                            mAddr2 = mAddr2.Replace("]", "");
+                                            mBuyerDtls = JsonConvert.SerializeObject(dtBuyer);
+                                            mBuyerDtls = mBuyerDtls.Replace("[", "");
+                                            mBuyerDtls = mBuyerDtls.Replace("]", "");
 
                                             if (lObj.gTradename == "CYNOREX")
                                             {
-                                                dtTaxItem = sqf.ExecuteDataTable("select Addr2,'" + mGenDate + "'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
+                                                dtShip = sqf.ExecuteDataTable("select Addr2,'" + mContactPerson2 + "'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + mTmpUploadBuyer + " where Addr2 ='" + mAccount_Code + "'");
                                             }
                                             else
                                             {
-                                                dtTaxItem = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
+                                                dtShip = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + mAccount_Code + "'");
                                             }
                                           
-                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = JsonConvert.SerializeObject(dtShip);
                                             mShipBuyer = mShipBuyer.Replace("[", "");
                                             mShipBuyer = mShipBuyer.Replace("]", "");
                                             mShipDtls = "\"ShipDtls\":" + mShipBuyer + ",";
@@ -167,24 +167,24 @@ namespace EInvoice
                                             dtBuyer = sqf.ExecuteDataTable("select  isnull(a.address,'') as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos," +
                                                 "GSTNo as Gstin,(a.address1+a.address2) as Addr1,City as Loc,convert(varchar,Pin) as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State," +
                                                 "case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + mChkTrfAC + "'");
-                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
-                                            mAddr2 = mAddr2.Replace("[", "");
-                                            mAddr2 = mAddr2.Replace("]", "");
+                                            mBuyerDtls = JsonConvert.SerializeObject(dtBuyer);
+                                            mBuyerDtls = mBuyerDtls.Replace("[", "");
+                                            mBuyerDtls = mBuyerDtls.Replace("]", "");
 
                                             if (lObj.gTradename == "CYNOREX")
                                             {
-                                                dtTaxItem = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,(contactperson2+name) as LglNm,convert(varchar,left(statecode,2))   as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,City as Loc,isnull(pin,'') as Pin," +
-                                               "    substring(statecode,4,20)   as State, convert(varchar,left(statecode,2))   as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + osqty_Code + "' and a.slcd='CL'");
+                                                dtShip = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,(contactperson2+name) as LglNm,convert(varchar,left(statecode,2))   as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,City as Loc,isnull(pin,'') as Pin," +
+                                               "    substring(statecode,4,20)   as State, convert(varchar,left(statecode,2))   as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + mSacno + "' and a.slcd='CL'");
                                             }
                                             else
                                             {
-                                                dtTaxItem = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos," +
+                                                dtShip = sqf.ExecuteDataTable("select  convert(varchar,a.Altercode) as Addr2,name as LglNm,case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Pos," +
                                                 "left((a.address+a.address1+a.address2+a.address3),100) as Addr1,City as Loc,isnull(Pin,'') as Pin,   case when ShipToState ='' or ShipToState is null then StateCode  else substring(ShipToState,4,20) end as State," +
-                                                "case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + osqty_Code + "' and a.slcd='CL'");
+                                                "case when ShipToState ='' or ShipToState is null then convert(varchar,left(statecode,2)) else convert(varchar,left(ShipToState,2)) end as Stcd  from acm a with(nolock) left join AcmExtra ae with(nolock) on a.code=ae.code where a.Code='" + mSacno + "' and a.slcd='CL'");
                                             }
 
 
-                                            mShipBuyer = JsonConvert.SerializeObject(dtTaxItem);
+                                            mShipBuyer = JsonConvert.SerializeObject(dtShip);
                                             mShipBuyer = mShipBuyer.Replace("[", "");
                                             mShipBuyer = mShipBuyer.Replace("]", "");
                                             mShipDtls = "\"ShipDtls\":" + mShipBuyer + ",";
@@ -192,10 +192,10 @@ namespace EInvoice
                                         else
                                         {
                                             //'BuyerDtls
-                                            dtBuyer = sqf.ExecuteDataTable("select * from " + (EInvoiceService.mTmpUploadBuyer) + " where Addr2 ='" + mAccount_Code + "'");
-                                            mAddr2 = JsonConvert.SerializeObject(dtBuyer);
-                                            mAddr2 = mAddr2.Replace("[", "");
-                                            mAddr2 = mAddr2.Replace("]", "");
+                                            dtBuyer = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + mAccount_Code + "'");
+                                            mBuyerDtls = JsonConvert.SerializeObject(dtBuyer);
+                                            mBuyerDtls = mBuyerDtls.Replace("[", "");
+                                            mBuyerDtls = mBuyerDtls.Replace("]", "");
                                         }
                                         dtSeller = sqf.ExecuteDataTable("select gstno as Gstin,compname1 as LglNm,address as Addr1,city as Loc,Pin,s.StateName as State,s.Statecode as Stcd from control c inner join StateCodes s on c.StateCode=s.Statecode");
                                         mSeller = JsonConvert.SerializeObject(dtSeller);
@@ -203,20 +203,20 @@ namespace EInvoice
                                         mSeller = mSeller.Replace("]", "");
                                         if (mTransactionID != "" && mItemList != "")
                                         {
-                                            mBuyer = "{\"transaction_id\":\"" + mTransactionID + "\",\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mTransaction_Details + ",\"DocDtls\":" + mDocumentDetails
-                                                + ",\"SellerDtls\":" + mSeller + ",\"BuyerDtls\":" + mAddr2 + "," + mShipDtls + "\"ItemList\":" + mItemList + ",\"ValDtls\":" + mValDtls + "}}";
+                                            mInvList = "{\"transaction_id\":\"" + mTransactionID + "\",\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mTransaction_Details + ",\"DocDtls\":" + mDocumentDetails
+                                                + ",\"SellerDtls\":" + mSeller + ",\"BuyerDtls\":" + mBuyerDtls + "," + mShipDtls + "\"ItemList\":" + mItemList + ",\"ValDtls\":" + mValDtls + "}}";
                                         }
-                                        dtReq.Dispose(); dtBuyer.Dispose(); dtSeller.Dispose(); dt_Val.Dispose();
-                                        mTransactionID = ""; mItemList = ""; mAddr2 = ""; mSeller = ""; mValDtls = ""; mTransaction_Details = ""; mDocumentDetails = ""; mShipBuyer = "";
-                                        mAccount_Code = ""; mLegName = ""; mBillToCode = "0"; mChkTrfAC = ""; osqty_Code = ""; mShipDtls = ""; mGenDate = "";
+                                        dtItems.Dispose(); dtBuyer.Dispose(); dtSeller.Dispose(); dt_Val.Dispose();
+                                        mTransactionID = ""; mItemList = ""; mBuyerDtls = ""; mSeller = ""; mValDtls = ""; mTransaction_Details = ""; mDocumentDetails = ""; mShipBuyer = "";
+                                        mAccount_Code = ""; mLegName = ""; mBillToCode = "0"; mChkTrfAC = ""; mSacno = ""; mShipDtls = ""; mContactPerson2 = "";
 
                                     }
 
-                                    if (mBuyer != "")
+                                    if (mInvList != "")
                                     {
-                                        mBuyer = "[" + mBuyer + "]";
-                                        mStrResponse = methodRequest(mUrl_EINVOICE, mBuyer, "PUT", "");
-                                        lib.CreateErroLog(mBuyer, "E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
+                                        mInvList = "[" + mInvList + "]";
+                                        mStrResponse = methodRequest(mUrl_EINVOICE, mInvList, "PUT", "");
+                                        lib.CreateErroLog(mInvList, "E-Invoice_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
                                         lib.CreateErroLog(mStrResponse, "E-Invoice_Gov_Response_" + DateTime.Now.ToString("ddMMyyHHmmssff") + ".txt");
                                         if (lib.CheckStatusErr())
                                         {
@@ -225,24 +225,24 @@ namespace EInvoice
                                         }
                                         else
                                         {
-                                            mBuyer = string.Empty;
+                                            mInvList = string.Empty;
                                             invvalue = JsonConvert.DeserializeObject<JArray>(mStrResponse);
                                             if (invvalue.Count > 0)
                                             {
-                                                foreach (JToken optcodegen in invvalue)
+                                                foreach (JToken resultToken in invvalue)
                                                 {
-                                                    JObject output_Optcodegen = (JObject)optcodegen;
-                                                    mSucces = (string)output_Optcodegen["govt_response"]["Success"];
+                                                    JObject result = (JObject)resultToken;
+                                                    mSucces = (string)result["govt_response"]["Success"];
                                                     if (NullToString(mSucces) == "Y")
                                                     {
-                                                        mTransactionID = (string)output_Optcodegen["transaction_id"];
-                                                        mInvoiceStatus = (string)output_Optcodegen["document_status"];
+                                                        mTransactionID = (string)result["transaction_id"];
+                                                        mInvoiceStatus = (string)result["document_status"];
 
-                                                        mAcknowledgementNumber = (string)output_Optcodegen["govt_response"]["AckNo"];
-                                                        mAcknowledgementDate = (string)output_Optcodegen["govt_response"]["AckDt"];
-                                                        mIrn = (string)output_Optcodegen["govt_response"]["Irn"];
-                                                        mSignedInvoice = (string)output_Optcodegen["govt_response"]["SignedInvoice"];
-                                                        mSignedQRCode = (string)output_Optcodegen["govt_response"]["SignedQRCode"];
+                                                        mAcknowledgementNumber = (string)result["govt_response"]["AckNo"];
+                                                        mAcknowledgementDate = (string)result["govt_response"]["AckDt"];
+                                                        mIrn = (string)result["govt_response"]["Irn"];
+                                                        mSignedInvoice = (string)result["govt_response"]["SignedInvoice"];
+                                                        mSignedQRCode = (string)result["govt_response"]["SignedQRCode"];
 
                                                         mCheckInvNo = "";
                                                         mCheckInvNo = mInvNo;
@@ -251,9 +251,9 @@ namespace EInvoice
                                                         {
                                                             mTransactionID = mCheckInvNo;
                                                         }
-                                                        mCode = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) " +
+                                                        mSqlQuery = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) " +
                                                             "select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlLiteral(mSucces) + "','" + SqlLiteral(mInvoiceStatus) + "',  '" + SqlLiteral(mAcknowledgementNumber) + "','" + SqlLiteral(mAcknowledgementDate) + "','" + SqlLiteral(mIrn) + "','" + SqlLiteral(mSignedInvoice) + "','" + SqlLiteral(mSignedQRCode) + "','" + lObj.gHostName + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlLiteral(mTransactionID) + "') and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
-                                                        sqf.ExecuteQuery(mCode);
+                                                        sqf.ExecuteQuery(mSqlQuery);
                                                         sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlLiteral(mInvoiceStatus) + "'  where GStvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "'");
                                                         sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlLiteral(mTransactionID) + "'");
                                                         if (mTransactionID != "")
@@ -298,26 +298,26 @@ namespace EInvoice
                                                                 lib.WriteErroLog(ex);
                                                             }
                                                         }
-                                                        mBuyer = ""; sQR_CodeImageFilePath = "";
+                                                        mInvList = ""; sQR_CodeImageFilePath = "";
 
                                                     }
                                                     else
                                                     {
-                                                        mTransactionID = (string)output_Optcodegen["transaction_id"];
-                                                        outputvalue = (JArray)output_Optcodegen["govt_response"]["ErrorDetails"];
-                                                        foreach (JToken optcodeMaxDate in outputvalue)
+                                                        mTransactionID = (string)result["transaction_id"];
+                                                        errors = (JArray)result["govt_response"]["ErrorDetails"];
+                                                        foreach (JToken error in errors)
                                                         {
-                                                            JObject output_OptcodeMaxDate = (JObject)optcodeMaxDate;
-                                                            mErrorMsg = output_OptcodeMaxDate["error_message"].ToString();
+                                                            JObject err = (JObject)error;
+                                                            mErrorMsg = err["error_message"].ToString();
                                                         }
                                                         mErrorMsg = mErrorMsg.Replace("'", "");
-                                                        mCode = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mErrorMsg + "','' from zzTmpUploadEINVOICEService where Gstvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno";
-                                                        sqf.ExecuteQuery(mCode);
+                                                        mSqlQuery = "insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + mErrorMsg + "','' from zzTmpUploadEINVOICEService where Gstvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "' group by vtyp,vno,vdt,GSTNo,gstvno";
+                                                        sqf.ExecuteQuery(mSqlQuery);
                                                         sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + mErrorMsg + "'  where GStvno = '" + SqlLiteral(mTransactionID) + "' and Sysip='" + lObj.gMachineName + "'");
                                                         mErrorMsg = "";
                                                     }
                                                 }
-                                                mBuyer = "";
+                                                mInvList = "";
                                             }
                                         }
 
@@ -325,8 +325,8 @@ namespace EInvoice
                                 }
                             }
                         }
-                        mInvNo = ""; ClearTaxBatch = ClearTaxBatch + lObj.gClearTaxBatch; mBuyer = "";
-                        mInvValue = ""; mFyearVno = 0; mInvType = ""; mInvDate = "";
+                        mInvNo = ""; ClearTaxBatch = ClearTaxBatch + lObj.gClearTaxBatch; mInvList = "";
+                        mInvValue = ""; mVno = 0; mInvType = ""; mInvDate = "";
                        
                         if (lObj.gMail)
                         {

@@ -31,7 +31,7 @@ namespace EInvoice
             return value == null ? null : value.Replace("'", "''");
         }
         
-        #region "SuperTax Credentails"
+        #region "SuperTax Upload"
         void UploadDataSuperTax()
         {
             string mSqlQuery = "";
@@ -40,39 +40,31 @@ namespace EInvoice
             string mSellerDtls = "";
             string mJuDoctoCreate = "";
             string mDocNo = "";
-            string mDEntDtls = "";
             string mDValDtls = "";
-            string mDValueDtls = "";
             string mDTranDtlsSuper = "";
             string mDDocDtls = "";
             string mSHDocDtls = "";
             string mDShipDtls = "";
-            string mDBillingGSTNo = "";
-            string mDmainRole = "";
-            string mDUserName = "";
-            string mDPassWord = "";
+            string mDIrn = "";
+            string mDSignedInvoice = "";
+            string mDSignedQRCode = "";
             string mDBuyerCode = "";
             string mSBillToCode = "";
             string mSTrfac = "";
-            string mSPartyStatecode = "";
             string mSsacno = "";
             string mSStatus = "";
 
             string mSName = "";
             string mcontactperson2 = "";
-            int mTrantype = 0;
-            int speceachr = 0;
 
             int mintView = 1;
             string mstinvoiceno;
             string mstinvoiceval;
-            DataTable dt, dtItemlist, dtSeller, dttblBuyer, dtvalue, dttmpmstblBuyer, dttblship, dtLogin, dtableLogin;
-            bool isAuthenticate;
-            SqlDataReader drinvoiceItem;
+            DataTable dt, dtItemlist, dtSeller, dttblBuyer, dttblship, dtValue;
+            bool isBuilt;
             
 
-            JArray mProductList = new JArray();
-            JObject mConfig = new JObject();
+            JArray mInvoiceList = new JArray();
 
             try
             {
@@ -120,20 +112,20 @@ namespace EInvoice
                                 lsdt = lsdt.AddDays(-2);
                                 string lrfdt = lsdt.ToString("dd-MMM-yy");
                                 lsdt = System.DateTime.Now;
-                                isAuthenticate = EINVOCIEJsonSuperTax(lrfdt, lsdt.ToString("dd-MMM-yy"), mstinvoiceno);
+                                isBuilt = EINVOICEJsonSuperTax(lrfdt, lsdt.ToString("dd-MMM-yy"), mstinvoiceno);
 
-                                if (isAuthenticate)
+                                if (isBuilt)
                                 {
                                     dt = sqf.ExecuteDataTable(@"select   *  from " + mTmpUploadEInv + "");
                                     dt = lib.ConvertOfString(dt);
                                     mSqlQuery = JsonConvert.SerializeObject(dt);
-                                    mProductList = JArray.Parse(mSqlQuery);
+                                    mInvoiceList = JArray.Parse(mSqlQuery);
                                     mSqlQuery = string.Empty;
                                     dt.Dispose();
 
                                     // The rows are still readable after Dispose above, because
                                     // disposing a DataTable does not clear its rows; the JSON copy
-                                    // in mProductList is not used by this loop.
+                                    // in mInvoiceList is not used by this loop.
                                     foreach (DataRow r in dt.Rows)
                                     {
                                         TranDtlsSuper mTran = new TranDtlsSuper();
@@ -159,9 +151,9 @@ namespace EInvoice
                                         dtItemlist.Columns.Remove("GSTvno");
                                         mDItemList = JsonConvert.SerializeObject(dtItemlist);
 
-                                        dtableLogin = sqf.ExecuteDataTable(@"select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno ='" + SqlSafe(mDocNo) + "'");
-                                        dtableLogin.Columns.Remove("GSTvno");
-                                        mDEntDtls = JsonConvert.SerializeObject(dtableLogin);
+                                        dtValue = sqf.ExecuteDataTable(@"select * from " + mTmpUploadItemsVatEINVOICE + " where GSTvno ='" + SqlSafe(mDocNo) + "'");
+                                        dtValue.Columns.Remove("GSTvno");
+                                        mDValDtls = JsonConvert.SerializeObject(dtValue);
 
 
                                         // The item-level value table is serialized as a JSON
@@ -169,8 +161,8 @@ namespace EInvoice
                                         // into a bare object for ValDtls. This only holds when the
                                         // query returns exactly one row, and it also removes any
                                         // bracket inside a string value.
-                                        mDEntDtls = mDEntDtls.Replace("[", "");
-                                        mDEntDtls = mDEntDtls.Replace("]", "");
+                                        mDValDtls = mDValDtls.Replace("[", "");
+                                        mDValDtls = mDValDtls.Replace("]", "");
 
                                         // Address choice: a bill-to code with a transfer code
                                         // sends bill-to as buyer and the account master as
@@ -248,7 +240,7 @@ namespace EInvoice
                                             // temp table holds several rows only the last document
                                             // reaches the request. It is built only when both the
                                             // document number and item list are non-empty.
-                                            mJuDoctoCreate = @"{""CustDocNo"":""" + mDocNo + @""",""TranDtls"":" + mDTranDtlsSuper + @",""DocDtls"":" + mDDocDtls + @",""SellerDtls"":" + mSellerDtls + @",""BuyerDtls"":" + mSBuyerDtls + @"," + mSHDocDtls + @"""ItemList"":" + mDItemList + @",""ValDtls"":" + mDEntDtls + @"}";
+                                            mJuDoctoCreate = @"{""CustDocNo"":""" + mDocNo + @""",""TranDtls"":" + mDTranDtlsSuper + @",""DocDtls"":" + mDDocDtls + @",""SellerDtls"":" + mSellerDtls + @",""BuyerDtls"":" + mSBuyerDtls + @"," + mSHDocDtls + @"""ItemList"":" + mDItemList + @",""ValDtls"":" + mDValDtls + @"}";
 
                                         }
 
@@ -256,13 +248,13 @@ namespace EInvoice
                                         dtItemlist.Dispose();
                                         dttblBuyer.Dispose();
                                         dtSeller.Dispose();
-                                        dtableLogin.Dispose();
+                                        dtValue.Dispose();
                                         mSqlQuery = "";
                                         mDItemList = "";
                                         mDocNo = "";
                                         mSBuyerDtls = "";
                                         mSellerDtls = "";
-                                        mDEntDtls = "";
+                                        mDValDtls = "";
                                         mDTranDtlsSuper = "";
                                         mDDocDtls = "";
                                         mDBuyerCode = "";
@@ -301,21 +293,21 @@ namespace EInvoice
                                         else
                                         {
                                             mJuDoctoCreate = string.Empty;
-                                            JObject mItemList1 = JObject.Parse(mStrResponse);
+                                            JObject mResponse = JObject.Parse(mStrResponse);
                                             // If the response has no "invoices" array, GetValue
                                             // returns null and HasValues throws; that is caught by
                                             // the outer handler and the rest of the reader loop
                                             // stops.
-                                            if (mItemList1.GetValue("invoices").HasValues)
+                                            if (mResponse.GetValue("invoices").HasValues)
                                             {
 
-                                                mProductList = (JArray)mItemList1.GetValue("invoices");
+                                                mInvoiceList = (JArray)mResponse.GetValue("invoices");
                                             }
-                                            if (mProductList.Count > 0)
+                                            if (mInvoiceList.Count > 0)
                                             {
-                                                #region "Download item master"
+                                                #region "Store the response"
 
-                                                foreach (JObject o in mProductList)
+                                                foreach (JObject o in mInvoiceList)
                                                 {
                                                     mSBillToCode = (string)o["Success"];
                                                     // NullToString makes a missing "Success" field
@@ -326,17 +318,16 @@ namespace EInvoice
 
                                                         // mSBillToCode and the following variables are
                                                         // reused here to hold response fields: "Y" is the
-                                                        // status flag, mSTrfac the ack number, mSsacno the
-                                                        // ack date, mDmainRole the Irn and mDPassWord the
-                                                        // signed QR code.
+                                                        // status flag, mSTrfac the ack number and mSsacno the
+                                                        // ack date.
                                                         mSBillToCode = "Y";
                                                         mDocNo = (string)o["CustDocNo"];
                                                         mSStatus = (string)o["Status"];
                                                         mSTrfac = (string)o["AckNo"];
                                                         mSsacno = (string)o["AckDate"];
-                                                        mDmainRole = (string)o["Irn"];
-                                                        mDUserName = "";
-                                                        mDPassWord = (string)o["SignedQRCode"];
+                                                        mDIrn = (string)o["Irn"];
+                                                        mDSignedInvoice = "";
+                                                        mDSignedQRCode = (string)o["SignedQRCode"];
                                                         // A success entry carrying status ERROR is recorded
                                                         // as REGISTERED.
                                                         if (mSStatus == "ERROR")
@@ -346,7 +337,7 @@ namespace EInvoice
                                                         // Grouping on every selected column collapses the
                                                         // item rows of the temp table to one einvoice row
                                                         // per invoice for this machine.
-                                                        mSqlQuery = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + mSBillToCode + "','" + SqlSafe(mSStatus) + @"',  '" + SqlSafe(mSTrfac) + @"','" + SqlSafe(mSsacno) + @"','" + SqlSafe(mDmainRole) + @"','" + mDUserName + @"','" + SqlSafe(mDPassWord) + @"','" + SqlSafe(lObj.gHostName) + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = ('" + SqlSafe(mDocNo) + @"') and Sysip='" + SqlSafe(lObj.gMachineName) + @"'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
+                                                        mSqlQuery = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + mSBillToCode + "','" + SqlSafe(mSStatus) + @"',  '" + SqlSafe(mSTrfac) + @"','" + SqlSafe(mSsacno) + @"','" + SqlSafe(mDIrn) + @"','" + mDSignedInvoice + @"','" + SqlSafe(mDSignedQRCode) + @"','" + SqlSafe(lObj.gHostName) + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = ('" + SqlSafe(mDocNo) + @"') and Sysip='" + SqlSafe(lObj.gMachineName) + @"'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
                                                         sqf.ExecuteQuery(mSqlQuery);
                                                         sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlSafe(mSStatus) + "'  where GStvno = '" + SqlSafe(mDocNo) + "' and Sysip='" + SqlSafe(lObj.gMachineName) + "'");
                                                         // Removes any earlier error for this invoice once it
@@ -385,7 +376,7 @@ namespace EInvoice
                                                                 {
                                                                     // The signed QR payload is placed into the query
                                                                     // string without URL encoding.
-                                                                    string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mDPassWord + "&choe=UTF-8";
+                                                                    string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + mDSignedQRCode + "&choe=UTF-8";
                                                                     string desktopFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
                                                                     string fileName = desktopFolder + "\\" + mQrimgfilename;
                                                                     client.DownloadFile(url, fileName);

@@ -21,27 +21,17 @@ namespace EInvoice
             String mVatJson = "";
             String mBillTo = "";
             String mshipto = "";
-            String mBuyerDtl = "";
             String mSellerDtl = "";
-            String mGstIn = "";
-            String mTaxsch = "";
-            String mSupTyp = "";
-            String mTyp = "";
-            String mNo = "";
-            String mDt = "";
-            String mTrType = "";
-            String mPartyGstin = "";
-            String mUsr = "";
-            String mVryPosTax = "";
-            String mshipfrom = "";
+            String mDocDtls = "";
+            String mTranDtls = "";
+            String mBuyerCode = "";
+            String mInvNo = "";
+            String mShipDtls = "";
             String mCName = "";
-            String mVtyp = "";
             String mBillCode = "";
             String mSacno = "";
             String mPersonName = "";
             String mUploadJson = "";
-            int mStartspan = 0;
-            int mEndSpan = 0;
             int mSpan = lObj.gClearTaxBatch;
             JArray jsonResult = new JArray();
             DataTable dt1;
@@ -55,15 +45,15 @@ namespace EInvoice
                     while (drFinalRecord.Read())
                     {
 
-                        mVryPosTax = drFinalRecord["invoiceNo"].ToString();
+                        mInvNo = drFinalRecord["invoiceNo"].ToString();
                         
-                        if (mVryPosTax != "")
+                        if (mInvNo != "")
                         {
                             try
                             {
                                 // These temp tables may remain from an earlier pass. Dropping a
                                 // missing table throws, and that error is ignored on purpose so
-                                // EINVOCIETRANSFERJson can recreate the tables fresh.
+                                // EINVOICETRANSFERJson can recreate the tables fresh.
                                 sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv);
                             }
                             catch { }
@@ -85,14 +75,14 @@ namespace EInvoice
 
                             // Clears errors from earlier attempts for this voucher, so
                             // EInvoiceError only reflects the outcome of this attempt.
-                            sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlLiteral(mVryPosTax) + "'");
+                            sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + SqlLiteral(mInvNo) + "'");
 
                             // Builds the temp tables for this invoice over a window from two days
                             // ago to today, using dd-MMM-yy strings. A false return skips the
                             // upload entirely.
-                            bool NotGenerate = EINVOCIETRANSFERJson(System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy"), System.DateTime.Now.ToString("dd-MMM-yy"), mVryPosTax);
+                            bool isBuilt = EINVOICETRANSFERJson(System.DateTime.Now.AddDays(-2).ToString("dd-MMM-yy"), System.DateTime.Now.ToString("dd-MMM-yy"), mInvNo);
 
-                            if (NotGenerate)
+                            if (isBuilt)
                             {
 
                                 dt1 = sqf.ExecuteDataTable("select   *  from " + mTmpUploadEInv);
@@ -106,16 +96,16 @@ namespace EInvoice
                                     TranDtls.TaxSch = "GST";
                                     TranDtls.RegRev = "N";
                                     TranDtls.SupTyp = "B2B";
-                                    mTrType = JsonConvert.SerializeObject(TranDtls);
+                                    mTranDtls = JsonConvert.SerializeObject(TranDtls);
 
                                     DocDtls DocDetails = new DocDtls();
                                     DocDetails.Typ = "INV";
                                     DocDetails.No = row1["transaction_id"].ToString();
                                     DocDetails.Dt = row1["Dt"].ToString();
-                                    mTyp = JsonConvert.SerializeObject(DocDetails);
+                                    mDocDtls = JsonConvert.SerializeObject(DocDetails);
 
                                     mGstvno = row1["transaction_id"].ToString();
-                                    mUsr = row1["Code"].ToString();
+                                    mBuyerCode = row1["Code"].ToString();
                                     mCName = row1["LglNm"].ToString();
                                     mBillCode = row1["BillToCode"].ToString();
                                     mshipto = row1["Trfac"].ToString();
@@ -151,15 +141,15 @@ namespace EInvoice
                                         // payload.
                                         mBillTo = mBillTo.Replace("[", "");
                                         mBillTo = mBillTo.Replace("]", "");
-                                        DataTable dt7 = sqf.ExecuteDataTable("select convert(varchar,a.Altercode) as Addr2,isnull(a.contactperson2,'')+a.name as LglNm,  left(a.statecode,2)  as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,  isnull(ae.city,'') as Loc,isnull(ae.pin,'') as Pin,substring(a.statecode,4,20) as State,  convert(varchar,left(a.statecode,2)) as Stcd from Acm a with(nolock)  left join AcmExtra ae with(nolock) on a.code=ae.code   where a.code ='" + SqlLiteral(mUsr) + "' ");
+                                        DataTable dt7 = sqf.ExecuteDataTable("select convert(varchar,a.Altercode) as Addr2,isnull(a.contactperson2,'')+a.name as LglNm,  left(a.statecode,2)  as Pos,left((a.address+a.address1+address2+a.address3),100) as Addr1,  isnull(ae.city,'') as Loc,isnull(ae.pin,'') as Pin,substring(a.statecode,4,20) as State,  convert(varchar,left(a.statecode,2)) as Stcd from Acm a with(nolock)  left join AcmExtra ae with(nolock) on a.code=ae.code   where a.code ='" + SqlLiteral(mBuyerCode) + "' ");
                                         mshipto = JsonConvert.SerializeObject(dt7);
                                         mshipto = mshipto.Replace("[", "");
                                         mshipto = mshipto.Replace("]", "");
                                         // The trailing comma is needed because the payload
                                         // template places this fragment directly before
-                                        // "ItemList". The last branch leaves mshipfrom empty, so
+                                        // "ItemList". The last branch leaves mShipDtls empty, so
                                         // that payload simply has no ShipDtls section.
-                                        mshipfrom = "\"ShipDtls\":" + mshipto + ",";
+                                        mShipDtls = "\"ShipDtls\":" + mshipto + ",";
 
 
                                     }
@@ -173,18 +163,18 @@ namespace EInvoice
                                         DataTable dt3;
                                         if (lObj.gTradename == "CYNOREX")
                                         {
-                                            dt3 = sqf.ExecuteDataTable("select Addr2,'"+SqlLiteral(mPersonName)+"'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mUsr) + "'");
+                                            dt3 = sqf.ExecuteDataTable("select Addr2,'"+SqlLiteral(mPersonName)+"'+LglNm as LglNm,Pos,Gstin,Addr1,Loc,Pin,State,Stcd from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mBuyerCode) + "'");
 
                                         }
                                         else
                                         {
-                                            dt3 = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mUsr) + "'");
+                                            dt3 = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mBuyerCode) + "'");
 
                                         }
                                         mshipto = JsonConvert.SerializeObject(dt3);
                                         mshipto = mshipto.Replace("[", "");
                                         mshipto = mshipto.Replace("]", "");
-                                        mshipfrom = "\"ShipDtls\":" + mshipto + ",";
+                                        mShipDtls = "\"ShipDtls\":" + mshipto + ",";
                                     }
                                     
                                     else if (mshipto != "" && mshipto!="*")
@@ -211,22 +201,20 @@ namespace EInvoice
                                         mshipto = JsonConvert.SerializeObject(dt3);
                                         mshipto = mshipto.Replace("[", "");
                                         mshipto = mshipto.Replace("]", "");
-                                        mshipfrom = "\"ShipDtls\":" + mshipto + ",";
+                                        mShipDtls = "\"ShipDtls\":" + mshipto + ",";
                                     }
                                     else
                                     {
 
-                                        dt5 = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mUsr) + "'");
+                                        dt5 = sqf.ExecuteDataTable("select * from " + mTmpUploadBuyer + " where Addr2 ='" + SqlLiteral(mBuyerCode) + "'");
                                         mBillTo = JsonConvert.SerializeObject(dt5);
                                         mBillTo = mBillTo.Replace("[", "");
                                         mBillTo = mBillTo.Replace("]", "");
                                     }
-                                    // Company data from control is sent as SellerDtls, even though
-                                    // the variable is named mBuyerDtl.
-                                    DataTable dt5b = sqf.ExecuteDataTable("select gstno as Gstin,compname1 as LglNm,address as Addr1,city as Loc,Pin,s.StateName as State,s.Statecode as Stcd from control c inner join StateCodes s on c.StateCode=s.Statecode");
-                                    mBuyerDtl = JsonConvert.SerializeObject(dt5b);
-                                    mBuyerDtl = mBuyerDtl.Replace("[", "");
-                                    mBuyerDtl = mBuyerDtl.Replace("]", "");
+                                    DataTable dtSeller = sqf.ExecuteDataTable("select gstno as Gstin,compname1 as LglNm,address as Addr1,city as Loc,Pin,s.StateName as State,s.Statecode as Stcd from control c inner join StateCodes s on c.StateCode=s.Statecode");
+                                    mSellerDtl = JsonConvert.SerializeObject(dtSeller);
+                                    mSellerDtl = mSellerDtl.Replace("[", "");
+                                    mSellerDtl = mSellerDtl.Replace("]", "");
                                     // mUploadJson is not reset between rows, so when several rows
                                     // exist only the last row that passed this check is sent. A
                                     // row without items keeps the previous row's payload.
@@ -237,25 +225,24 @@ namespace EInvoice
                                         // object; an empty string in any of them (for example when
                                         // no ShipDtls branch ran) leaves a blank value, and the
                                         // payload is no longer valid JSON.
-                                        mUploadJson = "{\"transaction_id\":\"" + mGstvno + "\",\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mTrType + ",\"DocDtls\":" + mTyp + ",\"SellerDtls\":" + mBuyerDtl + ",\"BuyerDtls\":" + mBillTo + "," + mshipfrom + "\"ItemList\":" + mItemsDtl + ",\"ValDtls\":" + mVatJson + "}}";
+                                        mUploadJson = "{\"transaction_id\":\"" + mGstvno + "\",\"transaction\":{\"Version\":\"1.01\",\"TranDtls\":" + mTranDtls + ",\"DocDtls\":" + mDocDtls + ",\"SellerDtls\":" + mSellerDtl + ",\"BuyerDtls\":" + mBillTo + "," + mShipDtls + "\"ItemList\":" + mItemsDtl + ",\"ValDtls\":" + mVatJson + "}}";
                                     }
                                     
                                     dt2.Dispose();
                                     dt5.Dispose();
-                                    dt5b.Dispose();
+                                    dtSeller.Dispose();
                                     dt4.Dispose();
                                     mItemsDtl = "";
                                     mGstvno = "";
                                     mBillTo = "";
-                                    mBuyerDtl = "";
                                     mSellerDtl = "";
                                     mVatJson = "";
-                                    mTrType = "";
-                                    mTyp = "";
+                                    mTranDtls = "";
+                                    mDocDtls = "";
                                     mshipto = "";
-                                    mUsr = "";
+                                    mBuyerCode = "";
                                     mCName = "";
-                                    mshipfrom = "";
+                                    mShipDtls = "";
                                     mStockTr = "";
                                     // Resetting to "0" matches the "no bill-to" sentinel tested
                                     // above. mBillTo and the other fragments are cleared so the
@@ -283,7 +270,7 @@ namespace EInvoice
                                 if (lib.CheckStatusErr())
                                 {
                                     lib.CreateErroLog(mStrResponse, "EINVOICEStockTransfer" + lObj.mStatusCode + ".txt");
-                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlLiteral(mVryPosTax) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
+                                    sqf.ExecuteQuery("insert into EInvoiceError(Vtype,Vno,Vdt,GSTVno,Error1,Error2)  select vtyp,vno,vdt,gstvno,'" + lObj.mStatusCode + "','' from zzTmpUploadEINVOICEService where Gstvno in ('" + SqlLiteral(mInvNo) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "' group by vtyp,vno,vdt,GSTNo,gstvno");
                                     mUploadJson = string.Empty;
                                 }
                                 else
@@ -313,18 +300,18 @@ namespace EInvoice
                                             {
 
                                                 string gstvno = (string)result["transaction_id"];
-                                                string ImgStatus = (string)result["document_status"];
+                                                string mDocStatus = (string)result["document_status"];
                                                 string mAck = (string)result["govt_response"]["AckNo"];
                                                 string mDateAck = (string)result["govt_response"]["AckDt"];
                                                 string mIRNNo = (string)result["govt_response"]["Irn"];
-                                                string mEINVOICE = (string)result["govt_response"]["SignedInvoice"];
-                                                string mEINVID = (string)result["govt_response"]["SignedQRCode"];
+                                                string mSignedInvoice = (string)result["govt_response"]["SignedInvoice"];
+                                                string mSignedQRCode = (string)result["govt_response"]["SignedQRCode"];
                                                 mBillTo = "";
                                                 // The voucher number read from the reader, with its
                                                 // quotes removed, overrides the transaction_id
                                                 // echoed back by the provider. The stored rows are
                                                 // therefore always keyed to the requested voucher.
-                                                mBillTo = mVryPosTax;
+                                                mBillTo = mInvNo;
                                                 mBillTo = mBillTo.Replace("'", "");
                                                 if (gstvno != mBillTo)
                                                 {
@@ -335,10 +322,10 @@ namespace EInvoice
                                                 // row for this machine (Sysip), carrying the
                                                 // acknowledgement number, IRN and signed QR data
                                                 // from the response.
-                                                mItemsDtl = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlLiteral(mChkIrnResult) + "','" + SqlLiteral(ImgStatus) + "',  '" + SqlLiteral(mAck) + "','" + SqlLiteral(mDateAck) + "','" + SqlLiteral(mIRNNo) + "','" + SqlLiteral(mEINVOICE) + "','" + SqlLiteral(mEINVID) + "','" + SqlLiteral(lObj.gHostName) + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlLiteral(gstvno) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "'  group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
+                                                mItemsDtl = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,  SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + SqlLiteral(mChkIrnResult) + "','" + SqlLiteral(mDocStatus) + "',  '" + SqlLiteral(mAck) + "','" + SqlLiteral(mDateAck) + "','" + SqlLiteral(mIRNNo) + "','" + SqlLiteral(mSignedInvoice) + "','" + SqlLiteral(mSignedQRCode) + "','" + SqlLiteral(lObj.gHostName) + "' from zzTmpUploadEINVOICEService where Gstvno = ('" + SqlLiteral(gstvno) + "') and Sysip='" + SqlLiteral(lObj.gMachineName) + "'  group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
 
                                                 sqf.ExecuteQuery(mItemsDtl);
-                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlLiteral(ImgStatus) + "'  where GStvno = '" + SqlLiteral(gstvno) + "' and Sysip='" + SqlLiteral(lObj.gMachineName) + "'");
+                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + SqlLiteral(mDocStatus) + "'  where GStvno = '" + SqlLiteral(gstvno) + "' and Sysip='" + SqlLiteral(lObj.gMachineName) + "'");
                                             }
                                             else
                                             {
@@ -366,7 +353,7 @@ namespace EInvoice
 
                         }
 
-                        mVryPosTax = "";
+                        mInvNo = "";
 
 
                         // mSpan grows by one batch per reader row, but nothing in this method
