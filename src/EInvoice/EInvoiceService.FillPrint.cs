@@ -25,9 +25,9 @@ namespace EInvoice
                 string MultiBatchRate = "";
                 string MultiBatch = "";
                 string Batch = "";
-                double AcnoTrate = 0;
+                double ItemRate = 0;
                 string Multirate = "";
-                string total1trate = "";
+                string RateColumn = "";
                 long Acno = 0;
                 string CustomerName = "";
                 string catg = "";
@@ -36,32 +36,32 @@ namespace EInvoice
                 string AreaName = "";
                 string ToTax = "";
                 double ToTaxAmt = 0;
-                string criteria = "";
+                string AcnoSlcd = "";
                 string lSlcd = "";
-                string CachCedit = "";
+                string SyncTag = "";
                 string DisRoff = "";
                 string GstNo = "";
-                string RetInvoice = "";
+                string PrintReplNote = "";
                 double adj = 0;
                 string BillAdj = "";
-                string Carrier = "";
+                string TrateFlag = "";
                 string DistType = "";
                 bool boolPrintMr = false;
                 bool boolPrintMr2 = false;
 
-                string BalTxt = "";
-                string mRetReplSlcd = "";
+                string DLPrintInv = "";
+                string mBatchMergeLock = "";
                 string PanNo = "";
                 long PNLCatg = 0;
                 double totTrate = 0;
                 string PBillNo = "", PBillDate = "";
                 int lFormatType = 1;
-                int lPrintType = 0;
+                int lBillCount = 0;
                 int lcalcType = 1;
                 int NopForWt = 0;
                 string ItDisAmt = "", SalePur2 = "", TmpSI1 = "";
                 string LossOfItem1 = "", LossOfItem2 = "";
-                string Tin = "", Amt = "", MrName = "", UnLocked = "", sp1trfac = "";
+                string GstVno = "", Amt = "", MrName = "", UnLocked = "", sp1trfac = "";
                 string BatchRef = "";
                 string TCSAmt = "", TCSPer = "", TDSAmt = "", TDSPer = "";
                 string Add_Sc = "", ssql1 = "", ssql2 = "", TDSApplicable = "";
@@ -104,8 +104,8 @@ namespace EInvoice
                 if (dr.HasRows)
                 {
                     dr.Read();
-                    mRetReplSlcd = dr["BatchMergeLock"].ToString();
-                    BalTxt = dr["DLPrintInv"].ToString();
+                    mBatchMergeLock = dr["BatchMergeLock"].ToString();
+                    DLPrintInv = dr["DLPrintInv"].ToString();
                 }
                 dr.Close();
 
@@ -113,9 +113,9 @@ namespace EInvoice
                 if (dr.HasRows)
                 {
                     dr.Read();
-                    RetInvoice = dr["PrintReplNote"].ToString();
+                    PrintReplNote = dr["PrintReplNote"].ToString();
                     DisRoff = dr["DisRoff"].ToString();
-                    Carrier = dr["Trate"].ToString();
+                    TrateFlag = dr["Trate"].ToString();
                     MultiBatchRate = dr["MultiBatchRate"].ToString();
                 }
                 dr.Close();
@@ -127,14 +127,14 @@ namespace EInvoice
                     if (lVtype == "SI")
                     {
                         Acno = Convert.ToInt32(dr["acno1"]);
-                        criteria = dr["slcd1"].ToString();
+                        AcnoSlcd = dr["slcd1"].ToString();
                     }
                     else
                     {
                         Acno = Convert.ToInt32(dr["acno"]);
-                        criteria = dr["slcd"].ToString();
+                        AcnoSlcd = dr["slcd"].ToString();
                     }
-                    CachCedit = dr["synctag"].ToString();
+                    SyncTag = dr["synctag"].ToString();
                     if (dr["trfac"] == null)
                         sp1trfac = "";
                     else
@@ -199,7 +199,7 @@ namespace EInvoice
                 else
                     SalePur2 = "salepurchase2";
 
-                if (mRetReplSlcd == "N")
+                if (mBatchMergeLock == "N")
                 {
                     SalePur2 = "zzTmpSp2" + lObj.gMachineName;
                     try
@@ -233,13 +233,13 @@ namespace EInvoice
                               + " case when sp2.itemc = -1 then sp2.srlno else 0 end,case when sp2.gdn is null or sp2.gdn <> '2' then '1' else sp2.Gdn end, sp2.defrate,sp2.RDCharged,sp2.RDActual,isnull(sp2.HSNCODE,''),isnull(sp2.CGST,0),isnull(sp2.SGST,0),isnull(sp2.IGST,0),sp2.Status, isnull(sp2.GstCess,0),case when sp2.qty > 0 then 0 else 1 end ";
                     }
                 }
-                else if (mRetReplSlcd == "Y")
+                else if (mBatchMergeLock == "Y")
                     Strsql = "insert into " + TmpSI1 + "(sysip,vtype,itname,unit,pack, batch,qty,Fqty,ntrate,ftrate,itdis,itdisamt,expiry, vno,vdt,itemc,Refvtype,refvdt,refvno,saletype,ItemComp, Stax,barcode,ittaxamt,ScmPer,ScmPerAmt,SaleRet,HsAmt, halfp,Inclusive,Desc1,Desc2,Excise,Mrp,ItCase,ItBox, ItLessAmt,Trate,acno,ItAddamt,BE,ItLessAmt1,ItAddAmt1,ItDisAllow,Srlno,sp2.FqtyRemarks,Adnlvat,Gdn, less3,less4,Cinno,GRoupno,HSNCODE,CGST,SGST,IGST,CGSTAMT,SGSTAMT,IGSTAMT,Status, GSTCess,GSTCessAmt,Psrlno,ccnumber) "
                     + " select 'AutoMail" + lObj.gMachineName + "', '" + lVtype + "',it.name,sp2.unit,it.pack," + Batch + ",case when '" + lVtype + "'='SN' then Chlnqty else  qty end,case when '" + lVtype + "'='SN' then ChlnFqty else fqty end,Ntrate,sp2.ftrate,sp2.dis,sp2.disamt,  sp2.expiry," + lVno + ",'" + lVdt + "',itemc,Refvtype, Refvdt,isnull(refvno,0),sp2.pstype,it.compname,(sp2.Tax + isnull(sp2.CGST,0) + isnull(sp2.SGST,0) + isnull(sp2.IGST,0)),it.barcode, "
                     + " sp2.taxamt,sp2.ScmPer,Sp2.ScmPerAmt,'N',sp2.hsamt,sp2.halfp,It.Inclusive,it.Desc1,it.desc2,sp2.excise,sp2.Mrp,it.itCase,It.Box, "
                     + " LessAmt,Sp2.TRate,Sp2.acno,AddAmt,Betype,sp2.LessAmt1,sp2.AddAmt1,Sp2." + ItDisAmt + ",Sp2.Srlno, ltrim(isnull(sp2.FqtyRemarks,'')+isnull(sp2.Flag,'')),sp2.Adnlvat,sp2.Gdn,sp2.RDCharged,sp2.RDActual,'',0, isnull(sp2.HSNCODE,''),isnull(sp2.CGST,0),isnull(sp2.SGST,0),isnull(sp2.IGST,0),isnull(sp2.CGSTAMT,0),isnull(sp2.SGSTAMT,0),isnull(sp2.IGSTAMT,0), sp2.Status,isnull(sp2.GstCess,0),isnull(sp2.GstCessAmt,0),sp2.psrlno,  case when sp2.flag in ('L','N','A','S','B','F') then sp2.flag else '' end "
                     + " from salepurchase2 sp2 with (nolock) inner join item it with (nolock) on  sp2.itemc = it.code where (Sp2.Hideit <>'Y' or sp2.HideIt is null) and vtype='" + lVtype + "'  and sp2.vdt = '" + lVdt + "'  and sp2.vno =" + lVno + " and sp2.acno = " + Acno + " and (sp2.status<>'A' or sp2.status is null)";
-                else if (mRetReplSlcd == "C")
+                else if (mBatchMergeLock == "C")
                     Strsql = " insert into " + TmpSI1 + "(sysip,vtype,itname,unit,pack, batch,qty,Fqty,ntrate,ftrate,itdis,itdisamt,expiry, vno,vdt,itemc,saletype,ItemComp, Stax,barcode,ittaxamt,ScmPer,ScmPerAmt,SaleRet,HsAmt, halfp,Inclusive,Desc1,Desc2,Excise,Mrp,ItCase,ItBox, ItLessAmt,Trate,acno,ItAddamt,BE,ItLessAmt1,ItAddAmt1,ItDisAllow,sp2.FqtyRemarks,Adnlvat,Gdn,less3,less4,Cinno,GRoupno,HSNCODE,CGST,SGST,IGST,CGSTAMT,SGSTAMT,IGSTAMT,Status,GstCess,GstCessAmt) "
                     + " select 'AutoMail" + lObj.gMachineName + "', '" + lVtype + "',it.name,sp2.unit,it.pack, " + Batch + ", case when '" + lVtype + "'='SN' then sum(Chlnqty) else  sum(qty) end,"
                     + "case when '" + lVtype + "'='SN' then sum(ChlnFqty) else  sum(fqty) end,Ntrate,sp2.ftrate,sp2.dis,sum(sp2.disamt),  sp2.expiry," + lVno + ",'" + lVdt + "',itemc, sp2.pstype,it.compname,(sp2.Tax + isnull(sp2.CGST,0) + isnull(sp2.SGST,0) + isnull(sp2.IGST,0)),it.barcode, "
@@ -295,13 +295,13 @@ namespace EInvoice
                                 if (Convert.ToInt32(dr1["avno"]) < 0)
                                 {
                                     Strsql = "insert into " + TmpSI1 + "(sysip,vtype,vdt,vno,Itname,pack,qty,fqty,batch,Expiry,itemc,groupNo, ntrate,ftrate,itdis,itdisamt,Itamt,unit,refvtype,refvdt,refvno,Refamt,PrintBrExp,ScmPer,ScmperAmt,Srlno,CINNO) " +
-                                     "select 'AutoMail" + lObj.gMachineName + "','" + lVtype + "','" + lVdt + "'," + lVno + ", '','',0,0,'','',0,1,0,0,0,0,0,1,'" + dr1["avtype"] + "','" + dr1["avdt"] + "'," + dr1["aVno"] + ",sp1.amt,'" + RetInvoice + "',0,0,1,'' FROM Salepurchase1 sp1 with (nolock) where sp1.vtyp = '" + dr1["avtype"] + "' and  sp1.vdt = '" + dr1["avdt"] + "' and sp1.vno = " + dr1["aVno"] + "";
+                                     "select 'AutoMail" + lObj.gMachineName + "','" + lVtype + "','" + lVdt + "'," + lVno + ", '','',0,0,'','',0,1,0,0,0,0,0,1,'" + dr1["avtype"] + "','" + dr1["avdt"] + "'," + dr1["aVno"] + ",sp1.amt,'" + PrintReplNote + "',0,0,1,'' FROM Salepurchase1 sp1 with (nolock) where sp1.vtyp = '" + dr1["avtype"] + "' and  sp1.vdt = '" + dr1["avdt"] + "' and sp1.vno = " + dr1["aVno"] + "";
                                 }
                                 else
                                 {
                                     Strsql = "insert into " + TmpSI1 + "(sysip,vtype,vdt,vno,Itname,pack,qty,fqty,batch,Expiry,itemc,groupNo, ntrate,ftrate,itdis,itdisamt,Itamt,unit,refvtype,refvdt,refvno,Refamt,PrintBrExp,ScmPer,ScmperAmt,Srlno,slcd,acno,CINNO,HSNCODE,CGST,SGST,IGST,CGSTAMT,SGSTAMT,IGSTAMT) " +
                                         "select 'AutoMail" + lObj.gMachineName + "','" + lVtype + "','" + lVdt + "'," + lVno + ", item.name,item.pack,qty,fqty,sp2.batch,sp2.expiry,Sp2.itemc,1,sp2.ntrate,case when sp2.itdisallow = 'Y' then 0 else sp2.ftrate end,Sp2.dis, " +
-                                        " sp2.disamt,Sp2.Netamt,sp2.unit,'" + dr1["avtype"] + "','" + dr1["avdt"] + "'," + dr1["aVno"] + ",sp1.amt,'" + RetInvoice + "',sp2.Halfp,sp2.hsamt,SP2.srlno,sp2.slcd,sp2.acno,'' ,isnull(sp2.HSNCODE,''),isnull(sp2.CGST,0),isnull(sp2.SGST,0),isnull(sp2.IGST,0),isnull(sp2.CGSTAMT,0),isnull(sp2.SGSTAMT,0),isnull(sp2.IGSTAMT,0)  " +
+                                        " sp2.disamt,Sp2.Netamt,sp2.unit,'" + dr1["avtype"] + "','" + dr1["avdt"] + "'," + dr1["aVno"] + ",sp1.amt,'" + PrintReplNote + "',sp2.Halfp,sp2.hsamt,SP2.srlno,sp2.slcd,sp2.acno,'' ,isnull(sp2.HSNCODE,''),isnull(sp2.CGST,0),isnull(sp2.SGST,0),isnull(sp2.IGST,0),isnull(sp2.CGSTAMT,0),isnull(sp2.SGSTAMT,0),isnull(sp2.IGSTAMT,0)  " +
                                         " FROM (Salepurchase2 AS sp2 with (nolock) INNER JOIN item with (nolock) ON sp2.Itemc = item.code) INNER JOIN Salepurchase1 sp1 with (nolock) ON (sp2.Vno = sp1.Vno) AND (sp2.Vdt = sp1.Vdt) AND (sp2.Vtype = sp1.Vtyp) where sp2.vtype = '" + dr1["avtype"] + "' and  sp2.vdt = '" + dr1["avdt"] + "' and sp2.vno = " + dr1["aVno"] + "";
                                 }
                                 sqf.ExecuteQuery(Strsql);
@@ -441,9 +441,9 @@ namespace EInvoice
                     areaReader.Close();
 
                     if (dr["GSTVno"] == null)
-                        Tin = "";
+                        GstVno = "";
                     else
-                        Tin = dr["GSTVno"].ToString();
+                        GstVno = dr["GSTVno"].ToString();
                     Amt = dr["Amt"].ToString();
                     #region Print HSN Sumary
 
@@ -460,7 +460,7 @@ namespace EInvoice
                                 double GstAmt = Convert.ToDouble(dr2["Igstamt"]);
                                 Strsql = "insert into " + TmpSI1 + "(sysip,vtype,vdt,vno,Itname,pack,batch,Expiry,itemc,groupNo, ntrate,ftrate,itdis,itdisamt,Itamt,unit,PrintBrExp,ScmPer,ScmperAmt,Srlno,CINNO,HSNCode, ";
                                 Strsql = Strsql + "Centtaxp,amtcent,qty,billamt,acno,slcd,linkcontrol,centtaxdis,adjamt,adjinv,GSTVNO) ";
-                                Strsql = Strsql + " select 'AutoMail" + lObj.gMachineName + "','" + lVtype + "','" + lVdt + "'," + lVno + ", 'HSNSUMMARY','','','',-1,999999,0,0,0,0,0,1,'',0,0,1,'','" + SqlText(dr2["HSNCode"]) + "'," + gstper + "," + GstAmt + ", " + dr2["TotQty"] + "," + Amt + "," + Acno + ",'" + SqlText(criteria) + "',0," + dr2["gston"] + "," + adj + ",'" + SqlText(BillAdj) + "','" + SqlText(Tin) + "'";
+                                Strsql = Strsql + " select 'AutoMail" + lObj.gMachineName + "','" + lVtype + "','" + lVdt + "'," + lVno + ", 'HSNSUMMARY','','','',-1,999999,0,0,0,0,0,1,'',0,0,1,'','" + SqlText(dr2["HSNCode"]) + "'," + gstper + "," + GstAmt + ", " + dr2["TotQty"] + "," + Amt + "," + Acno + ",'" + SqlText(AcnoSlcd) + "',0," + dr2["gston"] + "," + adj + ",'" + SqlText(BillAdj) + "','" + SqlText(GstVno) + "'";
                                 sqf.ExecuteQuery(Strsql);
                             }
                         }
@@ -477,7 +477,7 @@ namespace EInvoice
                     }
                     else
                         lCentc = Convert.ToInt32(dr["centlessamt"]);
-                    Strsql = "update " + TmpSI1 + " set GstVno = '" + SqlText(Tin) + "',Finyear = '" + Finyear + "',LinkControl = 0,CustFullName='" + SqlText(dr["wrtype"]) + "' ," +
+                    Strsql = "update " + TmpSI1 + " set GstVno = '" + SqlText(GstVno) + "',Finyear = '" + Finyear + "',LinkControl = 0,CustFullName='" + SqlText(dr["wrtype"]) + "' ," +
                              "Dlno1 = '" + SqlText(lObj.gDlNo1) + "',Cstno = '" + SqlText(lObj.gCstNo) + "',GdnAddress = '" + SqlText(lObj.gGdnAddress) + "',Email = '" + SqlText(lObj.gEmail) + "',compname = '" + SqlText(lObj.gCompName) + "'," +
                         "compaddress = '" + SqlText(lObj.gCompAddress) + "' ,compadd1 = '" + SqlText(address.ToString().Trim()) + "',CompAdd2 = '" + SqlText(address1.ToString().Trim()) + "',dlno= '" + SqlText(lObj.gDLNo) + "'," +
                         "stno = '" + SqlText(lObj.gGSTNo) + "' ,telno = '" + SqlText(lObj.gTelNo) + "',amtrec = " + dr["amtrecd"] + ", pname='" + SqlText(CustomerName.Trim()) + "',CustAltercode = '" + SqlText(dr["custCode"]) + "' ," +
@@ -509,27 +509,27 @@ namespace EInvoice
 
                             if (boolPrintMr)
                             {
-                                total1trate = "TRate";
-                                Strsql = "select distinct " + total1trate + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0";
+                                RateColumn = "TRate";
+                                Strsql = "select distinct " + RateColumn + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0";
                                 totTrate = 0;
                             }
                             else if (MultiBatchRate == "R")
                             {
-                                AcnoTrate = Convert.ToDouble(dr2["Trate"]);
-                                if (Carrier == "Y")
-                                    total1trate = "Trate";
+                                ItemRate = Convert.ToDouble(dr2["Trate"]);
+                                if (TrateFlag == "Y")
+                                    RateColumn = "Trate";
                                 else
-                                    total1trate = "Srate";
-                                Strsql = "select " + total1trate + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0 and " + total1trate + " <> " + AcnoTrate;
+                                    RateColumn = "Srate";
+                                Strsql = "select " + RateColumn + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0 and " + RateColumn + " <> " + ItemRate;
                             }
                             else if (MultiBatchRate == "M")
                             {
                                 if (dr2["MRP"] == null)
-                                    AcnoTrate = 0;
+                                    ItemRate = 0;
                                 else
-                                    AcnoTrate = Convert.ToDouble(dr2["MRP"]);
-                                total1trate = "Mrp";
-                                Strsql = "select " + total1trate + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0 and " + total1trate + " <> " + AcnoTrate;
+                                    ItemRate = Convert.ToDouble(dr2["MRP"]);
+                                RateColumn = "Mrp";
+                                Strsql = "select " + RateColumn + " from fifo with (nolock) where itemc=" + dr2["itemc"] + " and bqty > 0 and " + RateColumn + " <> " + ItemRate;
                             }
                             else
                             {
@@ -567,7 +567,7 @@ namespace EInvoice
                             {
                                 if (!boolPrintMr)
                                 {
-                                    if (itemc == Convert.ToInt32(dr2["itemc"]) && mrp != AcnoTrate)
+                                    if (itemc == Convert.ToInt32(dr2["itemc"]) && mrp != ItemRate)
                                     {
                                         Multirate = "Y";
                                     }
@@ -590,11 +590,11 @@ namespace EInvoice
                             if (MultiBatch == "#")
                                 MultiBatch = "Y";
 
-                            if (mRetReplSlcd != "Y")
+                            if (mBatchMergeLock != "Y")
                             {
                                 if (dr2["refvno"].ToString() == "0" || dr2["refvno"].ToString() == "")
                                 {
-                                    if (mRetReplSlcd == "C")
+                                    if (mBatchMergeLock == "C")
                                         Strsql = "select srlno,psrlno,Refvno from salepurchase2 with (nolock) where vtype = '" + lVtype + "' and vdt = '" + lVdt + "' and vno = " + lVno + " and itemc = " + dr2["itemc"] + " and (" + Batch + " = '" + SqlText(dr2["batch"]) + "' or " + Batch + " is null) and ftrate = " + dr2["ftrate"] + " and dis = " + dr2["itdis"] + " and expiry = '" + SqlText(dr2["expiry"]) + "'";
                                     else
                                         Strsql = "select srlno,psrlno,Refvno from " + SalePur2 + " with (nolock) where vtype = '" + lVtype + "' and vdt = '" + lVdt + "' and vno = " + lVno + " and itemc = " + dr2["itemc"] + " and (" + Batch + " = '" + SqlText(dr2["batch"]) + "' or " + Batch + " is null) and ftrate = " + dr2["ftRate"] + " and dis = " + dr2["itdis"] + " and expiry = '" + SqlText(dr2["expiry"]) + "' and (refvno = 0 or refvno is null)";
@@ -614,7 +614,7 @@ namespace EInvoice
                                         fifoReader = sqf.ExecuteDataReader("select wsrate,MfgDt,isnull(BatchRef,'') as BatchRef,Inc,batch from fifo with (nolock) where psrlno = " + srlReader["psrlno"]);
                                     else
                                         fifoReader = sqf.ExecuteDataReader("select wsrate,'' as MfgDt,'' as BatchRef,inclusive as Inc,'' as batch from item with (nolock) where code = " + dr2["itemc"] + "");
-                                    if (mRetReplSlcd != "C")
+                                    if (mBatchMergeLock != "C")
                                     {
                                         if (dr2["itemc"].ToString() != "-1")
                                         {
@@ -644,13 +644,13 @@ namespace EInvoice
                             }
 
 
-                            mrp = AcnoTrate;
+                            mrp = ItemRate;
                             itemc = Convert.ToInt32(dr2["itemc"]);
 
 
                         }
 
-                        if (mRetReplSlcd == "Y")
+                        if (mBatchMergeLock == "Y")
                         {
                             Strsql = "update t set wsrate= f.WsRate,MfgDt = isnull(f.MfgDt,''), BatchRef=f.BatchRef,BatchInc =isnull(f.Inc,'N') from " + TmpSI1 + " t inner join fifo f with (nolock) on t.psrlno = f.psrlno  where t.sysip='AutoMail" + lObj.gMachineName + "'";
                             sqf.ExecuteQuery(Strsql);
@@ -694,23 +694,23 @@ namespace EInvoice
                     {
                         sqf.ExecuteQuery("UPdate " + TmpSI1 + " set ItAmt = 0,Itdis = 0 where ItDisAllow = 'Y' and sysip ='AutoMail" + lObj.gMachineName + "' and vtype='" + lVtype + "' and vdt='" + lVdt + "' and vno=" + lVno + "");
                     }
-                    if (BalTxt == "Y")
+                    if (DLPrintInv == "Y")
                     {
                         System.Data.SqlClient.SqlDataReader billReader;
                         string BillTypes = "";
-                        lPrintType = 1;
+                        lBillCount = 1;
                         Strsql = "select vtype,vno,osamt from billost with (nolock) where (Vtype In ('S0','SB','S1','S2','S3','S4','S5','S6','S7','S8','S9','RT','SR','R1','R2','R3','R4','R5','R6','R7','R8','R9','DN','CN','RQ','PT','BE','I1') or substring(vtype,1,1) like '[YZ]') and (vtype<>'BE' or (status ='C' and tagno='X')) AND osamt <> 0 and slcd = '" + SqlText(lSlcd) + "' and acno = " + Acno + " order by vdt,vno";
                         billReader = sqf.ExecuteDataReader(Strsql);
                         if (billReader.HasRows)
                         {
                             while (billReader.Read())
                             {
-                                if (lPrintType > 1)
+                                if (lBillCount > 1)
                                 {
                                     BillTypes += ",";
                                 }
                                 BillTypes = BillTypes + billReader["vtype"] + "/" + billReader["vno"] + " (Bal.Rs." + billReader["osamt"] + ")";
-                                lPrintType++;
+                                lBillCount++;
                             }
                         }
                         billReader.Close();
