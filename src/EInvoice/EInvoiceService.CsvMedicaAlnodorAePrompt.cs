@@ -260,7 +260,7 @@ namespace EInvoice
         /// </summary>
         void CreateCSV_AE(string lfilename, string lSmark, string lState, string ldate, string lPicPack, string lVdt, string lVno,string lVtype)
         {
-            string lrow = "",lname="", lInvNo = "", lAltercode = "", lMobile = "", lAddress = "", lAddress1 = "", lAddress2 = "";
+            string lrow = "",lname="", lAltercode = "", lMobile = "", lAddress = "", lAddress1 = "", lAddress2 = "";
             SqlDataReader myReader;
             string lSalesman = "";
             double lTotAmt = 0, lTotDisamt = 0, lTotTaxAmt = 0;

@@ -200,7 +200,7 @@ namespace EInvoice
                             sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTableName);
                         }
 
-                        catch (Exception ex)
+                        catch (Exception)
                         { }
 
                         // This copies the voucher's line items into the work table, adding the
@@ -295,7 +295,7 @@ namespace EInvoice
                     sqf.ExecuteQuery("SET NOCOUNT ON  drop table " + mTableName + " SET NOCOUNT OFF");
                 }
 
-                catch (Exception ex)
+                catch (Exception)
                 { }
                 mTableName = "";
                 // Running collection twice, with finalizers in between, lets objects freed by

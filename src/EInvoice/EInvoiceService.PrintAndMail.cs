@@ -22,7 +22,6 @@ namespace EInvoice
         {
             long vShift = 0;
             SqlDataReader lTmpdr, tpmdr;
-            int i = 0;
             string lMsg = "";
             string[] vAddinfo = new string[50];
             int lCust = 0;
@@ -32,7 +31,6 @@ namespace EInvoice
             string lRemark2 = "";
             try
             {
-                i = 1;
                 dr = sqf.ExecuteDataReader("select acno from TempInvPrintMail with(nolock) where sysip='AutoMail" + lObj.gMachineName + "'");
                 if (dr.HasRows)
                 {
@@ -294,7 +292,7 @@ namespace EInvoice
                 CR.ExportToDisk(ExportFormatType.PortableDocFormat, pdfFileName);
 
                 string csvFileName = baseDirectoryCSV + "\\CSV" + Convert.ToString(lVno) + ".csv";
-                ExportInvoice(Convert.ToString(lVtype), lVdt, Convert.ToInt32(lVno), csvFileName);
+                ExportInvoice(lVtype, lVdt, lVno, csvFileName);
 
                 FileForSyncing.Add(new SyncFile
                 {

@@ -10,8 +10,6 @@ namespace EInvoice
     using System.Data.OleDb;
     using System.IO;
     using System.Runtime.Serialization.Json;
-    using System.Text;
-    using System.Net;
     partial class EInvoiceService
     {
         public static string methodRequestSuperTax(string url, string reqString, String lReqMethod = "POST", String lSaleType = "")
@@ -42,7 +40,7 @@ namespace EInvoice
                             {
                                 mStrResponse = reader.ReadToEnd();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                             }
                         }
@@ -64,12 +62,12 @@ namespace EInvoice
                         {
                             mStrResponse = reader.ReadToEnd();
                         }
-                        catch (Exception ex1)
+                        catch (Exception)
                         {
                         }
                     }
                 }
-               catch (Exception ex)
+               catch (Exception)
                 {
                   
                 }
@@ -172,7 +170,7 @@ namespace EInvoice
 
 
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 isdone = false;
             }
@@ -265,7 +263,7 @@ namespace EInvoice
 
 
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 isdone = false;
             }
@@ -354,7 +352,7 @@ namespace EInvoice
 
 
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 isdone = false;
             }
@@ -486,9 +484,6 @@ namespace EInvoice
             }
 
 
-            if (Convert.IsDBNull(request))
-                throw new ArgumentNullException("request");
-
             try
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -496,7 +491,6 @@ namespace EInvoice
                     lObj.mStatusCode = Convert.ToInt32(response.StatusCode);
                      
                     var reader = new StreamReader(response.GetResponseStream());
-                    string text = response.StatusCode.ToString();
                     lObj.mStrResponse=  reader.ReadToEnd().Trim();
                     reader.Close();
                 }
@@ -544,16 +538,12 @@ namespace EInvoice
             }
 
 
-            if (Convert.IsDBNull(request))
-                throw new ArgumentNullException("request");
-
             try
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     lObj.mStatusCode = Convert.ToInt32(response.StatusCode);
                     var reader = new StreamReader(response.GetResponseStream());
-                    string text = response.StatusCode.ToString();
 
                     lObj.mStrResponse = reader.ReadToEnd().Trim();
                     reader.Close();

@@ -76,7 +76,7 @@ namespace EInvoice
                             {
                                 sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv + ", " + mTmpUploadBuyer + "," + mTmpUploadItemsEINVOICE + "," + mTmpUploadItemsVatEINVOICE);
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                             }
 
@@ -335,7 +335,7 @@ namespace EInvoice
                                                                 }
                                                             }
                                                         }
-                                                        catch (Exception ex)
+                                                        catch (Exception)
                                                         {
 
                                                         }
@@ -483,7 +483,7 @@ namespace EInvoice
                 {
                     sqf.ExecuteQuery("SET NOCOUNT ON drop table " + mTmpUploadEInv + ", " + mTmpUploadBuyer + "," + mTmpUploadItemsEINVOICE + "," + mTmpUploadItemsVatEINVOICE);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }

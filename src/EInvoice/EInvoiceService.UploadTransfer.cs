@@ -516,10 +516,6 @@ namespace EInvoice
                 {
                     lObj.gESuperTaxBatch = Convert.ToInt32(drToken2["Interval"].ToString());
                 }
-                else
-                {
-                    lObj.gESuperTaxBatch = lObj.gESuperTaxBatch;
-                }
                 lObj.gOrgName = drToken2["Group_Org"].ToString();
                 lObj.gSuperTaxEInvoice = true;
                 lObj.gEsplCode = drToken2["BranchName"].ToString();
@@ -527,7 +523,7 @@ namespace EInvoice
                 lObj.gUsedAPI = Convert.ToInt32(drToken2["Used"].ToString());
                 // Available API calls are the total minus the used count. For example, 1000 total
                 // and 250 used give 750.
-                lObj.gAvailAPI = Convert.ToInt32(lObj.gBalAPI) - Convert.ToInt32(lObj.gUsedAPI);
+                lObj.gAvailAPI = lObj.gBalAPI - lObj.gUsedAPI;
 
             }
             drToken2.Close();
@@ -546,14 +542,10 @@ namespace EInvoice
                     // This becomes mSpan's starting value and step in UploadDataTransfer.
                     lObj.gClearTaxBatch = Convert.ToInt32(drEInvoice["Interval"].ToString());
                 }
-                else
-                {
-                    lObj.gClearTaxBatch = lObj.gClearTaxBatch;
-                }
                 lObj.gEsplCode = drEInvoice["BranchName"].ToString();
                 lObj.gBalAPI = Convert.ToInt32(drEInvoice["Total"].ToString());
                 lObj.gUsedAPI = Convert.ToInt32(drEInvoice["Used"].ToString());
-                lObj.gAvailAPI = Convert.ToInt32(lObj.gBalAPI) - Convert.ToInt32(lObj.gUsedAPI);
+                lObj.gAvailAPI = lObj.gBalAPI - lObj.gUsedAPI;
 
             }
             drEInvoice.Close();
@@ -574,7 +566,7 @@ namespace EInvoice
                 lObj.gEsplCode = drgstcafeInvoice["BranchName"].ToString();
                 lObj.gBalAPI = Convert.ToInt32(drgstcafeInvoice["Total"].ToString());
                 lObj.gUsedAPI = Convert.ToInt32(drgstcafeInvoice["Used"].ToString());
-                lObj.gAvailAPI = Convert.ToInt32(lObj.gBalAPI) - Convert.ToInt32(lObj.gUsedAPI);
+                lObj.gAvailAPI = lObj.gBalAPI - lObj.gUsedAPI;
 
             }
             drgstcafeInvoice.Close();

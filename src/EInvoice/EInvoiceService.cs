@@ -19,7 +19,7 @@ namespace EInvoice
         private System.Timers.Timer timeDelay;
         private ILib lib;
         private ISqlf sqf;
-        private string mStage = "", Strsql = "", lEinvoiceJoin = "", lSynctag = "", lState = "", mTableName = "", mCentralSaleUnit = "", mFilename = "", mVnoStr = "", mPrevEmail = "";
+        private string mStage = "", Strsql = "", lEinvoiceJoin = "", lSynctag = "", lState = "", mTableName = "", mCentralSaleUnit = "", mFilename = "", mVnoStr = "";
         private SqlDataReader dr;
         private SqlDataReader dr1;
         private SqlDataReader dr2;

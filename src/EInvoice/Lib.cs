@@ -184,10 +184,8 @@ namespace EInvoice
             // Then using host name, get the IP address list..
             myIPs = Dns.GetHostEntry(lObj.gHostName);
 
-            lObj.gMachineName = lSysip + "Einvoice" + System.Environment.UserName + lRegSettings;
-            // This overwrites the previous assignment, so only the machine name stripped to
-            // letters and digits is kept. For example, "PC-01_A" becomes "PC01A".
-            lObj.gMachineName = System.Text.RegularExpressions.Regex.Replace(Environment.MachineName, "[^0-9a-zA-Z]+", ""); ;
+            // The machine name stripped to letters and digits, for example "PC-01_A" becomes "PC01A".
+            lObj.gMachineName = Regex.Replace(Environment.MachineName, "[^0-9a-zA-Z]+", "");
         }
         /// <summary>
         /// Wraps a SQL login connection string in an Entity Framework string. The metadata names
@@ -277,7 +275,6 @@ namespace EInvoice
                       }
 
                       StreamWriter lFile;
-                      StackTrace st = new StackTrace();
                       lFile = new StreamWriter(lPath + "\\TransLogFile.txt", true);
                       lFile.WriteLine(System.DateTime.Now.ToString()  + " : \n\t" + message + Environment.NewLine + "\n-------------------------------------------------------------------------------\n");
                       lFile.Flush();
@@ -430,7 +427,6 @@ namespace EInvoice
                 {
                     lObj.mStatusCode = Convert.ToInt32(lHttpResponse.StatusCode);
                     var _Reader = new StreamReader(lHttpResponse.GetResponseStream());
-                    String responseText = lHttpResponse.StatusCode.ToString();
                     lObj.mStrResponse = _Reader.ReadToEnd().Trim();
                     _Reader.Close();
 
@@ -753,8 +749,5 @@ namespace EInvoice
             }
             catch { }
         }
-        private string Tempsysip = "";
-        private string lRegSettings = "";
-        private string lSysip = "";
     }
 }
