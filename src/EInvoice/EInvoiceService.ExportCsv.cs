@@ -44,7 +44,7 @@ namespace EInvoice
             string mOpFlag = "";
             string mCode = "";
             int mMailStage = 0;
-            string mExcise = "";
+            string mVdt = "";
             string mAmt = "0";
             decimal mTCSAmt;
             decimal mTCSPer;
@@ -224,7 +224,7 @@ namespace EInvoice
                         mGSTVno = drinv["GSTVno"].ToString().Replace("-", "_") + "_" + mCustAlterCode;
                         mTransType = drinv["vtype"].ToString();
                         mBillno = drinv["vno"].ToString();
-                        mExcise = drinv["vdt"].ToString();
+                        mVdt = drinv["vdt"].ToString();
                         mTCSAmt = Convert.ToDecimal(drinv["TCSAmt"]);
                         mTCSPer = Convert.ToDecimal(drinv["TCSPer"]);
                         mAmt = drinv["Amount"].ToString();
@@ -266,7 +266,7 @@ namespace EInvoice
                         }
                         else if (lObj.gFormat.ToUpper() == "AE")
                         {
-                            CreateCSV_AE(mFilename, mSmark, mState, mdate, mPicPacked, mExcise, mBillno, mTransType);
+                            CreateCSV_AE(mFilename, mSmark, mState, mdate, mPicPacked, mVdt, mBillno, mTransType);
                         }
                         else
                         {

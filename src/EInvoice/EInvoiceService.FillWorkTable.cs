@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 namespace EInvoice
 {
     /// <summary>
-    /// this service for .Net framework 4.5
+    /// this service for .Net framework 4.8
     /// </summary>
     public partial class EInvoiceService : ServiceBase
     {

@@ -263,7 +263,7 @@ namespace EInvoice
                                       
                                         mStrResponse = methodRequestGSTCAFFE(mUrl_EINVOICEGSTCAFFE, mJsonInvoice, "POST", "");
 
-                                        string DocNo = "";
+                                        string DocStatus = "";
                                         string Status = "";
                                         string AckNo = "";
                                         string AckDt = "";
@@ -299,17 +299,17 @@ namespace EInvoice
                                                 if (NullToString(Status) == "1")
                                                 {
                                                     mRespInvno = (string)json["response_data"]["ExtractedSignedInvoiceData"]["DocDtls"]["No"];
-                                                    DocNo = (string)json["response_data"]["Status"];
+                                                    DocStatus = (string)json["response_data"]["Status"];
                                                     AckNo = (string)json["response_data"]["AckNo"];
                                                     AckDt = (string)json["response_data"]["AckDt"];
                                                     IRN = (string)json["response_data"]["Irn"];
                                                     SignedInv = (string)json["response_data"]["SignedInvoice"];
                                                     SignedQRCode = (string)json["response_data"]["SignedQrCode"];
                                                     qry = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,"
-                                                    + "SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + QuoteLiteral(Status) + "','" + QuoteLiteral(DocNo) + "',"
+                                                    + "SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode,MachineName) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + QuoteLiteral(Status) + "','" + QuoteLiteral(DocStatus) + "',"
                                     + "'" + QuoteLiteral(AckNo) + "','" + QuoteLiteral(AckDt) + "','" + QuoteLiteral(IRN) + "','" + QuoteLiteral(SignedInv) + "','" + QuoteLiteral(SignedQRCode) + "','" + lObj.gHostName + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = ('" + QuoteLiteral(mRespInvno) + "') and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
                                                     sqf.ExecuteQuery(qry);
-                                                    sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + QuoteLiteral(DocNo) + "'  where GStvno = '" + QuoteLiteral(mRespInvno) + "' and Sysip='" + lObj.gMachineName + "'");
+                                                    sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + QuoteLiteral(DocStatus) + "'  where GStvno = '" + QuoteLiteral(mRespInvno) + "' and Sysip='" + lObj.gMachineName + "'");
                                                     sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = '" + QuoteLiteral(mRespInvno) + "'");
 
                                                     if (mRespInvno != "")
@@ -344,10 +344,10 @@ namespace EInvoice
                                                         try
                                                         {
                                                             WebClient client = new WebClient();
-                                                            string ss = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + SignedQRCode + "&choe=UTF-8";
+                                                            string url = "https://chart.googleapis.com/chart?chs=250x250&cht=qr&chl=" + SignedQRCode + "&choe=UTF-8";
                                                             var downloadLocation = lObj.gQRPath + mFilePath;
 
-                                                            client.DownloadFile(ss, downloadLocation);
+                                                            client.DownloadFile(url, downloadLocation);
                                                             Console.ReadLine();
 
                                                             sqf.ExecuteQuery("UPDATE Einvoice SET QrImage = (SELECT BulkColumn FROM OPENROWSET(BULK '" + QuoteLiteral(downloadLocation) + "', SINGLE_BLOB) AS x) where GStvno = '" + QuoteLiteral(mRespInvno) + "'");
@@ -393,15 +393,15 @@ namespace EInvoice
                                                                 IRN = (string)obj["Desc"]["Irn"];
 
                                                                 mRespInvno = mInvno;
-                                                                DocNo = "ACT";
+                                                                DocStatus = "ACT";
                                                                 SignedInv = "MANNUAL";
                                                                 SignedQRCode = "MANNUAL";
 
                                                                 qry = "insert into einvoice(Vtype,Vno,Vdt,GSTVno,Acno,GSTNo,Name,Amt,Amt01,Taxamt,CgstAmt,"
-                                                                + "SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + QuoteLiteral(Status) + "','" + DocNo + "',"
+                                                                + "SgstAmt,IgstAmt,CessAmt,Status,UploadMsg,AckNo,AckDt,Irn,SignedInvoice,SignedQRCode) select vtyp,vno,vdt,gstvno,code,GSTNo,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt,'" + QuoteLiteral(Status) + "','" + DocStatus + "',"
                                                                 + "'" + QuoteLiteral(AckNo) + "','" + QuoteLiteral(AckDt) + "','" + QuoteLiteral(IRN) + "','" + SignedInv + "','" + SignedQRCode + "' from zzTmpUploadEINVOICEService with(nolock) where Gstvno = (@gstvno) and Sysip='" + lObj.gMachineName + "'   group by vtyp,vno,vdt,GSTNo,gstvno,code,PartyName,amt,amt01,taxamt,cgsttax,SGSTTax,igsttax,gstcessamt";
                                                                 sqf.ExecuteQuery(qry, new SqlParameter("@gstvno", mInvno));
-                                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + DocNo + "'  where GStvno = @gstvno and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
+                                                                sqf.ExecuteQuery("update  zzTmpUploadEINVOICEService set uploadmsg='" + DocStatus + "'  where GStvno = @gstvno and Sysip='" + lObj.gMachineName + "'", new SqlParameter("@gstvno", mInvno));
                                                                 sqf.ExecuteQuery("delete  from EInvoiceError   where GStvno = @gstvno", new SqlParameter("@gstvno", mInvno));
 
                                                             }
